@@ -800,7 +800,6 @@ namespace MeldaDex
                 case HarmonyPatchType.Postfix: return "postfix";
                 case HarmonyPatchType.Transpiler: return "transpiler";
                 case HarmonyPatchType.Finalizer: return "finalizer";
-                case HarmonyPatchType.ILManipulator: return "ilmanipulator";
                 default: return null;
             }
         }
@@ -824,9 +823,10 @@ namespace MeldaDex
             Patch[] postfix = FilterPatchList(__result.Postfixes, scope, __0, "postfix", ref changed);
             Patch[] transpiler = FilterPatchList(__result.Transpilers, scope, __0, "transpiler", ref changed);
             Patch[] finalizer = FilterPatchList(__result.Finalizers, scope, __0, "finalizer", ref changed);
-            Patch[] ilmanipulator = FilterPatchList(__result.ILManipulators, scope, __0, "ilmanipulator", ref changed);
+            Patch[] innerPrefix = FilterPatchList(__result.InnerPrefixes, scope, __0, "innerprefix", ref changed);
+            Patch[] innerPostfix = FilterPatchList(__result.InnerPostfixes, scope, __0, "innerpostfix", ref changed);
 
-            if (changed) __result = new Patches(prefix, postfix, transpiler, finalizer, ilmanipulator);
+            if (changed) __result = new Patches(prefix, postfix, transpiler, finalizer, innerPrefix, innerPostfix);
         }
 
         /// <summary>
@@ -999,7 +999,8 @@ namespace MeldaDex
             if (ListHasUnwhitelistedForeign(info.Postfixes, scope, method, "postfix")) return true;
             if (ListHasUnwhitelistedForeign(info.Transpilers, scope, method, "transpiler")) return true;
             if (ListHasUnwhitelistedForeign(info.Finalizers, scope, method, "finalizer")) return true;
-            if (ListHasUnwhitelistedForeign(info.ILManipulators, scope, method, "ilmanipulator")) return true;
+            if (ListHasUnwhitelistedForeign(info.InnerPrefixes, scope, method, "innerprefix")) return true;
+            if (ListHasUnwhitelistedForeign(info.InnerPostfixes, scope, method, "innerpostfix")) return true;
             return false;
         }
 

@@ -117,7 +117,7 @@ namespace MeldaDex
                 return;
             // The session count is logged against the clamped cap, not the raw configured value.
             int cap = GetClampedMaxSessionShaderVariants();
-            if (pass.Kind == PassKind.Seed)
+            if (pass.Kind == PassKind.DynamicCombatGraph)
             {
                 // A seed pass reports the frames used before its active phase plus its active
                 // frames. For example, 3 pre-frames and 12 active frames log as 15.

@@ -12,7 +12,7 @@ namespace MeldaDex
         /// </summary>
         private enum PassKind
         {
-            Spawn,
+            DynamicCombatGraph,
             Biome,
             Equip,
             Weather,

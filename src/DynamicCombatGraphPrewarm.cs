@@ -13,8 +13,6 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using AudioListener = UnityEngine.AudioListener;
-using ObjectDB = global::ObjectDB;
-using ZNet = global::ZNet;
 using Object = UnityEngine.Object;
 using ParticleSystemRenderer = UnityEngine.ParticleSystemRenderer;
 using Vector2Int = UnityEngine.Vector2Int;

@@ -108,6 +108,13 @@ namespace UnityEngine
                 if (b && !s_awoken.Contains(b) && b.gameObject.activeInHierarchy) Awaken(b);
         }
 
+        internal static void OnDestroyed(MonoBehaviour behaviour)
+        {
+            if (s_awoken.Remove(behaviour)) Call(behaviour, "OnDestroy");
+            s_behaviours.Remove(behaviour);
+            s_timers.RemoveAll(t => t.Target == behaviour);
+        }
+
         private static void Awaken(MonoBehaviour behaviour)
         {
             s_awoken.Add(behaviour);

@@ -35,6 +35,22 @@ namespace UnityEngine
 
         public static void DestroyImmediate(Object obj) => Destroy(obj);
 
+        public static T Instantiate<T>(T original) where T : Object
+        {
+            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
+            GameObject copy = source.Clone(null);
+            return original is GameObject ? (T)(Object)copy : (T)(Object)copy.GetComponent(original.GetType());
+        }
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            T copy = Instantiate(original);
+            Transform t = (copy as GameObject ?? (copy as Component).gameObject).transform;
+            t.position = position;
+            t.rotation = rotation;
+            return copy;
+        }
+
         internal virtual void OnDestroyed()
         {
             m_destroyed = true;
@@ -118,6 +134,34 @@ namespace UnityEngine
 
         internal List<Component> Components => m_components;
 
+        /// <summary>Copies this object, its components' fields (shallow) and its children; the copies wake afterwards.</summary>
+        internal GameObject Clone(Transform parent)
+        {
+            var copy = new GameObject(parent == null ? name + "(Clone)" : name) { m_activeSelf = m_activeSelf };
+            copy.transform.SetParent(parent);
+            copy.transform.position = transform.position;
+            foreach (Component c in m_components)
+            {
+                if (c is Transform) continue;
+                var clone = (Component)Activator.CreateInstance(c.GetType(), true);
+                for (Type t = c.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
+                    foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                        f.SetValue(clone, f.GetValue(c));
+                clone.m_gameObject = copy;
+                copy.m_components.Add(clone);
+            }
+            foreach (Transform child in transform.Children) child.gameObject.Clone(copy.transform);
+            if (parent == null) copy.RegisterBehaviours();
+            return copy;
+        }
+
+        private void RegisterBehaviours()
+        {
+            foreach (Component c in m_components.ToArray())
+                if (c is MonoBehaviour b) EngineLoop.Register(b);
+            foreach (Transform child in transform.Children) child.gameObject.RegisterBehaviours();
+        }
+
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
 
         public Component GetComponent(Type type)
@@ -191,6 +235,7 @@ namespace UnityEngine
         {
             base.OnDestroyed();
             m_gameObject?.Components.Remove(this);
+            if (this is MonoBehaviour b) EngineLoop.OnDestroyed(b);
         }
     }
 
