@@ -209,6 +209,20 @@ namespace UnityEngine
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
 
+        public bool IsChildOf(Transform parent)
+        {
+            for (Transform t = this; !(t is null); t = t.m_parent)
+                if (t == parent) return true;
+            return false;
+        }
+
+        public void SetAsLastSibling()
+        {
+            if (m_parent is null) return;
+            m_parent.Children.Remove(this);
+            m_parent.Children.Add(this);
+        }
+
         public void SetParent(Transform newParent)
         {
             m_parent?.Children.Remove(this);
