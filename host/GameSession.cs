@@ -49,7 +49,7 @@ namespace MeldaDexHost
             }
             for (int i = 0; i < 24; i++)
                 ZDOMan.instance.CreateNewZDO(new Vector3(i * 7f - 80f, 0f, (i % 5) * 9f - 20f), prefabs[i % 3].GetStableHashCode());
-            new GameObject("Main Camera", typeof(Camera), typeof(DepthCamera)).tag = "MainCamera";
+            new GameObject("Main Camera", typeof(Camera), typeof(DepthCamera));
             EngineLoop.Frames(10, FrameTime);
             Player player = Game.instance.SpawnPlayer(Vector3.zero);
             EngineLoop.Frames(10, FrameTime);

@@ -9,7 +9,11 @@ namespace UnityEngine
     public class LODGroup : Component { }
     public class Animator : Behaviour { }
     public class Animation : Behaviour { }
-    public class Camera : Behaviour { }
+    public class Camera : Behaviour
+    {
+        /// <summary>The first enabled camera in an active object.</summary>
+        public static Camera main => Object.LiveObjectsOfType<Camera>().Find(c => c.isActiveAndEnabled);
+    }
 }
 
 namespace UnityEngine.Animations

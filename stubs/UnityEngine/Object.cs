@@ -204,11 +204,11 @@ namespace UnityEngine
 
         internal override void OnDestroyed()
         {
+            Transform t = transform;
             base.OnDestroyed();
-            foreach (Transform child in transform.Children.ToArray()) Destroy(child.gameObject);
+            foreach (Transform child in t.Children.ToArray()) Destroy(child.gameObject);
+            t.parent?.Children.Remove(t);
             foreach (Component c in m_components.ToArray()) c.OnDestroyed();
-            Transform parent = transform.parent;
-            if (!(parent is null)) parent.Children.Remove(transform);
         }
     }
 
