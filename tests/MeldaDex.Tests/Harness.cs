@@ -80,8 +80,18 @@ namespace MeldaDex.Tests
             Player = Session.LoadWorld();
         }
 
-        /// <summary>The settings the shared start uses beside the defaults.</summary>
+        /// <summary>The settings the shared start uses beside the defaults: every optional setting on.</summary>
         public static readonly string SharedSettings = GameFolder.Settings(
+            "[05. Valheim AVX Cooperation (Requires Valheim AVX)]",
+            "EnableAvxSceneCreationCoop = true",
+            "EnableAvxSceneRemovalCoop = true",
+            "EnableAvxTerrainCoop = true",
+            "EnableAvxDungeonStreamingCoop = true",
+            "EnableAvxDungeonRoomCoop = true",
+            "EnableAvxAiSenseCoop = true",
+            "EnableAvxMinimapFogCoop = true",
+            "EnableAvxGrassGroundCoop = true",
+            "EnableAvxProfilerCrashShield = true",
             "[06. Diagnostics (Advanced)]",
             "EnableCombatSpikeLogger = true",
             "EnableGeneralHitchLogger = true");
