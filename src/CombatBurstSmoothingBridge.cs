@@ -667,6 +667,7 @@ namespace MeldaDex
             {
                 return true;
             }
+            AuditVfxCorpusOnce();
 
             int frame = Time.frameCount;
             int maxPerFrame = GetMaxPerFrame();

@@ -155,6 +155,7 @@ namespace MeldaDex
                 PatchTarget(harmony,
                     AccessTools.Method(typeof(EnemyHud), "UpdateHuds"),
                     "EnemyHudPrefix", "EnemyHudFinalizer");
+                harmony.Patch(AccessTools.Method(typeof(Player), "OnSpawned"), postfix: new HarmonyMethod(typeof(DiagnosticsTracer), nameof(PlayerOnSpawnedPostfix)));
 
                 // UI open tagging for the non-combat logger only. One postfix each on Show /
                 // OpenNow records an event tag.
@@ -234,6 +235,11 @@ namespace MeldaDex
         private static void UiOpenPostfix()
         {
             RecordEvent("UiOpen");
+        }
+
+        private static void PlayerOnSpawnedPostfix(Player __instance)
+        {
+            if (ReferenceEquals(__instance, Player.m_localPlayer)) OnWorldSpawned();
         }
 
         internal static void OnWorldUnload()
