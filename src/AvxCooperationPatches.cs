@@ -69,7 +69,7 @@ namespace MeldaDex
             _avxAssembly = Plugin.FindLoadedAssembly("ValheimAccel.Managed");
             // Either the loaded assembly or the registered plugin GUID counts as detection.
             _avxDetected = (_avxAssembly != null)
-                || Chainloader.PluginInfos.ContainsKey("com.jalledex.valheimavx");
+                || Chainloader.PluginInfos.ContainsKey("com.avxdev.valheimavx");
         }
 
         private static void ResolveAvxReflection()
@@ -475,7 +475,7 @@ namespace MeldaDex
         {
             List<string> peers = new List<string>(8);
             if (Plugin.IsCalvatoLoaded) peers.Add("prirazo.pathofvalheiman");
-            peers.Add("sampleauthor.valheim.meldadex");
+            peers.Add(Plugin.PluginGuid);
 
             bool creation = Plugin.ConfigEnableAvxSceneCreationCoop != null && Plugin.ConfigEnableAvxSceneCreationCoop.Value;
             bool terrain = Plugin.ConfigEnableAvxTerrainCoop != null && Plugin.ConfigEnableAvxTerrainCoop.Value;

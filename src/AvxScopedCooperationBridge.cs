@@ -56,7 +56,7 @@ namespace MeldaDex
         /// OwnerSelf lets this plugin's own transpiler and prefix on the ZNetScene methods pass the
         /// scene scopes.
         /// </summary>
-        private const string OwnerSelf = "modmaker.valheim.meldadex";
+        private const string OwnerSelf = Plugin.PluginGuid;
 
         /// <summary>
         /// Per thread, so a refresh on one thread never widens the whitelist for checks on another;
