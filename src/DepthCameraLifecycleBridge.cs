@@ -324,8 +324,9 @@ namespace MeldaDex
         {
             if (!_hasLastRender)
             {
-                // Before the first completed render, only the cooldown from registration applies.
-                return (now - _registeredTime) >= MinFastTravelCooldownSeconds;
+                // Before the first render at a known position, only the cooldown from the last
+                // render (at first, from registration) applies.
+                return (now - _lastRenderTime) >= MinFastTravelCooldownSeconds;
             }
 
             float elapsed = now - _lastRenderTime;

@@ -146,6 +146,7 @@ public class ZNetScene : MonoBehaviour
     private readonly List<ZDO> m_tempCurrentObjects2 = new List<ZDO>();
     private readonly List<ZDO> m_tempCurrentDistantObjects = new List<ZDO>();
     private float m_createDestroyTimer;
+    public int m_removeRuns;
 
     public const float ZoneSize = 64f;
     public const int ActiveArea = 2;
@@ -240,6 +241,7 @@ public class ZNetScene : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RemoveObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
+        m_removeRuns++;
         var keep = new HashSet<ZDO>(currentNearObjects);
         keep.UnionWith(currentDistantObjects);
         foreach (ZDO zdo in new List<ZDO>(m_instances.Keys))
