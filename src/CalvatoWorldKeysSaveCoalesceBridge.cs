@@ -129,11 +129,12 @@ namespace MeldaDex
                 return true;
 
             float now = Time.unscaledTime;
+            bool hardCap = _pendingWorldKeysCharSave && now - _firstPendingUnscaledTime >= MaxDeferSeconds;
 
             // Each new trigger is disarmed and pushes the debounce 3 s past itself, while the
             // first-pending time stays fixed. Triggers at t=0, 2 and 4 give a debounce until t=7,
             // and the hard cap still falls at t=15.
-            if (stock >= 0f)
+            if (stock >= 0f && !hardCap)
             {
                 _setSaveAt(-1f);
                 _coalescedTriggerCount++;
@@ -149,10 +150,9 @@ namespace MeldaDex
             if (!_pendingWorldKeysCharSave)
                 return true;
 
-            if (now < _debounceUntilUnscaledTime)
+            if (now < _debounceUntilUnscaledTime && !hardCap)
                 return true;
 
-            bool hardCap = now - _firstPendingUnscaledTime >= MaxDeferSeconds;
             bool outOfCombat = false;
             if (!hardCap)
             {

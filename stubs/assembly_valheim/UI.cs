@@ -83,8 +83,8 @@ public class Minimap : MonoBehaviour
 
     public static Minimap instance;
     public MapMode m_mode = MapMode.Small;
-    private readonly List<PinData> m_pins = new List<PinData>();
-    private bool m_pinUpdateRequired;
+    public readonly List<PinData> m_pins = new List<PinData>();
+    public bool m_pinUpdateRequired;
 
     private void Awake() => instance = this;
 
