@@ -121,14 +121,6 @@ namespace PassiveTree
         public static bool NoFog { get; set; }
     }
 
-    public partial class Progress
-    {
-        public int Level, BonusPoints;
-        public float Xp;
-        public HashSet<string> Allocated = new HashSet<string>();
-        public Dictionary<string, string> Choices = new Dictionary<string, string>();
-    }
-
     /// <summary>Jewels lifted out of their sockets and not placed again go back to the inventory.</summary>
     public static class Jewels
     {

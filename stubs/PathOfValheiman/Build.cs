@@ -17,11 +17,14 @@ namespace PassiveTree
         public bool Mentions(Stat stat) => m_stats.Contains(stat);
     }
 
-    public partial class Progress
+    public class Progress
     {
         public static int RecomputeCount;
         public static Progress Current { get; } = new Progress();
+        public int Level, BonusPoints;
+        public float Xp;
         public readonly List<Stat> Allocated = new List<Stat>();
+        public Dictionary<string, string> Choices = new Dictionary<string, string>();
         public StatSet Stats = new StatSet(new Stat[0]);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
