@@ -54,6 +54,7 @@ namespace MeldaDex
           }
           ParticleSystemRenderer psr = renderer as ParticleSystemRenderer;
           if (psr != null && psr.trailMaterial != null && psr.trailMaterial.shader != null &&
+              psr.trailMaterial.shader.isSupported && _sessionBossMaterials.Count < 64 &&
               !_sessionBossMaterials.Contains(psr.trailMaterial))
           {
             _sessionBossMaterials.Add(psr.trailMaterial);

@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Text;
 using HarmonyLib;
@@ -44,6 +47,14 @@ namespace MeldaDex
         internal static QuietAudioStepDelegate ExtraQuietAudioStep;
         internal static Func<Heightmap.Biome, string> ExtraLootTablePrewarm;
         internal static Action<List<SoftReference<GameObject>>> AltarSoftRefProvider;
+        /// <summary>
+        /// The four core stages (named in CoreStageNames) run one per quiet frame before the spawn
+        /// pass is queued. A stage adds the prefabs it wants warmed to the list and returns how many
+        /// things it prepared. ExtraSpawnPrefabsProvider adds more prefabs to the spawn pass.
+        /// </summary>
+        internal static Func<List<GameObject>, int>[] CoreStages;
+        internal static Action<List<GameObject>> ExtraSpawnPrefabsProvider;
+        private static readonly string[] CoreStageNames = { "Ascend", "AilmentHud", "LootBeam", "ImpactCaches" };
 
         private static Func<Humanoid, float> _getHumanoidLastCombatTimer;
         private static Func<Player, bool> _getPlayerIsLoading;
@@ -185,12 +196,203 @@ namespace MeldaDex
             if (_seenRuntimeVfxIds.Add(prefab.GetInstanceID())) _runtimeVfxQueue.Enqueue(prefab);
         }
 
+        /// <summary>
+        /// Hooks the weather, equip and damage postfixes and builds the readers of the game's private
+        /// fields. A field that is missing leaves its reader null, which the callers skip.
+        /// </summary>
         internal static void ApplyDynamicPatches(Harmony harmony)
         {
+            if (harmony == null) return;
+            try
+            {
+                _getHumanoidLastCombatTimer = FastFieldAccess.CreateGetter<Humanoid, float>(AccessTools.Field(typeof(Humanoid), "m_lastCombatTimer"));
+                _getPlayerIsLoading = FastFieldAccess.CreateGetter<Player, bool>(AccessTools.Field(typeof(Player), "m_isLoading"));
+                var slots = new List<FieldInfo>(4);
+                foreach (string name in new[] { "m_rightItem", "m_leftItem", "m_hiddenRightItem", "m_hiddenLeftItem" })
+                {
+                    FieldInfo f = AccessTools.Field(typeof(Humanoid), name);
+                    if (f != null) slots.Add(f);
+                }
+                _fHumanoidEquipSlotFields = slots.ToArray();
+                _fSpawnSystemInstances = AccessTools.Field(typeof(SpawnSystem), "m_instances");
+
+                harmony.Patch(AccessTools.Method(typeof(EnvMan), "SetEnv"),
+                    postfix: new HarmonyMethod(typeof(DynamicCombatGraphPrewarm), nameof(EnvManSetEnvPostfix)));
+                harmony.Patch(AccessTools.Method(typeof(Humanoid), "EquipItem", new[] { typeof(ItemDrop.ItemData), typeof(bool) }),
+                    postfix: new HarmonyMethod(typeof(DynamicCombatGraphPrewarm), nameof(HumanoidEquipItemPostfix)));
+                harmony.Patch(AccessTools.Method(typeof(Character), "ApplyDamage"),
+                    postfix: new HarmonyMethod(typeof(DynamicCombatGraphPrewarm), nameof(CharacterApplyDamagePostfix)));
+            }
+            catch (Exception ex)
+            {
+                LogInfo?.Invoke("[CalvatoCombatPrewarm] Hook setup notice: " + ex.Message);
+            }
         }
 
+        /// <summary>
+        /// Starts the session of a local player who just spawned: a new generation of
+        /// PersistentPrewarmLoop on host (which ends any older one) and the spawn pass.
+        /// </summary>
+        internal static void StartSession(MonoBehaviour host)
+        {
+            if (host == null || !IsMasterEnabled()) return;
+            int gen = ++_sessionGeneration;
+            LoadManifest();
+            host.StartCoroutine(PersistentPrewarmLoop(gen));
+            host.StartCoroutine(QueueSpawnPass(gen));
+        }
+
+        /// <summary>
+        /// Runs the core stages on quiet frames (they count as the pass's pre-frames), then queues
+        /// the spawn pass over the loadout, the current biome's creatures and the extra prefabs.
+        /// </summary>
+        private static IEnumerator QueueSpawnPass(int myGen)
+        {
+            WorkPass pass = new WorkPass
+            {
+                Kind = PassKind.DynamicCombatGraph,
+                PrefabRoots = new List<GameObject>(16),
+                PendingMaterials = new List<Material>(64),
+                FallbackDrawMeshMaterials = new List<Material>(8)
+            };
+            Func<List<GameObject>, int>[] stages = CoreStages;
+            int stage = 0;
+            Player player;
+            while (true)
+            {
+                yield return null;
+                if (_sessionGeneration != myGen) yield break;
+                UpdateFrameDtEma();
+                player = Player.m_localPlayer;
+                if (player == null || !IsQuietGameplayFrame(player)) continue;
+                if (stages == null || stage >= stages.Length) break;
+
+                long start = Stopwatch.GetTimestamp();
+                int count = 0;
+                try { count = stages[stage](pass.PrefabRoots); } catch { }
+                double ms = (Stopwatch.GetTimestamp() - start) * 1000.0 / Stopwatch.Frequency;
+                if (stage == 0) pass.CoreMetrics.AscendMs = ms;
+                else if (stage == 1) pass.CoreMetrics.AilmentMs = ms;
+                else if (stage == 2) pass.CoreMetrics.LootBeamMs = ms;
+                else
+                {
+                    pass.CoreMetrics.ImpactCacheMs = ms;
+                    pass.CoreMetrics.ImpactCacheCount = count;
+                }
+                RecordPassSlice(pass, ms, CoreStageNames[stage]);
+                pass.CoreMetrics.PreFramesUsed++;
+                stage++;
+            }
+
+            pass.Biome = player.GetCurrentBiome();
+            if (IsDynamicGraphActive())
+            {
+                pass.ItemRoots = CollectPlayerLoadoutRoots(player);
+                pass.LoadoutCount = pass.ItemRoots.Count;
+                pass.WalkPlayerCombatEffects = true;
+                // The spawn biome is walked here, so the biome poll does not queue it again.
+                if (IsBiomeActive() && pass.Biome != Heightmap.Biome.None && _walkedBiomes.Add(pass.Biome))
+                {
+                    List<GameObject> creatures = CollectBiomeCreaturePrefabs(pass.Biome);
+                    pass.CreatureCount = creatures.Count;
+                    pass.PrefabRoots.AddRange(creatures);
+                }
+            }
+            try { ExtraSpawnPrefabsProvider?.Invoke(pass.PrefabRoots); } catch { }
+            pass.ManifestCached = _manifestReplayQueue.Count;
+            _pendingPasses.Enqueue(pass);
+        }
+
+        /// <summary>
+        /// Fills the replay queue (newest first, capped) from the manifest file. A file whose first
+        /// line is not the current header was written for another game, mod set or graphics device
+        /// and is deleted.
+        /// </summary>
+        private static void LoadManifest()
+        {
+            _manifestReplayQueue.Clear();
+            if (!IsShaderVariantManifestActive())
+            {
+                _manifestStatus = "disabled";
+                return;
+            }
+            string path = GetManifestFilePath != null ? GetManifestFilePath() : null;
+            string header = GetManifestHeader != null ? GetManifestHeader() : null;
+            try
+            {
+                if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(header) || !File.Exists(path))
+                {
+                    _manifestStatus = "none";
+                    return;
+                }
+                string[] lines = File.ReadAllLines(path);
+                if (lines.Length == 0 || lines[0] != header)
+                {
+                    File.Delete(path);
+                    _manifestStatus = "discarded";
+                    return;
+                }
+                int max = GetClampedMaxManifestShaderVariants();
+                for (int i = 1; i < lines.Length && _manifestReplayQueue.Count < max; i++)
+                {
+                    string[] parts = lines[i].Split('\t');
+                    if (parts.Length != 4 || !int.TryParse(parts[1], out int passType) || !long.TryParse(parts[3], out long seen)) continue;
+                    var entry = new ManifestEntry { ShaderName = parts[0], PassTypeInt = passType, Keywords = parts[2], LastSeenUnixSec = seen };
+                    _manifestReplayQueue.Add(entry);
+                    // Kept in the LRU, so a variant not seen this session stays in the next file.
+                    string key = parts[0] + "\t" + parts[1] + "\t" + parts[2];
+                    if (!_manifestLru.ContainsKey(key)) _manifestLru[key] = entry;
+                }
+                _manifestStatus = "loaded";
+            }
+            catch
+            {
+                _manifestStatus = "error";
+            }
+        }
+
+        /// <summary>
+        /// Ends the session and clears everything kept per world. The manifest's variants are kept for
+        /// the next flush.
+        /// </summary>
         internal static void OnWorldUnload()
         {
+            _sessionGeneration++;
+            _pendingPasses.Clear();
+            _runtimeVfxQueue.Clear();
+            _manifestReplayQueue.Clear();
+            _walkedItemKeys.Clear();
+            _walkedBiomes.Clear();
+            _walkedObjectIds.Clear();
+            _warmedMaterialIds.Clear();
+            _warmedAudioIds.Clear();
+            _warmedFontIds.Clear();
+            _warmedFallbackFontIds.Clear();
+            _seenRuntimeVfxIds.Clear();
+            _sessionWarmedVariantKeys.Clear();
+            _shaderPassCache.Clear();
+            _shaderFindCache.Clear();
+            _sessionKnownMaterials.Clear();
+            _sessionBossMaterials.Clear();
+            foreach (SoftReference<GameObject> held in _heldAltarSoftRefs)
+            {
+                try { held.Release(); } catch { }
+            }
+            _heldAltarSoftRefs.Clear();
+            _sceneGlobalKeywordNames.Clear();
+            _lastSceneGlobalSignature = string.Empty;
+            _spawnPassCompleted = false;
+            _weatherPassQueued = false;
+            _lastEnvSetup = null;
+            _nextEnvKeywordCheckTime = 0f;
+            _lastEnvGlobalKeywordHash = 0UL;
+            _sessionWarmedVariants = 0;
+            _sessionWarmedMaterials = 0;
+            _sessionSmallAudioBytes = 0L;
+            _lastCombatActivityUnscaledTime = -100f;
+            ClearScratchBuffers();
+            ReleaseActiveVariantCollection();
+            ReleaseGpuWarmupResources();
         }
     }
 }

@@ -249,6 +249,9 @@ public class EnvMan : MonoBehaviour
 
     public EnvSetup GetCurrentEnvironment() => m_currentEnv;
 
+    /// <summary>Switches to the environment at once, as a weather change does.</summary>
+    public void SwitchEnvironment(EnvSetup env) => SetEnv(env, 0f);
+
     /// <summary>Switches to the environment; fog follows its density.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetEnv(EnvSetup env, float dt)
