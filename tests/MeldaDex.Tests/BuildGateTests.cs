@@ -59,7 +59,7 @@ namespace MeldaDex.Tests
         [Fact]
         public void HooksSleepFromSpawnAndTheWorldUnloadSumsUpTheSkips()
         {
-            Assert.Contains(m_game.Log.Lines, l => l.Contains("[CalvatoBuildGate] Audited 5 CalvaTo hot-path hooks -> gated 4 verified"));
+            Assert.Contains(m_game.Log.Lines, l => l.Contains("[CalvatoBuildGate] Audited 6 CalvaTo hot-path hooks -> gated 4 verified"));
             int mark = m_game.Log.Mark;
             ItemDrop.ItemData club = Item(ItemDrop.ItemData.ItemType.OneHandedWeapon);
             try

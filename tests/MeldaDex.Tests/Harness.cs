@@ -64,7 +64,7 @@ namespace MeldaDex.Tests
 
     /// <summary>
     /// One plug-in started by the loader with both mod stand-ins, in a world with the local player, shared by the
-    /// tests of the "Started game" collection.
+    /// tests of the "Started game" collection. Five seconds of frames pass first, so the work the spawn starts is done.
     /// </summary>
     public sealed class StartedGame
     {
@@ -78,6 +78,7 @@ namespace MeldaDex.Tests
             Session.StartLoader();
             Session.MainMenu();
             Player = Session.LoadWorld();
+            Session.Frames(300);
         }
 
         /// <summary>The settings the shared start uses beside the defaults: every optional setting on.</summary>

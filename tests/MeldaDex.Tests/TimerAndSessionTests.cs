@@ -178,10 +178,10 @@ namespace MeldaDex.Tests
                 Timer("BeltSlot").SetValue(null, now + 5f);
                 Player.m_localPlayer.OnSpawned(false);
                 Assert.Single(m_game.Log.Since(mark, "[CalvatoUpdateStagger] Staggered 3/4"));
-                Assert.Equal(now + 0.611f, (float)Timer("CraftAttributes").GetValue(null), 3);
-                Assert.Equal(now + 0.252f, (float)Timer("Encounters.Halls.HallsRun+SweepKept").GetValue(null), 3);
+                Assert.Equal(now + 0.611f, (float)Timer("CraftAttributes").GetValue(null), 0.001f);
+                Assert.Equal(now + 0.252f, (float)Timer("Encounters.Halls.HallsRun+SweepKept").GetValue(null), 0.001f);
                 Assert.Equal(now + 5f, (float)Timer("BeltSlot").GetValue(null));
-                Assert.Equal(unscaled + 0.474f, (float)Timer("Encounters.TreasureMaps").GetValue(null), 3);
+                Assert.Equal(unscaled + 0.474f, (float)Timer("Encounters.TreasureMaps").GetValue(null), 0.001f);
 
                 Timer("CraftAttributes").SetValue(null, 0f);
                 Player.m_localPlayer.OnSpawned(false);
