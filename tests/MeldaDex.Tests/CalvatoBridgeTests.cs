@@ -202,8 +202,6 @@ namespace MeldaDex.Tests
             int mark = m_game.Log.Mark;
             Held(() => ZNetScene.instance.Shutdown());
             Assert.Single(m_game.Log.Since(mark, "[WorldKeysSaveCoalesce] Coalesced 1 achievement character saves into 1 out-of-combat flushes."));
-
-            Assert.Contains("held save written on quit: 1", ChildProcess.Run(nameof(Scenarios.QuitWithHeldAchievementSave)));
         }
 
         [Fact]
@@ -265,23 +263,6 @@ namespace MeldaDex.Tests
             w.OpenNow();
             Assert.True((bool)w.craftMode);
             Assert.Equal(fast, ReferenceEquals(craftRoot, (object)w.craftRoot));
-        }
-    }
-
-    public static partial class Scenarios
-    {
-        /// <summary>A world with a held achievement save, then the application quits.</summary>
-        public static void QuitWithHeldAchievementSave(string[] args)
-        {
-            var session = new GameSession(GameFolder.Create());
-            session.StartLoader();
-            session.MainMenu();
-            session.LoadWorld();
-            CalvatoBridgeTests.Earn();
-            session.Frames(2);
-            int saves = Game.instance.m_profileSaves;
-            EngineLoop.Quit();
-            Console.WriteLine("held save written on quit: " + (Game.instance.m_profileSaves - saves));
         }
     }
 }

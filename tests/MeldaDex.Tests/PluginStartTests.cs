@@ -119,6 +119,12 @@ namespace MeldaDex.Tests
         }
 
         [Fact]
+        public void QuitFlushesTheHeldAchievementSaveAndTheShaderVariantManifest()
+        {
+            Assert.Contains("quit: saves=1 manifest=False->True", ChildProcess.Run(nameof(Scenarios.QuitWithHeldWork)));
+        }
+
+        [Fact]
         public void PatchFailureLeavesItInactiveWithEveryFrameHookIdle()
         {
             string log = Start(null, null, "", "break").Log;
@@ -136,6 +142,23 @@ namespace MeldaDex.Tests
 
     public static partial class Scenarios
     {
+        /// <summary>Quits without leaving the world first, with an achievement save held and warmed variants not yet written.</summary>
+        public static void QuitWithHeldWork(string[] args)
+        {
+            var session = new GameSession(GameFolder.Create());
+            session.StartLoader();
+            session.MainMenu();
+            session.LoadWorld();
+            session.Frames(300);
+            CalvatoBridgeTests.Earn();
+            session.Frames(2);
+            int saves = Game.instance.m_profileSaves;
+            string manifest = Path.Combine(Paths.ConfigPath, "exampledev.valheim.meldadex.shadervariants.txt");
+            bool before = File.Exists(manifest);
+            EngineLoop.Quit();
+            Console.WriteLine($"quit: saves={Game.instance.m_profileSaves - saves} manifest={before}->{File.Exists(manifest)}");
+        }
+
         /// <summary>
         /// A host session on the game folder args[0], with the game's version args[1] if given and, with "break", another mod's
         /// one-shot transpiler on MonoBehaviour.Invoke; prints the methods MeldaDex patched and its frame clock after the last frame.
