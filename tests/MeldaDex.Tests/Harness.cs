@@ -104,10 +104,13 @@ namespace MeldaDex.Tests
     public static class ChildProcess
     {
         /// <summary>Runs Program.Main's scenario in a process of its own and returns what it printed.</summary>
-        public static string Run(string scenario, params string[] args)
+        public static string Run(string scenario, params string[] args) => RunFrom(typeof(ChildProcess).Assembly.Location, scenario, args);
+
+        /// <summary>As Run, with the test assembly (and the game beside it) at another path.</summary>
+        public static string RunFrom(string testAssembly, string scenario, params string[] args)
         {
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            info.ArgumentList.Add(typeof(ChildProcess).Assembly.Location);
+            info.ArgumentList.Add(testAssembly);
             info.ArgumentList.Add(scenario);
             foreach (string a in args) info.ArgumentList.Add(a);
             using Process p = Process.Start(info);

@@ -76,6 +76,37 @@ namespace MeldaDex.Tests
             Assert.Equal(!aside, log.Contains("Pure performance mode active"));
         }
 
+        [Theory]
+        [InlineData("missing", "One or more core ZNetScene method signatures changed in assembly_valheim.dll")]
+        [InlineData("overloaded", "Signature verification failed: Ambiguous match found")]
+        public void ChangedZNetSceneAnchorsMakeItStepAside(string change, string reason)
+        {
+            // A copy of the test assembly's folder whose game assembly has CreateObjects renamed or a second Update.
+            string dir = Path.Combine(Path.GetTempPath(), "meldadex-game-" + Guid.NewGuid().ToString("N"));
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(dir, Path.GetRelativePath(AppContext.BaseDirectory, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(file, to);
+            }
+            using (var module = Mono.Cecil.ModuleDefinition.ReadModule(Path.Combine(AppContext.BaseDirectory, "assembly_valheim.dll")))
+            {
+                Mono.Cecil.TypeDefinition scene = module.GetType("ZNetScene");
+                if (change == "missing") scene.Methods.First(m => m.Name == "CreateObjects").Name = "CreateObjectsRenamed";
+                else
+                {
+                    var update = new Mono.Cecil.MethodDefinition("Update", Mono.Cecil.MethodAttributes.Private, module.TypeSystem.Void);
+                    update.Parameters.Add(new Mono.Cecil.ParameterDefinition(module.TypeSystem.Single));
+                    update.Body.GetILProcessor().Emit(Mono.Cecil.Cil.OpCodes.Ret);
+                    scene.Methods.Add(update);
+                }
+                module.Write(Path.Combine(dir, "assembly_valheim.dll"));
+            }
+            string log = ChildProcess.RunFrom(Path.Combine(dir, "MeldaDex.Tests.dll"), nameof(Scenarios.StartPaths), GameFolder.Create(null, "MeldaDex"));
+            Assert.Contains(Aside + reason, log);
+            Assert.Contains("patches=0 ", log);
+        }
+
         [Fact]
         public void SettingsFileIsWrittenWithEverySettingClampedAndReadBack()
         {
