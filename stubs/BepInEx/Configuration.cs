@@ -38,7 +38,6 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -61,8 +60,6 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + ConfigFile.Format(MinValue) + " to " + ConfigFile.Format(MaxValue);
     }
@@ -83,7 +80,7 @@ namespace BepInEx.Configuration
         public Type SettingType { get; }
         public object DefaultValue { get; }
         public ConfigDescription Description { get; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
         internal abstract void SetSerializedValue(string text);
     }
 
@@ -112,11 +109,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public override object BoxedValue
-        {
-            get => Value;
-            set => Value = (T)value;
-        }
+        public override object BoxedValue => Value;
 
         private T Clamp(T value) => Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
 

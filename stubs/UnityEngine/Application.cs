@@ -21,15 +21,13 @@ namespace UnityEngine
 
     public struct Resolution
     {
-        public int width;
-        public int height;
         public RefreshRate refreshRateRatio;
     }
 
     public static class Screen
     {
         public static Resolution currentResolution { get; set; } =
-            new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
+            new Resolution { refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
     }
 
     public enum ShadowQuality { Disable, HardOnly, All }
@@ -44,9 +42,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }
 }

@@ -34,7 +34,6 @@ namespace UnityEngine
             if (routine != null) routine.Stopped = true;
         }
 
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
     }
 
     public class YieldInstruction { }
@@ -55,11 +54,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
 
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float Seconds;
-        public WaitForSecondsRealtime(float time) { Seconds = time; }
-    }
 
     public static class Time
     {
@@ -68,10 +62,8 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     /// <summary>
@@ -128,7 +120,7 @@ namespace UnityEngine
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.deltaTime = deltaTime * Time.timeScale;
+            Time.deltaTime = deltaTime;
             Time.time += Time.deltaTime;
 
             foreach (MonoBehaviour b in Live())
@@ -248,12 +240,6 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (Coroutine co in s_coroutines)
-                if (co.Owner == owner) co.Stopped = true;
-        }
-
         private static void StepCoroutines()
         {
             foreach (Coroutine co in s_coroutines.ToArray())
@@ -269,7 +255,6 @@ namespace UnityEngine
         {
             switch (co.Waiting)
             {
-                case WaitForSecondsRealtime _: return Time.unscaledTime >= co.ResumeTime;
                 case WaitForSeconds _: return Time.time >= co.ResumeTime;
                 case Coroutine inner: return inner.Done || inner.Stopped;
                 default: return true;
@@ -297,7 +282,6 @@ namespace UnityEngine
                 co.Waiting = yielded;
                 if (yielded is IEnumerator nested) { co.Routines.Push(nested); continue; }
                 if (yielded is WaitForSeconds w) co.ResumeTime = Time.time + w.Seconds;
-                if (yielded is WaitForSecondsRealtime r) co.ResumeTime = Time.unscaledTime + r.Seconds;
                 return;
             }
             co.Done = true;

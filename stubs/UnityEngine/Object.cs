@@ -33,7 +33,6 @@ namespace UnityEngine
             obj.OnDestroyed();
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         public static T Instantiate<T>(T original) where T : Object
         {
@@ -171,20 +170,7 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (Component c in m_components)
-                if (c && c is T t) list.Add(t);
-            return list.ToArray();
-        }
 
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            GetComponentsInChildren(includeInactive, list);
-            return list.Count > 0 ? list[0] : default;
-        }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -227,7 +213,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInChildren(includeInactive, results);
 

@@ -161,9 +161,7 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-        public int width { get; }
-        public int height { get; }
+        public Texture2D(int width, int height) { }
     }
 
     public enum RenderTextureFormat { ARGB32 }
@@ -171,13 +169,8 @@ namespace UnityEngine
     public sealed class RenderTexture : Texture
     {
         private RenderTexture() { }
-        public int width { get; private set; }
-        public int height { get; private set; }
-        public int depth { get; private set; }
-        public RenderTextureFormat format { get; private set; }
 
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) =>
-            new RenderTexture { width = width, height = height, depth = depthBuffer, format = format };
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture();
 
         public static void ReleaseTemporary(RenderTexture temp) => Destroy(temp);
     }

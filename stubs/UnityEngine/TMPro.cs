@@ -1,6 +1,5 @@
 // Stand-in for TextMesh Pro: texts with their font and shared materials, font assets whose dynamic
-// atlas takes the characters the font has (a creator-set set, or any when none is set), and the
-// global fallback font list.
+// atlas takes any character (a static atlas takes none), and the global fallback font list.
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
@@ -23,13 +22,12 @@ namespace TMPro
         public AtlasPopulationMode atlasPopulationMode { get; set; }
         public Texture2D atlasTexture { get; set; }
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
-        public HashSet<char> supportedCharacters { get; set; }
 
         public bool TryAddCharacters(string characters, out string missingCharacters, bool includeFontFeatures = false)
         {
             var missing = new StringBuilder();
             foreach (char c in characters ?? "")
-                if (atlasPopulationMode != AtlasPopulationMode.Dynamic || (supportedCharacters != null && !supportedCharacters.Contains(c)))
+                if (atlasPopulationMode != AtlasPopulationMode.Dynamic)
                     missing.Append(c);
             missingCharacters = missing.ToString();
             return missing.Length == 0;

@@ -70,7 +70,6 @@ public class ItemDrop : MonoBehaviour
         public SharedData m_shared = new SharedData();
         public bool m_equipped;
         public Vector2i m_gridPos;
-        public int m_stack = 1;
 
         public class SharedData
         {

@@ -38,7 +38,6 @@ public class ZDO
     public int m_prefab;
     public Vector3 m_position;
     public float m_tempSortValue;
-    public Vector3 GetPosition() => m_position;
 }
 
 public class ZDOMan
@@ -69,10 +68,7 @@ public class ZDOMan
     }
 }
 
-public class ZNetPeer
-{
-    public string m_playerName;
-}
+public class ZNetPeer { }
 
 public class ZNet : MonoBehaviour
 {
@@ -300,7 +296,6 @@ public class ZoneSystem : MonoBehaviour
 public class Game : MonoBehaviour
 {
     public static Game instance;
-    public GameObject m_playerPrefab;
     public int m_profileSaves;
     private bool m_shuttingDown;
 
@@ -315,7 +310,7 @@ public class Game : MonoBehaviour
 
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
-        GameObject go = m_playerPrefab != null ? Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity) : new GameObject("Player", typeof(Player));
+        var go = new GameObject("Player", typeof(Player));
         go.transform.position = spawnPoint;
         Player player = go.GetComponent<Player>();
         Player.m_localPlayer = player;

@@ -21,14 +21,13 @@ public class DamageText : MonoBehaviour
 {
     public static DamageText instance;
     public GameObject m_worldTextBase;
-    public readonly List<GameObject> m_worldTexts = new List<GameObject>();
 
     private void Awake() => instance = this;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddInworldText(Vector3 pos, float damage)
     {
-        if (m_worldTextBase != null) m_worldTexts.Add(Instantiate(m_worldTextBase, pos, Quaternion.identity));
+        if (m_worldTextBase != null) Instantiate(m_worldTextBase, pos, Quaternion.identity);
     }
 }
 
@@ -56,8 +55,6 @@ public class InventoryGui : MonoBehaviour
     private bool m_visible;
 
     private void Awake() => instance = this;
-
-    public bool IsVisible() => m_visible;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(object container)

@@ -190,7 +190,6 @@ public class EffectList
         public GameObject m_prefab;
         public bool m_enabled = true;
         public int m_variant = -1;
-        public bool m_attach;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -202,7 +201,6 @@ public class EffectList
             if (!effect.m_enabled || effect.m_prefab == null) continue;
             if (variant >= 0 && effect.m_variant >= 0 && variant != effect.m_variant) continue;
             GameObject go = Object.Instantiate(effect.m_prefab, basePos, baseRot);
-            if (effect.m_attach && baseParent != null) go.transform.SetParent(baseParent);
             created.Add(go);
         }
         return created.ToArray();
@@ -242,12 +240,8 @@ public class EnvSetup
 public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
-    public List<EnvSetup> m_environments = new List<EnvSetup>();
-    private EnvSetup m_currentEnv;
 
     private void Awake() => instance = this;
-
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
 
     /// <summary>Switches to the environment at once, as a weather change does.</summary>
     public void SwitchEnvironment(EnvSetup env) => SetEnv(env, 0f);
@@ -256,7 +250,6 @@ public class EnvMan : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetEnv(EnvSetup env, float dt)
     {
-        m_currentEnv = env;
         RenderSettings.fog = env.m_fogDensity > 0f;
     }
 }
