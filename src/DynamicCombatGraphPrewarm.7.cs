@@ -301,6 +301,26 @@ namespace MeldaDex
             try { ExtraSpawnPrefabsProvider?.Invoke(pass.PrefabRoots); } catch { }
             pass.ManifestCached = _manifestReplayQueue.Count;
             _pendingPasses.Enqueue(pass);
+
+            // The equip postfix ignores equips until the spawn pass completes; what was equipped
+            // meanwhile is collected then and walked by one Equip pass.
+            while (!_spawnPassCompleted)
+            {
+                yield return null;
+                if (_sessionGeneration != myGen) yield break;
+            }
+            if (!IsDynamicGraphActive()) yield break;
+            List<ItemDrop.ItemData> late = CollectPlayerLoadoutRoots(Player.m_localPlayer);
+            if (late.Count == 0) yield break;
+            _pendingPasses.Enqueue(new WorkPass
+            {
+                Kind = PassKind.Equip,
+                Label = string.Join(", ", late.ConvertAll(GetItemKey)),
+                LoadoutCount = late.Count,
+                ItemRoots = late,
+                PendingMaterials = new List<Material>(VariantMaterialsPerRegSlice),
+                FallbackDrawMeshMaterials = new List<Material>(8)
+            });
         }
 
         /// <summary>

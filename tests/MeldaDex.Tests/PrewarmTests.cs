@@ -41,7 +41,7 @@ namespace MeldaDex.Tests
 
         internal static ConfigEntry<T> Setting<T>(string name) => (ConfigEntry<T>)Prewarm("Plugin").GetField("Config" + name).GetValue(null);
 
-        private static int SessionVariants() =>
+        internal static int SessionVariants() =>
             (int)Prewarm("DynamicCombatGraphPrewarm").GetField("_sessionWarmedVariants", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         internal static Material Mat(string shader, params string[] passes) =>
@@ -282,6 +282,16 @@ namespace MeldaDex.Tests
         }
 
         [Fact]
+        public void AnItemEquippedWhileTheSpawnPassRunsIsWalkedOnceAfterIt()
+        {
+            Run run = Play(GameFolder.Create(), "midspawn");
+            Assert.Contains("equippedDuringSpawnPass=True", run.Output);
+            Assert.Contains("walkedBeforeReequip=True", run.Output);
+            string[] walks = run.Output.Split('\n').Where(l => l.Contains("MidSpawnProbe")).ToArray();
+            Assert.Matches(@"Dynamic equip pass complete \(MidSpawnProbe, .*walked=1 prefabs", Assert.Single(walks));
+        }
+
+        [Fact]
         public void TurningTheMasterSwitchOffStopsEveryWarmup()
         {
             Run run = Play(GameFolder.Create(), "masteroff");
@@ -313,6 +323,14 @@ namespace MeldaDex.Tests
             session.StartLoader();
             session.MainMenu();
             Player player = session.LoadWorld();
+            ItemDrop.ItemData midSpawn = GameSession.MakeItem("MidSpawnProbe", ItemType.Tool, PrewarmTests.Mat("Probe/MidSpawn"));
+            if (args.Contains("midspawn"))
+            {
+                // The spawn pass warms variants only after it has collected and walked the loadout.
+                while (PrewarmTests.SessionVariants() == 0) frame();
+                Console.WriteLine("equippedDuringSpawnPass=" + (log.Since(0, PrewarmTests.SpawnLine).Length == 0));
+                player.EquipItem(midSpawn);
+            }
             PrewarmTests.WaitFor(log, 0, PrewarmTests.SpawnLine, 1200, frame);
             foreach (string step in args.Skip(1))
             {
@@ -331,6 +349,12 @@ namespace MeldaDex.Tests
                     EngineLoop.Frames(70);
                     EnvMan.instance.SwitchEnvironment(new EnvSetup { m_name = "Mist", m_fogDensity = 0.01f });
                     PrewarmTests.WaitFor(log, mark, "Weather keyword resync complete", 300, frame);
+                }
+                if (step == "midspawn")
+                {
+                    Console.WriteLine("walkedBeforeReequip=" + (PrewarmTests.WaitFor(log, mark, "(MidSpawnProbe", 300, frame) != null));
+                    player.EquipItem(midSpawn);
+                    EngineLoop.Frames(120);
                 }
                 if (step == "bigitem")
                 {
