@@ -29,16 +29,17 @@ namespace MeldaDexHost
 
         public void MainMenu()
         {
-            m_menu = new GameObject("Menu", typeof(FejdStartup), typeof(PlayFabManager), typeof(JoinCode));
-            m_menu.GetComponent<PlayFabManager>().Login();
+            m_menu = new GameObject("Menu", typeof(FejdStartup), typeof(JoinCode));
+            // The game keeps PlayFab for the whole run; the world load does not destroy it.
+            new GameObject("PlayFab", typeof(PlayFabManager)).GetComponent<PlayFabManager>().Login();
             EngineLoop.Frames(30, FrameTime);
         }
 
-        /// <summary>Loads a local world: the game's systems and HUD, a few objects around the spawn point and the player with two equipped items.</summary>
-        public Player LoadWorld()
+        /// <summary>Loads a local world, solo or as an open server: the game's systems and HUD, a few objects around the spawn point and the player with two equipped items.</summary>
+        public Player LoadWorld(bool openServer = false)
         {
             if (m_menu != null) Object.Destroy(m_menu);
-            ZNet.SetServer(true, false, false);
+            ZNet.SetServer(true, openServer, false);
             m_world = new GameObject("_GameMain", typeof(ZNet), typeof(ZoneSystem), typeof(Game), typeof(ObjectDB), typeof(EnvMan),
                 typeof(Hud), typeof(DamageText), typeof(EnemyHud), typeof(InventoryGui), typeof(Minimap), typeof(TerrainComp));
             var font = new TMP_FontAsset { name = "Norse", atlasPopulationMode = AtlasPopulationMode.Dynamic, atlasTexture = new Texture2D(512, 512),

@@ -1,8 +1,10 @@
 // Stand-in for the Jotunn mod (assembly Jotunn): a BepInEx plug-in whose SynchronizationManager watches the
-// admin list in a coroutine that the plug-in starts.
+// admin list in a coroutine that the plug-in starts, through its own Harmony patch, each time the game's ZNet
+// awakes (a network session starts).
 using System.Collections;
 using System.Runtime.CompilerServices;
 using BepInEx;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Jotunn
@@ -10,9 +12,18 @@ namespace Jotunn
     [BepInPlugin("com.jotunn.jotunn", "Jotunn", "2.20.0")]
     public class Main : BaseUnityPlugin
     {
-        private void Start()
+        private static Main s_instance;
+
+        private void Awake()
         {
-            StartCoroutine(Managers.SynchronizationManager.Instance.AdminListWatchdog());
+            s_instance = this;
+            new Harmony("com.jotunn.jotunn").CreateClassProcessor(typeof(ZNet_Awake)).Patch();
+        }
+
+        [HarmonyPatch(typeof(ZNet), "Awake")]
+        private static class ZNet_Awake
+        {
+            private static void Postfix() => s_instance.StartCoroutine(Managers.SynchronizationManager.Instance.AdminListWatchdog());
         }
     }
 }

@@ -2,7 +2,7 @@
 // rune currency checks, the craft tree's exit sync, the runic build camera, the minimap pin snap, ore sight and
 // monolith zones with the destructible registry, the world-key achievement saves, and the craft/jewel state
 // that the tree window shows. The mod's own Harmony patches here hook the game (Minimap.Update, Player.Update,
-// Game.Shutdown).
+// Game.Shutdown, Destructible.Awake and OnDestroy).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
@@ -39,9 +39,22 @@ namespace PassiveTree
         }
     }
 
+    /// <summary>The destructibles in the world: each is added when it awakes and dropped when it is destroyed.</summary>
     public static class Registry
     {
         public static List<Destructible> Destructibles = new List<Destructible>();
+
+        [HarmonyPatch(typeof(Destructible), "Awake")]
+        private static class Destructible_Awake
+        {
+            private static void Postfix(Destructible __instance) => Destructibles.Add(__instance);
+        }
+
+        [HarmonyPatch(typeof(Destructible), "OnDestroy")]
+        private static class Destructible_OnDestroy
+        {
+            private static void Postfix(Destructible __instance) => Destructibles.Remove(__instance);
+        }
     }
 
     public static class WeakSpots

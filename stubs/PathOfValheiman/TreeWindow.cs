@@ -1,10 +1,11 @@
 // Stand-in for the Path of Valheiman skill and craft tree window (PassiveTree.UI.TreeWindow): a canvas under a
 // root object with tiles, pending selections and a craft subtree, shown and hidden by activating its root,
-// with its ticking parts paused while hidden.
+// with its ticking parts paused while hidden. The mod creates it under the game's HUD when the HUD awakes.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -86,6 +87,18 @@ namespace PassiveTree.UI
             for (int i = 0; i < 4; i++) tileList.Add(new Tile());
             root.SetActive(false);
             Building = false;
+        }
+
+        /// <summary>The mod builds its window once the game's HUD exists, bound to the local player's progress.</summary>
+        [HarmonyPatch(typeof(Hud), "Awake")]
+        private static class Hud_Awake
+        {
+            private static void Postfix(Hud __instance)
+            {
+                var window = new GameObject("TreeWindow", typeof(TreeWindow)).GetComponent<TreeWindow>();
+                window.transform.SetParent(__instance.transform);
+                window.bound = Progress.Current;
+            }
         }
 
         public static bool Ticks(Type type) => type.GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null;

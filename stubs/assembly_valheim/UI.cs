@@ -14,6 +14,7 @@ public class Hud : MonoBehaviour
     public RectTransform m_statusEffectTemplate;
     public CanvasGroup m_loadingScreen;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() => instance = this;
 }
 

@@ -174,6 +174,12 @@ public class SpawnSystemList : MonoBehaviour
 public class Destructible : MonoBehaviour
 {
     public float m_health = 10f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDestroy() { }
 }
 
 public class DropTable

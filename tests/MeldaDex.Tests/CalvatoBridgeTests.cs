@@ -97,7 +97,6 @@ namespace MeldaDex.Tests
                 go.transform.position = home;
                 return go.GetComponent<Destructible>();
             }).ToArray();
-            registry.AddRange(placed);
             try
             {
                 Frames(40); // the scanner sweeps the registry
@@ -114,7 +113,6 @@ namespace MeldaDex.Tests
             finally
             {
                 player.position = home;
-                registry.RemoveAll(placed.Contains);
                 foreach (Destructible d in placed) Object.Destroy(d.gameObject);
             }
 
@@ -211,17 +209,18 @@ namespace MeldaDex.Tests
                 .Field("ConfigEnableFastTreeToggling").GetValue<ConfigEntry<bool>>();
             try
             {
-                foreach (bool fast in new[] { true, false })
+                dynamic window = T("UI.TreeWindow").GetField("Instance").GetValue(null);
+                foreach (bool fast in new[] { false, true })
                 {
                     setting.Value = fast;
-                    var go = new GameObject("TreeWindow", T("UI.TreeWindow"));
                     try
                     {
-                        OpenCloseReopen(go.GetComponent(T("UI.TreeWindow")), fast);
+                        OpenCloseReopen(window, fast);
                     }
                     finally
                     {
-                        Object.Destroy(go);
+                        window.SetCraftMode(false);
+                        window.Close();
                     }
                 }
             }
@@ -239,8 +238,9 @@ namespace MeldaDex.Tests
             var pulse = (Behaviour)((Transform)w.content).GetComponent(T("UI.Pulse"));
             int Paints() => ((IEnumerable)w.tileList).Cast<dynamic>().Sum(t => (int)t.Paints);
 
+            int start = Paints();
             w.OpenNow();
-            int painted = Paints();
+            int painted = Paints() - start;
             w.Close();
             Assert.Equal(fast, root.activeSelf); // Show's own body deactivates the root
             Assert.Equal(!fast, canvas.enabled);
@@ -248,11 +248,11 @@ namespace MeldaDex.Tests
             Assert.False(pulse.enabled);
             w.OpenNow();
             Assert.True(root.activeSelf && canvas.enabled && raycaster.enabled && pulse.enabled);
-            Assert.Equal(painted * (fast ? 1 : 2), Paints());
-            w.lod = 2; // zooming changes the passive view
+            Assert.Equal(start + painted * (fast ? 1 : 2), Paints());
+            w.lod++; // zooming changes the passive view
             w.Close();
             w.OpenNow();
-            Assert.Equal(painted * (fast ? 2 : 3), Paints());
+            Assert.Equal(start + painted * (fast ? 2 : 3), Paints());
 
             w.SetCraftMode(true);
             Transform craftRoot = w.craftRoot;

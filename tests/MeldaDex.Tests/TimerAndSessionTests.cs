@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -126,14 +125,15 @@ namespace MeldaDex.Tests
         {
             Assert.Contains(m_game.Log.Lines, l => l.Contains(
                 "[SoloNetworkStanddown] Active for local solo sessions (PlayFab, JoinCode, Jotunn AdminListWatchdog guarded"));
-            var net = new GameObject("Net", typeof(PlayFabManager), typeof(JoinCode));
+            var net = new GameObject("Net", typeof(JoinCode));
             try
             {
-                var playFab = net.GetComponent<PlayFabManager>();
-                playFab.Login();
+                PlayFabManager playFab = PlayFabManager.instance;
+                int Work() => playFab.m_updates + playFab.m_loginRetries + playFab.m_tokenRefreshes + net.GetComponent<JoinCode>().m_updates;
+                int before = Work();
                 typeof(PlayFabManager).GetMethod("RetryLoginAfterDelay", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(playFab, new object[] { 0.5f });
                 EngineLoop.Frames(90);
-                Assert.Equal(0, playFab.m_updates + playFab.m_loginRetries + playFab.m_tokenRefreshes + net.GetComponent<JoinCode>().m_updates);
+                Assert.Equal(before, Work());
                 Assert.Equal(0, Scenarios.AdminListChecks());
             }
             finally
@@ -150,10 +150,13 @@ namespace MeldaDex.Tests
             int N(int row, int col) => int.Parse(states[row][col]);
             Assert.Equal(new[] { "solo", "0", "0", "0", "0" }, states[0].Skip(1));
             Assert.Equal("open", states[1][1]);
-            Assert.All(new[] { 2, 3, 4, 5 }, col => Assert.True(N(1, col) > 0, "open " + col));
-            Assert.Equal(new[] { "closed", states[1][2], states[1][3], states[1][4], states[1][5] }, states[2].Skip(1));
+            Assert.All(new[] { 2, 3, 4 }, col => Assert.True(N(1, col) > 0, "open " + col));
+            Assert.Equal(new[] { "closed", states[1][2], states[1][3], states[1][4], "0" }, states[2].Skip(1));
             Assert.Equal("peer", states[3][1]);
-            Assert.All(new[] { 2, 3, 4, 5 }, col => Assert.True(N(3, col) > N(2, col), "peer " + col));
+            Assert.All(new[] { 2, 3, 4 }, col => Assert.True(N(3, col) > N(2, col), "peer " + col));
+            Assert.Equal("openWorld", states[4][1]);
+            Assert.True(N(4, 5) > 0); // the watchdog that Jotunn starts with the open server's network session runs
+
         }
 
         [Fact]
@@ -205,25 +208,20 @@ namespace MeldaDex.Tests
     public static partial class Scenarios
     {
         internal static int AdminListChecks() =>
-            (int)TimerAndSessionTests.ModType("Jotunn", "Jotunn.Managers.SynchronizationManager").GetField("m_adminListChecks").GetValue(AdminListManager());
+            (int)TimerAndSessionTests.ModType("Jotunn", "Jotunn.Managers.SynchronizationManager").GetField("m_adminListChecks")
+                .GetValue(TimerAndSessionTests.ModType("Jotunn", "Jotunn.Managers.SynchronizationManager").GetField("Instance").GetValue(null));
 
-        private static object AdminListManager() =>
-            TimerAndSessionTests.ModType("Jotunn", "Jotunn.Managers.SynchronizationManager").GetField("Instance").GetValue(null);
-
-        /// <summary>A solo world that opens its server, closes it again, then gets a peer; prints the network work done in each state.</summary>
+        /// <summary>A solo world that opens its server, closes it again, then gets a peer, and next an open server's world; prints the network work done in each state.</summary>
         public static void SoloToMultiplayer(string[] args)
         {
             var session = new GameSession(args[0]);
             session.StartLoader();
             session.MainMenu();
             session.LoadWorld();
-            var net = new GameObject("Net", typeof(PlayFabManager), typeof(JoinCode));
-            var playFab = net.GetComponent<PlayFabManager>();
-            playFab.Login();
+            var net = new GameObject("Net", typeof(JoinCode));
+            PlayFabManager playFab = PlayFabManager.instance;
             void Report(string state)
             {
-                object manager = AdminListManager();
-                ((IEnumerator)manager.GetType().GetMethod("AdminListWatchdog").Invoke(manager, null)).MoveNext();
                 session.Frames(90);
                 Console.WriteLine($"[state] {state} {playFab.m_updates} {net.GetComponent<JoinCode>().m_updates} {playFab.m_tokenRefreshes} {AdminListChecks()}");
             }
@@ -234,6 +232,9 @@ namespace MeldaDex.Tests
             Report("closed");
             typeof(ZNet).GetMethod("OnNewConnection", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ZNet.instance, new object[] { new ZNetPeer() });
             Report("peer");
+            Object.Destroy(ZNetScene.instance.gameObject);
+            session.LoadWorld(openServer: true);
+            Report("openWorld");
         }
 
         /// <summary>A world destroyed without a shutdown, then the next world.</summary>
