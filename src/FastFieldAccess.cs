@@ -7,7 +7,8 @@ namespace MeldaDex
     /// <summary>
     /// Builds field accessors from emitted IL, so each read or write skips per-call FieldInfo
     /// reflection. Every factory returns null when the field is null or emission fails, so callers
-    /// must null-check the delegate.
+    /// must null-check the delegate. A setter taking a struct instance by value would only change
+    /// its own copy, so none is built for one.
     /// </summary>
     internal static class FastFieldAccess
     {
@@ -21,12 +22,12 @@ namespace MeldaDex
                 DynamicMethod dm = new DynamicMethod("Get_" + field.DeclaringType.Name + "_" + field.Name, typeof(TField), new Type[] { typeof(TInstance) }, field.DeclaringType, true);
                 ILGenerator il = dm.GetILGenerator();
                 il.Emit(OpCodes.Ldarg_0);
-                // When TInstance is object, the reference is cast to the declaring type before
-                // ldfld. An instance of the wrong type then throws InvalidCastException when the
-                // delegate is called, not when it is built.
-                if (typeof(TInstance) == typeof(object) && !field.DeclaringType.IsValueType)
+                // When TInstance is object, the reference is cast to the declaring type (a boxed
+                // struct is unboxed to its address) before ldfld. An instance of the wrong type then
+                // throws InvalidCastException when the delegate is called, not when it is built.
+                if (typeof(TInstance) == typeof(object))
                 {
-                    il.Emit(OpCodes.Castclass, field.DeclaringType);
+                    il.Emit(field.DeclaringType.IsValueType ? OpCodes.Unbox : OpCodes.Castclass, field.DeclaringType);
                 }
                 il.Emit(OpCodes.Ldfld, field);
                 il.Emit(OpCodes.Ret);
@@ -40,17 +41,18 @@ namespace MeldaDex
 
         internal static Action<TInstance, TField> CreateSetter<TInstance, TField>(FieldInfo field)
         {
-            if (field == null) return null;
+            if (field == null || typeof(TInstance).IsValueType) return null;
             try
             {
                 DynamicMethod dm = new DynamicMethod("Set_" + field.DeclaringType.Name + "_" + field.Name, typeof(void), new Type[] { typeof(TInstance), typeof(TField) }, field.DeclaringType, true);
                 ILGenerator il = dm.GetILGenerator();
                 il.Emit(OpCodes.Ldarg_0);
-                // Same cast rule as the getter. The value argument is loaded after the instance
-                // because stfld expects the instance first, then the value.
-                if (typeof(TInstance) == typeof(object) && !field.DeclaringType.IsValueType)
+                // Same cast rule as the getter, so a boxed struct is changed in its box. The value
+                // argument is loaded after the instance because stfld expects the instance first,
+                // then the value.
+                if (typeof(TInstance) == typeof(object))
                 {
-                    il.Emit(OpCodes.Castclass, field.DeclaringType);
+                    il.Emit(field.DeclaringType.IsValueType ? OpCodes.Unbox : OpCodes.Castclass, field.DeclaringType);
                 }
                 il.Emit(OpCodes.Ldarg_1);
                 il.Emit(OpCodes.Stfld, field);

@@ -90,8 +90,9 @@ namespace MeldaDex
 
             int targetFps = Application.targetFrameRate;
             // An explicit target of 20–240 fps is used directly (60 gives 16.67 ms). Otherwise
-            // vsync is used (vSyncCount 2 at 60 Hz gives 33.33 ms), else the smoothed frame time.
-            // The result is clamped to 8–33.33 ms, so 144 fps becomes 8 ms.
+            // vsync is used (vSyncCount 2 at 60 Hz gives 33.33 ms), else 60 fps, the rate the
+            // smoothed frame time starts from. The result is clamped to 8–33.33 ms, so 144 fps
+            // becomes 8 ms.
             if (targetFps >= 20 && targetFps <= 240)
             {
                 ideal = 1000f / targetFps;
@@ -114,7 +115,7 @@ namespace MeldaDex
                 }
                 else
                 {
-                    ideal = Mathf.Clamp(_smoothedFrameMs, 11f, 33.33f);
+                    ideal = 16.67f;
                 }
             }
 

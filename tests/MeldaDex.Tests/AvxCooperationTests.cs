@@ -39,6 +39,19 @@ namespace MeldaDex.Tests
         }
 
         [Fact]
+        public void FieldSettersChangeABoxedStructAndNoneIsBuiltForAStructCopy()
+        {
+            Type access = AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "MeldaDex").GetType("MeldaDex.FastFieldAccess");
+            object Build(string name, Type instance) => access.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)
+                .MakeGenericMethod(instance, typeof(int)).Invoke(null, new object[] { typeof(Vector2i).GetField("x") });
+            object boxed = new Vector2i(1, 2);
+            ((Action<object, int>)Build("CreateSetter", typeof(object)))(boxed, 5);
+            Assert.Equal(5, ((Vector2i)boxed).x);
+            Assert.Equal(5, ((Func<object, int>)Build("CreateGetter", typeof(object)))(boxed));
+            Assert.Null(Build("CreateSetter", typeof(Vector2i)));
+        }
+
+        [Fact]
         public void DetectionWithAllSettingsOffAndWithoutAvx()
         {
             string allOff = ChildProcess.Run("Session", GameFolder.Create());

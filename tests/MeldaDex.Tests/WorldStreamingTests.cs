@@ -102,7 +102,11 @@ namespace MeldaDex.Tests
             {
                 AtTargetFps(() =>
                 {
+                    Application.targetFrameRate = -1;
+                    EngineLoop.Frames(30, 0.0115f);
                     far = Far(100);
+                    Assert.Equal(28, Created(0.0115f));
+                    Application.targetFrameRate = 60;
                     Assert.Equal(28, Created(0.01f));
                     Assert.Equal(8, Created(0.04f));
                 });
