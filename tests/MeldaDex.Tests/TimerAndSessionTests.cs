@@ -156,7 +156,6 @@ namespace MeldaDex.Tests
             Assert.All(new[] { 2, 3, 4 }, col => Assert.True(N(3, col) > N(2, col), "peer " + col));
             Assert.Equal("openWorld", states[4][1]);
             Assert.True(N(4, 5) > 0); // the watchdog that Jotunn starts with the open server's network session runs
-
         }
 
         [Fact]
