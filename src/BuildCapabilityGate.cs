@@ -122,144 +122,144 @@ namespace MeldaDex
         private static readonly GatedHookSpec[] HookCatalog = new GatedHookSpec[]
         {
             // JotunHeir (65536)
-            new GatedHookSpec("PassiveTree.JotunHeir+Begin","Postfix",65536UL,false,"GateVoid_JotunHeir"),
-            new GatedHookSpec("PassiveTree.JotunHeir+CatchUp","Postfix",65536UL,false,"GateVoid_JotunHeir"),
-            new GatedHookSpec("PassiveTree.JotunHeir+Impact","Prefix",65536UL,false,"GateVoid_JotunHeir"),
-            new GatedHookSpec("PassiveTree.JotunHeir+Landing","Prefix",65536UL,false,"GateVoid_JotunHeir"),
-            new GatedHookSpec("PassiveTree.JotunHeir+AfterSlam","Postfix",65536UL,false,"GateVoid_JotunHeir"),
-            new GatedHookSpec("PassiveTree.JotunHeir+RememberWait","Postfix",65536UL,false,"GateVoid_JotunHeir"),
+            new GatedHookSpec("PassiveTree.JotunHeir+Begin","Postfix",(ulong)BuildCapability.JotunHeir,false,"GateVoid_JotunHeir"),
+            new GatedHookSpec("PassiveTree.JotunHeir+CatchUp","Postfix",(ulong)BuildCapability.JotunHeir,false,"GateVoid_JotunHeir"),
+            new GatedHookSpec("PassiveTree.JotunHeir+Impact","Prefix",(ulong)BuildCapability.JotunHeir,false,"GateVoid_JotunHeir"),
+            new GatedHookSpec("PassiveTree.JotunHeir+Landing","Prefix",(ulong)BuildCapability.JotunHeir,false,"GateVoid_JotunHeir"),
+            new GatedHookSpec("PassiveTree.JotunHeir+AfterSlam","Postfix",(ulong)BuildCapability.JotunHeir,false,"GateVoid_JotunHeir"),
+            new GatedHookSpec("PassiveTree.JotunHeir+RememberWait","Postfix",(ulong)BuildCapability.JotunHeir,false,"GateVoid_JotunHeir"),
             new GatedHookSpec("PassiveTree.JotunHeir+StanceCue","Postfix",MaskJotunOrTwoHand,false,"GateVoid_JotunOrTwoHand"),
             // Marksman (1048576)
-            new GatedHookSpec("PassiveTree.Marksman+FarHit","Prefix",1048576UL,false,"GateVoid_Marksman"),
-            new GatedHookSpec("PassiveTree.Marksman+OneArrow","Postfix",1048576UL,false,"GateVoid_Marksman"),
-            new GatedHookSpec("PassiveTree.Marksman+Setup","Prefix",1048576UL,false,"GatePairPreVoid_MarksmanSetup"),
-            new GatedHookSpec("PassiveTree.Marksman+Setup","Postfix",1048576UL,false,"GatePairPost_MarksmanSetup"),
-            new GatedHookSpec("PassiveTree.Marksman+Release","Prefix",1048576UL,false,"GatePairPreVoid_MarksmanRelease"),
-            new GatedHookSpec("PassiveTree.Marksman+Release","Postfix",1048576UL,false,"GatePairPost_MarksmanRelease"),
+            new GatedHookSpec("PassiveTree.Marksman+FarHit","Prefix",(ulong)BuildCapability.Marksman,false,"GateVoid_Marksman"),
+            new GatedHookSpec("PassiveTree.Marksman+OneArrow","Postfix",(ulong)BuildCapability.Marksman,false,"GateVoid_Marksman"),
+            new GatedHookSpec("PassiveTree.Marksman+Setup","Prefix",(ulong)BuildCapability.Marksman,false,"GatePairPreVoid_MarksmanSetup"),
+            new GatedHookSpec("PassiveTree.Marksman+Setup","Postfix",(ulong)BuildCapability.Marksman,false,"GatePairPost_MarksmanSetup"),
+            new GatedHookSpec("PassiveTree.Marksman+Release","Prefix",(ulong)BuildCapability.Marksman,false,"GatePairPreVoid_MarksmanRelease"),
+            new GatedHookSpec("PassiveTree.Marksman+Release","Postfix",(ulong)BuildCapability.Marksman,false,"GatePairPost_MarksmanRelease"),
             // Elementalist (8388608)
-            new GatedHookSpec("PassiveTree.ElementWeaver+Start","Postfix",8388608UL,false,"GateVoid_Elementalist"),
-            new GatedHookSpec("PassiveTree.ElementWeaver+Burst","Prefix",8388608UL,false,"GateVoid_Elementalist"),
-            new GatedHookSpec("PassiveTree.ElementWeaver+Made","Postfix",8388608UL,false,"GateVoid_Elementalist"),
-            new GatedHookSpec("PassiveTree.ElementWeaver+Lands","Prefix",8388608UL,false,"GateVoid_Elementalist"),
-            new GatedHookSpec("PassiveTree.ElementWeaver+AreaCast","Prefix",8388608UL,false,"GateVoid_Elementalist"),
-            new GatedHookSpec("PassiveTree.ElementWeaver+Outgoing","Prefix",8388608UL,false,"GateVoid_Elementalist"),
-            new GatedHookSpec("PassiveTree.ElementWeaver+Tick","Postfix",8388608UL,false,"GateVoid_Elementalist"),
+            new GatedHookSpec("PassiveTree.ElementWeaver+Start","Postfix",(ulong)BuildCapability.Elementalist,false,"GateVoid_Elementalist"),
+            new GatedHookSpec("PassiveTree.ElementWeaver+Burst","Prefix",(ulong)BuildCapability.Elementalist,false,"GateVoid_Elementalist"),
+            new GatedHookSpec("PassiveTree.ElementWeaver+Made","Postfix",(ulong)BuildCapability.Elementalist,false,"GateVoid_Elementalist"),
+            new GatedHookSpec("PassiveTree.ElementWeaver+Lands","Prefix",(ulong)BuildCapability.Elementalist,false,"GateVoid_Elementalist"),
+            new GatedHookSpec("PassiveTree.ElementWeaver+AreaCast","Prefix",(ulong)BuildCapability.Elementalist,false,"GateVoid_Elementalist"),
+            new GatedHookSpec("PassiveTree.ElementWeaver+Outgoing","Prefix",(ulong)BuildCapability.Elementalist,false,"GateVoid_Elementalist"),
+            new GatedHookSpec("PassiveTree.ElementWeaver+Tick","Postfix",(ulong)BuildCapability.Elementalist,false,"GateVoid_Elementalist"),
             // ForgeMaster (524288)
-            new GatedHookSpec("PassiveTree.ForgeMaster+Outgoing","Prefix",524288UL,false,"GateVoid_ForgeMaster"),
-            new GatedHookSpec("PassiveTree.ForgeMaster+OwnLast","Prefix",524288UL,false,"GateVoid_ForgeMaster"),
-            new GatedHookSpec("PassiveTree.ForgeHost+Catch","Prefix",524288UL,false,"GateVoid_ForgeMaster"),
+            new GatedHookSpec("PassiveTree.ForgeMaster+Outgoing","Prefix",(ulong)BuildCapability.ForgeMaster,false,"GateVoid_ForgeMaster"),
+            new GatedHookSpec("PassiveTree.ForgeMaster+OwnLast","Prefix",(ulong)BuildCapability.ForgeMaster,false,"GateVoid_ForgeMaster"),
+            new GatedHookSpec("PassiveTree.ForgeHost+Catch","Prefix",(ulong)BuildCapability.ForgeMaster,false,"GateVoid_ForgeMaster"),
             // BallistaMaster (67108864)
-            new GatedHookSpec("PassiveTree.SiegeMaster+Tick","Postfix",67108864UL,false,"GateVoid_BallistaMaster"),
-            new GatedHookSpec("PassiveTree.SiegeHead+Tick","Postfix",67108864UL,false,"GateVoid_BallistaMaster"),
+            new GatedHookSpec("PassiveTree.SiegeMaster+Tick","Postfix",(ulong)BuildCapability.BallistaMaster,false,"GateVoid_BallistaMaster"),
+            new GatedHookSpec("PassiveTree.SiegeHead+Tick","Postfix",(ulong)BuildCapability.BallistaMaster,false,"GateVoid_BallistaMaster"),
             // VenomKeeper (2097152)
-            new GatedHookSpec("PassiveTree.SerpentKeeper+Outgoing","Prefix",2097152UL,false,"GateVoid_VenomKeeper"),
+            new GatedHookSpec("PassiveTree.SerpentKeeper+Outgoing","Prefix",(ulong)BuildCapability.VenomKeeper,false,"GateVoid_VenomKeeper"),
             // StormLord (4194304)
-            new GatedHookSpec("PassiveTree.StormLord+Outgoing","Prefix",4194304UL,false,"GateVoid_StormLord"),
-            new GatedHookSpec("PassiveTree.StormLord+WardProbe","Prefix",4194304UL,false,"GatePairPreVoid_StormLordWardProbe"),
-            new GatedHookSpec("PassiveTree.StormLord+WardProbe","Postfix",4194304UL,false,"GatePairPost_StormLordWardProbe"),
-            new GatedHookSpec("PassiveTree.StormLord+WardShown","Postfix",4194304UL,false,"GateVoid_StormLord"),
+            new GatedHookSpec("PassiveTree.StormLord+Outgoing","Prefix",(ulong)BuildCapability.StormLord,false,"GateVoid_StormLord"),
+            new GatedHookSpec("PassiveTree.StormLord+WardProbe","Prefix",(ulong)BuildCapability.StormLord,false,"GatePairPreVoid_StormLordWardProbe"),
+            new GatedHookSpec("PassiveTree.StormLord+WardProbe","Postfix",(ulong)BuildCapability.StormLord,false,"GatePairPost_StormLordWardProbe"),
+            new GatedHookSpec("PassiveTree.StormLord+WardShown","Postfix",(ulong)BuildCapability.StormLord,false,"GateVoid_StormLord"),
             // MeadReaver (262144)
-            new GatedHookSpec("PassiveTree.MeadJarl+Attack","Prefix",262144UL,true,"GateBool_MeadReaver"),
-            new GatedHookSpec("PassiveTree.MeadJarl+BrewMark","Prefix",262144UL,false,"GateVoid_MeadReaver"),
-            new GatedHookSpec("PassiveTree.MeadJarl+Tick","Postfix",262144UL,false,"GateVoid_MeadReaver"),
-            new GatedHookSpec("PassiveTree.MeadJarlBarrel+Tick","Postfix",262144UL,false,"GateVoid_MeadReaver"),
+            new GatedHookSpec("PassiveTree.MeadJarl+Attack","Prefix",(ulong)BuildCapability.MeadReaver,true,"GateBool_MeadReaver"),
+            new GatedHookSpec("PassiveTree.MeadJarl+BrewMark","Prefix",(ulong)BuildCapability.MeadReaver,false,"GateVoid_MeadReaver"),
+            new GatedHookSpec("PassiveTree.MeadJarl+Tick","Postfix",(ulong)BuildCapability.MeadReaver,false,"GateVoid_MeadReaver"),
+            new GatedHookSpec("PassiveTree.MeadJarlBarrel+Tick","Postfix",(ulong)BuildCapability.MeadReaver,false,"GateVoid_MeadReaver"),
             // Gladiator (16777216)
-            new GatedHookSpec("PassiveTree.ArenaSpearman+Tick","Postfix",16777216UL,false,"GateVoid_Gladiator"),
-            new GatedHookSpec("PassiveTree.ArenaSpearman+StepIn","Postfix",16777216UL,false,"GateVoid_Gladiator"),
+            new GatedHookSpec("PassiveTree.ArenaSpearman+Tick","Postfix",(ulong)BuildCapability.Gladiator,false,"GateVoid_Gladiator"),
+            new GatedHookSpec("PassiveTree.ArenaSpearman+StepIn","Postfix",(ulong)BuildCapability.Gladiator,false,"GateVoid_Gladiator"),
             // Berserker (131072)
-            new GatedHookSpec("PassiveTree.Berserker+Outgoing","Prefix",131072UL,false,"GateVoid_Berserker"),
-            new GatedHookSpec("PassiveTree.Berserker+OutgoingLate","Prefix",131072UL,false,"GateVoid_Berserker"),
+            new GatedHookSpec("PassiveTree.Berserker+Outgoing","Prefix",(ulong)BuildCapability.Berserker,false,"GateVoid_Berserker"),
+            new GatedHookSpec("PassiveTree.Berserker+OutgoingLate","Prefix",(ulong)BuildCapability.Berserker,false,"GateVoid_Berserker"),
             // Phantom (33554432)
-            new GatedHookSpec("PassiveTree.PhantomAsc+Outgoing","Prefix",33554432UL,false,"GateVoid_Phantom"),
-            new GatedHookSpec("PassiveTree.PhantomAsc+Tick","Postfix",33554432UL,false,"GateVoid_Phantom"),
-            new GatedHookSpec("PassiveTree.Phantoms+Tick","Postfix",33554432UL,false,"GateVoid_Phantom"),
+            new GatedHookSpec("PassiveTree.PhantomAsc+Outgoing","Prefix",(ulong)BuildCapability.Phantom,false,"GateVoid_Phantom"),
+            new GatedHookSpec("PassiveTree.PhantomAsc+Tick","Postfix",(ulong)BuildCapability.Phantom,false,"GateVoid_Phantom"),
+            new GatedHookSpec("PassiveTree.Phantoms+Tick","Postfix",(ulong)BuildCapability.Phantom,false,"GateVoid_Phantom"),
             // LinkWarden (134217728)
-            new GatedHookSpec("PassiveTree.LinkWardenSpectral+Tick","Postfix",134217728UL,false,"GateVoid_LinkWarden"),
+            new GatedHookSpec("PassiveTree.LinkWardenSpectral+Tick","Postfix",(ulong)BuildCapability.LinkWarden,false,"GateVoid_LinkWarden"),
             // ThrownWeapons (16)
-            new GatedHookSpec("PassiveTree.ThrownWeapons+KnifeThrow","Prefix",16UL,false,"GateVoid_ThrownOrSpear"),
-            new GatedHookSpec("PassiveTree.ThrownWeapons+ClassifyThrowBeforeBonuses","Prefix",16UL,false,"GateVoid_ThrownOrSpear"),
-            new GatedHookSpec("PassiveTree.ThrownWeapons+OwnThrownItem","Postfix",16UL,false,"GateVoid_ThrownOrSpear"),
-            new GatedHookSpec("PassiveTree.ThrownImpact+OnLanding","Postfix",16UL,false,"GateVoid_ThrownOrSpear"),
+            new GatedHookSpec("PassiveTree.ThrownWeapons+KnifeThrow","Prefix",(ulong)BuildCapability.ThrownOrSpear,false,"GateVoid_ThrownOrSpear"),
+            new GatedHookSpec("PassiveTree.ThrownWeapons+ClassifyThrowBeforeBonuses","Prefix",(ulong)BuildCapability.ThrownOrSpear,false,"GateVoid_ThrownOrSpear"),
+            new GatedHookSpec("PassiveTree.ThrownWeapons+OwnThrownItem","Postfix",(ulong)BuildCapability.ThrownOrSpear,false,"GateVoid_ThrownOrSpear"),
+            new GatedHookSpec("PassiveTree.ThrownImpact+OnLanding","Postfix",(ulong)BuildCapability.ThrownOrSpear,false,"GateVoid_ThrownOrSpear"),
             // Staff (4)
-            new GatedHookSpec("PassiveTree.StarterStaves+Cast_Start","Postfix",4UL,false,"GateVoid_Staff"),
-            new GatedHookSpec("PassiveTree.StarterStaves+Staff_Input","Prefix",4UL,false,"GatePairPreVoid_StarterStavesInput"),
-            new GatedHookSpec("PassiveTree.StarterStaves+Staff_Input","Postfix",4UL,false,"GatePairPost_StarterStavesInput"),
-            new GatedHookSpec("PassiveTree.StarterStaves+Summon_Gate","Prefix",4UL,true,"GateBool_Staff"),
-            new GatedHookSpec("PassiveTree.StarterStaves+Vanilla_Gate","Prefix",4UL,true,"GateBool_Staff"),
-            new GatedHookSpec("PassiveTree.LinkStaves+Gate","Prefix",4096UL,true,"GateBool_LinkStaff"),
+            new GatedHookSpec("PassiveTree.StarterStaves+Cast_Start","Postfix",(ulong)BuildCapability.Staff,false,"GateVoid_Staff"),
+            new GatedHookSpec("PassiveTree.StarterStaves+Staff_Input","Prefix",(ulong)BuildCapability.Staff,false,"GatePairPreVoid_StarterStavesInput"),
+            new GatedHookSpec("PassiveTree.StarterStaves+Staff_Input","Postfix",(ulong)BuildCapability.Staff,false,"GatePairPost_StarterStavesInput"),
+            new GatedHookSpec("PassiveTree.StarterStaves+Summon_Gate","Prefix",(ulong)BuildCapability.Staff,true,"GateBool_Staff"),
+            new GatedHookSpec("PassiveTree.StarterStaves+Vanilla_Gate","Prefix",(ulong)BuildCapability.Staff,true,"GateBool_Staff"),
+            new GatedHookSpec("PassiveTree.LinkStaves+Gate","Prefix",(ulong)BuildCapability.LinkStaff,true,"GateBool_LinkStaff"),
             // Shield (8)
-            new GatedHookSpec("PassiveTree.ShieldOps+Sealed","Prefix",8UL,false,"GateVoid_Shield"),
-            new GatedHookSpec("PassiveTree.ShieldOps+Arm","Postfix",8UL,false,"GateVoid_Shield"),
-            new GatedHookSpec("PassiveTree.ShieldOps+Bash","Prefix",8UL,true,"GateBool_Shield"),
-            new GatedHookSpec("PassiveTree.ShieldOps+BashHits","Prefix",8UL,true,"GateBool_Shield"),
-            new GatedHookSpec("PassiveTree.ShieldOps+RamNoDamage","Prefix",8UL,false,"GateVoid_Shield"),
-            new GatedHookSpec("PassiveTree.ShieldOps+RamNoApply","Prefix",8UL,true,"GateBool_Shield"),
-            new GatedHookSpec("PassiveTree.ShieldOps+Anchor","Prefix",8UL,false,"GatePairPreVoid_ShieldOpsAnchor"),
-            new GatedHookSpec("PassiveTree.ShieldOps+Anchor","Postfix",8UL,false,"GatePairPost_ShieldOpsAnchor"),
+            new GatedHookSpec("PassiveTree.ShieldOps+Sealed","Prefix",(ulong)BuildCapability.Shield,false,"GateVoid_Shield"),
+            new GatedHookSpec("PassiveTree.ShieldOps+Arm","Postfix",(ulong)BuildCapability.Shield,false,"GateVoid_Shield"),
+            new GatedHookSpec("PassiveTree.ShieldOps+Bash","Prefix",(ulong)BuildCapability.Shield,true,"GateBool_Shield"),
+            new GatedHookSpec("PassiveTree.ShieldOps+BashHits","Prefix",(ulong)BuildCapability.Shield,true,"GateBool_Shield"),
+            new GatedHookSpec("PassiveTree.ShieldOps+RamNoDamage","Prefix",(ulong)BuildCapability.Shield,false,"GateVoid_Shield"),
+            new GatedHookSpec("PassiveTree.ShieldOps+RamNoApply","Prefix",(ulong)BuildCapability.Shield,true,"GateBool_Shield"),
+            new GatedHookSpec("PassiveTree.ShieldOps+Anchor","Prefix",(ulong)BuildCapability.Shield,false,"GatePairPreVoid_ShieldOpsAnchor"),
+            new GatedHookSpec("PassiveTree.ShieldOps+Anchor","Postfix",(ulong)BuildCapability.Shield,false,"GatePairPost_ShieldOpsAnchor"),
             // Crossbow (2)
-            new GatedHookSpec("PassiveTree.CrossbowMagazine+Gate","Prefix",2UL,true,"GatePairPreBool_CrossbowGate"),
-            new GatedHookSpec("PassiveTree.CrossbowMagazine+Gate","Postfix",2UL,false,"GatePairPost_CrossbowGate"),
-            new GatedHookSpec("PassiveTree.CrossbowMagazine+ReloadKey","Postfix",2UL,false,"GateVoid_Crossbow"),
-            new GatedHookSpec("PassiveTree.CrossbowRecoil+Burst","Postfix",2UL,false,"GateVoid_Crossbow"),
+            new GatedHookSpec("PassiveTree.CrossbowMagazine+Gate","Prefix",(ulong)BuildCapability.Crossbow,true,"GatePairPreBool_CrossbowGate"),
+            new GatedHookSpec("PassiveTree.CrossbowMagazine+Gate","Postfix",(ulong)BuildCapability.Crossbow,false,"GatePairPost_CrossbowGate"),
+            new GatedHookSpec("PassiveTree.CrossbowMagazine+ReloadKey","Postfix",(ulong)BuildCapability.Crossbow,false,"GateVoid_Crossbow"),
+            new GatedHookSpec("PassiveTree.CrossbowRecoil+Burst","Postfix",(ulong)BuildCapability.Crossbow,false,"GateVoid_Crossbow"),
             // BowOrCrossbow (3)
             new GatedHookSpec("PassiveTree.AmmoRotation+PerProjectile","Prefix",MaskBowOrCrossbow,false,"GateVoid_BowOrCrossbow"),
             new GatedHookSpec("PassiveTree.AmmoRotation+Model","Prefix",MaskBowOrCrossbow,true,"GateBool_BowOrCrossbow"),
             new GatedHookSpec("PassiveTree.AmmoVariety+Fired","Postfix",MaskBowOrCrossbow,false,"GateVoid_BowOrCrossbow"),
             // Sceptre (256)
-            new GatedHookSpec("PassiveTree.Sceptres+Swing","Prefix",256UL,false,"GateVoid_Sceptre"),
-            new GatedHookSpec("PassiveTree.Sceptres+Collect","Prefix",256UL,false,"GateVoid_Sceptre"),
+            new GatedHookSpec("PassiveTree.Sceptres+Swing","Prefix",(ulong)BuildCapability.Sceptre,false,"GateVoid_Sceptre"),
+            new GatedHookSpec("PassiveTree.Sceptres+Collect","Prefix",(ulong)BuildCapability.Sceptre,false,"GateVoid_Sceptre"),
             // Bell (2048)
-            new GatedHookSpec("PassiveTree.Bells+Press","Prefix",2048UL,true,"GateBool_Bell"),
-            new GatedHookSpec("PassiveTree.Bells+Clock","Postfix",2048UL,false,"GateVoid_Bell"),
+            new GatedHookSpec("PassiveTree.Bells+Press","Prefix",(ulong)BuildCapability.Bell,true,"GateBool_Bell"),
+            new GatedHookSpec("PassiveTree.Bells+Clock","Postfix",(ulong)BuildCapability.Bell,false,"GateVoid_Bell"),
             // Melee (192)
             new GatedHookSpec("PassiveTree.Grips+PairSwing","Prefix",MaskMelee,false,"GateVoid_Melee"),
             // CompanionHorn (8192)
-            new GatedHookSpec("PassiveTree.Companions+Command","Postfix",8192UL,false,"GateVoid_CompanionHorn"),
+            new GatedHookSpec("PassiveTree.Companions+Command","Postfix",(ulong)BuildCapability.CompanionHorn,false,"GateVoid_CompanionHorn"),
             // high-bit families
-            new GatedHookSpec("PassiveTree.ShieldThrow+Throw","Prefix",8796093022208UL,true,"GateBool_HasShieldThrow"),
-            new GatedHookSpec("PassiveTree.ShieldThrow+Flight","Postfix",8796093022208UL,false,"GateVoid_HasShieldThrow"),
-            new GatedHookSpec("PassiveTree.BehindTheGuard+Start","Prefix",17592186044416UL,false,"GatePairPreVoid_BehindTheGuardStart"),
-            new GatedHookSpec("PassiveTree.BehindTheGuard+Start","Postfix",17592186044416UL,false,"GatePairPost_BehindTheGuardStart"),
-            new GatedHookSpec("PassiveTree.ReturningBombs+TrackBomb","Postfix",35184372088832UL,false,"GateVoid_HasReturningBombs"),
+            new GatedHookSpec("PassiveTree.ShieldThrow+Throw","Prefix",(ulong)BuildCapability.HasShieldThrow,true,"GateBool_HasShieldThrow"),
+            new GatedHookSpec("PassiveTree.ShieldThrow+Flight","Postfix",(ulong)BuildCapability.HasShieldThrow,false,"GateVoid_HasShieldThrow"),
+            new GatedHookSpec("PassiveTree.BehindTheGuard+Start","Prefix",(ulong)BuildCapability.HasBehindTheGuard,false,"GatePairPreVoid_BehindTheGuardStart"),
+            new GatedHookSpec("PassiveTree.BehindTheGuard+Start","Postfix",(ulong)BuildCapability.HasBehindTheGuard,false,"GatePairPost_BehindTheGuardStart"),
+            new GatedHookSpec("PassiveTree.ReturningBombs+TrackBomb","Postfix",(ulong)BuildCapability.HasReturningBombs,false,"GateVoid_HasReturningBombs"),
             new GatedHookSpec("PassiveTree.Slams+Area","Prefix",MaskSlamOrJotun,true,"GatePairPreBool_SlamsArea"),
             new GatedHookSpec("PassiveTree.Slams+Area","Postfix",MaskSlamOrJotun,false,"GatePairPost_SlamsArea"),
-            new GatedHookSpec("PassiveTree.FistDash+Humanoid_StartAttack","Postfix",137438953472UL,false,"GateVoid_HasFistDash"),
-            new GatedHookSpec("PassiveTree.CraftFisher+Attack_Fire","Prefix",1024UL,false,"GateVoid_FishingRod"),
-            new GatedHookSpec("PassiveTree.OreDetector+Player_Update_Detector","Postfix",16384UL,false,"GateVoid_Pickaxe"),
-            new GatedHookSpec("PassiveTree.EnergyShield+Character_ApplyDamage_Shield","Prefix",4294967296UL,false,"GateVoid_HasEnergyShield"),
-            new GatedHookSpec("PassiveTree.ChainLightning+OnHit","Postfix",8589934592UL,false,"GateVoid_HasChainLightning"),
-            new GatedHookSpec("PassiveTree.LightningChain+Hit","Prefix",8589934592UL,false,"GatePairPreVoid_LightningChainHit"),
-            new GatedHookSpec("PassiveTree.LightningChain+Hit","Postfix",8589934592UL,false,"GatePairPost_LightningChainHit"),
-            new GatedHookSpec("PassiveTree.Immobilize+OnHit","Postfix",17179869184UL,false,"GateVoid_HasImmobilize"),
-            new GatedHookSpec("PassiveTree.Provoke+Hit","Postfix",34359738368UL,false,"GateVoid_HasProvoke"),
-            new GatedHookSpec("PassiveTree.WaterCombat+OnlyMeleeAttack","Prefix",68719476736UL,true,"GateBool_HasWaterMelee"),
-            new GatedHookSpec("PassiveTree.Keystones+SpiritImmunity","Prefix",274877906944UL,false,"GateVoid_HasSoulVessel"),
-            new GatedHookSpec("PassiveTree.Spores+Shot","Postfix",1099511627776UL,false,"GateVoid_HasSpores"),
-            new GatedHookSpec("PassiveTree.Spores+Swing","Prefix",1099511627776UL,false,"GatePairPreVoid_SporesSwing"),
-            new GatedHookSpec("PassiveTree.Spores+Swing","Postfix",1099511627776UL,false,"GatePairPost_SporesSwing"),
-            new GatedHookSpec("PassiveTree.Spores+Slam","Postfix",1099511627776UL,false,"GateVoid_HasSpores"),
-            new GatedHookSpec("PassiveTree.SpellGround+Area","Postfix",2199023255552UL,false,"GateVoid_HasGroundEffects"),
+            new GatedHookSpec("PassiveTree.FistDash+Humanoid_StartAttack","Postfix",(ulong)BuildCapability.HasFistDash,false,"GateVoid_HasFistDash"),
+            new GatedHookSpec("PassiveTree.CraftFisher+Attack_Fire","Prefix",(ulong)BuildCapability.FishingRod,false,"GateVoid_FishingRod"),
+            new GatedHookSpec("PassiveTree.OreDetector+Player_Update_Detector","Postfix",(ulong)BuildCapability.Pickaxe,false,"GateVoid_Pickaxe"),
+            new GatedHookSpec("PassiveTree.EnergyShield+Character_ApplyDamage_Shield","Prefix",(ulong)BuildCapability.HasEnergyShield,false,"GateVoid_HasEnergyShield"),
+            new GatedHookSpec("PassiveTree.ChainLightning+OnHit","Postfix",(ulong)BuildCapability.HasChainLightning,false,"GateVoid_HasChainLightning"),
+            new GatedHookSpec("PassiveTree.LightningChain+Hit","Prefix",(ulong)BuildCapability.HasChainLightning,false,"GatePairPreVoid_LightningChainHit"),
+            new GatedHookSpec("PassiveTree.LightningChain+Hit","Postfix",(ulong)BuildCapability.HasChainLightning,false,"GatePairPost_LightningChainHit"),
+            new GatedHookSpec("PassiveTree.Immobilize+OnHit","Postfix",(ulong)BuildCapability.HasImmobilize,false,"GateVoid_HasImmobilize"),
+            new GatedHookSpec("PassiveTree.Provoke+Hit","Postfix",(ulong)BuildCapability.HasProvoke,false,"GateVoid_HasProvoke"),
+            new GatedHookSpec("PassiveTree.WaterCombat+OnlyMeleeAttack","Prefix",(ulong)BuildCapability.HasWaterMelee,true,"GateBool_HasWaterMelee"),
+            new GatedHookSpec("PassiveTree.Keystones+SpiritImmunity","Prefix",(ulong)BuildCapability.HasSoulVessel,false,"GateVoid_HasSoulVessel"),
+            new GatedHookSpec("PassiveTree.Spores+Shot","Postfix",(ulong)BuildCapability.HasSpores,false,"GateVoid_HasSpores"),
+            new GatedHookSpec("PassiveTree.Spores+Swing","Prefix",(ulong)BuildCapability.HasSpores,false,"GatePairPreVoid_SporesSwing"),
+            new GatedHookSpec("PassiveTree.Spores+Swing","Postfix",(ulong)BuildCapability.HasSpores,false,"GatePairPost_SporesSwing"),
+            new GatedHookSpec("PassiveTree.Spores+Slam","Postfix",(ulong)BuildCapability.HasSpores,false,"GateVoid_HasSpores"),
+            new GatedHookSpec("PassiveTree.SpellGround+Area","Postfix",(ulong)BuildCapability.HasGroundEffects,false,"GateVoid_HasGroundEffects"),
             new GatedHookSpec("PassiveTree.GroundEffects+SpellImpact","Prefix",MaskGroundOrInfusion,false,"GatePairPreVoid_GroundEffectsSpellImpact"),
             new GatedHookSpec("PassiveTree.GroundEffects+SpellImpact","Postfix",MaskGroundOrInfusion,false,"GatePairPost_GroundEffectsSpellImpact"),
-            new GatedHookSpec("PassiveTree.Infusion+Driver","Postfix",4398046511104UL,false,"GateVoid_HasInfusion"),
-            new GatedHookSpec("PassiveTree.Infusion+Burst","Prefix",4398046511104UL,false,"GateVoid_HasInfusion"),
-            new GatedHookSpec("PassiveTree.Infusion+AreaHit","Prefix",4398046511104UL,false,"GateVoid_HasInfusion"),
-            new GatedHookSpec("PassiveTree.Infusion+AreaCast","Prefix",4398046511104UL,false,"GateVoid_HasInfusion"),
-            new GatedHookSpec("PassiveTree.Infusion+Shot","Postfix",4398046511104UL,false,"GateVoid_HasInfusion"),
-            new GatedHookSpec("PassiveTree.MovementOps+Draw","Postfix",1125899906842624UL,false,"GateVoid_HasMovementAttackOps"),
-            new GatedHookSpec("PassiveTree.MovementOps+Steps","Postfix",1125899906842624UL,false,"GateVoid_HasMovementAttackOps"),
-            new GatedHookSpec("PassiveTree.ResourceOps+Medic","Postfix",2251799813685248UL,false,"GateVoid_HasMedicOrCompanions"),
-            new GatedHookSpec("PassiveTree.ResourceOps+MedicNoHarm","Prefix",2251799813685248UL,true,"GateBool_HasMedicOrCompanions"),
-            new GatedHookSpec("PassiveTree.ResourceOps+Mark","Prefix",2251799813685248UL,false,"GateVoid_HasMedicOrCompanions"),
-            new GatedHookSpec("PassiveTree.UniqueOps+Incoming","Prefix",281474976710656UL,false,"GateVoid_HasRecoupOrConversion"),
-            new GatedHookSpec("PassiveTree.UniqueOps+Clock","Postfix",281474976710656UL,false,"GateVoid_HasRecoupOrConversion"),
-            new GatedHookSpec("PassiveTree.UniqueOps+Taken","Prefix",281474976710656UL,false,"GatePairPreVoid_UniqueOpsTaken"),
-            new GatedHookSpec("PassiveTree.UniqueOps+Taken","Postfix",281474976710656UL,false,"GatePairPost_UniqueOpsTaken"),
-            new GatedHookSpec("PassiveTree.BossSigilPowers+OnHit","Postfix",9007199254740992UL,false,"GateVoid_HasBossSigilHit"),
-            new GatedHookSpec("PassiveTree.Gems.StaffCurse+Start","Prefix",562949953421312UL,true,"GateBool_HasStaffCurse"),
-            new GatedHookSpec("PassiveTree.Gems.GemRuntime+OnHit","Postfix",18014398509481984UL,false,"GateVoid_HasGemBoardNodes"),
-            new GatedHookSpec("PassiveTree.TamingHunting+Attack_Start","Postfix",4503599627370496UL,false,"GateVoid_HasArrowRange"),
-            new GatedHookSpec("PassiveTree.TamingHunting+Projectile_Setup","Postfix",4503599627370496UL,false,"GateVoid_HasArrowRange")
+            new GatedHookSpec("PassiveTree.Infusion+Driver","Postfix",(ulong)BuildCapability.HasInfusion,false,"GateVoid_HasInfusion"),
+            new GatedHookSpec("PassiveTree.Infusion+Burst","Prefix",(ulong)BuildCapability.HasInfusion,false,"GateVoid_HasInfusion"),
+            new GatedHookSpec("PassiveTree.Infusion+AreaHit","Prefix",(ulong)BuildCapability.HasInfusion,false,"GateVoid_HasInfusion"),
+            new GatedHookSpec("PassiveTree.Infusion+AreaCast","Prefix",(ulong)BuildCapability.HasInfusion,false,"GateVoid_HasInfusion"),
+            new GatedHookSpec("PassiveTree.Infusion+Shot","Postfix",(ulong)BuildCapability.HasInfusion,false,"GateVoid_HasInfusion"),
+            new GatedHookSpec("PassiveTree.MovementOps+Draw","Postfix",(ulong)BuildCapability.HasMovementAttackOps,false,"GateVoid_HasMovementAttackOps"),
+            new GatedHookSpec("PassiveTree.MovementOps+Steps","Postfix",(ulong)BuildCapability.HasMovementAttackOps,false,"GateVoid_HasMovementAttackOps"),
+            new GatedHookSpec("PassiveTree.ResourceOps+Medic","Postfix",(ulong)BuildCapability.HasMedicOrCompanions,false,"GateVoid_HasMedicOrCompanions"),
+            new GatedHookSpec("PassiveTree.ResourceOps+MedicNoHarm","Prefix",(ulong)BuildCapability.HasMedicOrCompanions,true,"GateBool_HasMedicOrCompanions"),
+            new GatedHookSpec("PassiveTree.ResourceOps+Mark","Prefix",(ulong)BuildCapability.HasMedicOrCompanions,false,"GateVoid_HasMedicOrCompanions"),
+            new GatedHookSpec("PassiveTree.UniqueOps+Incoming","Prefix",(ulong)BuildCapability.HasRecoupOrConversion,false,"GateVoid_HasRecoupOrConversion"),
+            new GatedHookSpec("PassiveTree.UniqueOps+Clock","Postfix",(ulong)BuildCapability.HasRecoupOrConversion,false,"GateVoid_HasRecoupOrConversion"),
+            new GatedHookSpec("PassiveTree.UniqueOps+Taken","Prefix",(ulong)BuildCapability.HasRecoupOrConversion,false,"GatePairPreVoid_UniqueOpsTaken"),
+            new GatedHookSpec("PassiveTree.UniqueOps+Taken","Postfix",(ulong)BuildCapability.HasRecoupOrConversion,false,"GatePairPost_UniqueOpsTaken"),
+            new GatedHookSpec("PassiveTree.BossSigilPowers+OnHit","Postfix",(ulong)BuildCapability.HasBossSigilHit,false,"GateVoid_HasBossSigilHit"),
+            new GatedHookSpec("PassiveTree.Gems.StaffCurse+Start","Prefix",(ulong)BuildCapability.HasStaffCurse,true,"GateBool_HasStaffCurse"),
+            new GatedHookSpec("PassiveTree.Gems.GemRuntime+OnHit","Postfix",(ulong)BuildCapability.HasGemBoardNodes,false,"GateVoid_HasGemBoardNodes"),
+            new GatedHookSpec("PassiveTree.TamingHunting+Attack_Start","Postfix",(ulong)BuildCapability.HasArrowRange,false,"GateVoid_HasArrowRange"),
+            new GatedHookSpec("PassiveTree.TamingHunting+Projectile_Setup","Postfix",(ulong)BuildCapability.HasArrowRange,false,"GateVoid_HasArrowRange")
         };
 
         // ---------------- refresh triggers (reflection wiring) ----------------
@@ -415,7 +415,7 @@ namespace MeldaDex
                         // Priority 800 is Harmony's highest named priority, so this gate runs
                         // ahead of other prefixes on the method, and returning false skips the
                         // method body.
-                        harmony.Patch(method, prefix: new HarmonyMethod(gateMethod) { priority = 800 });
+                        harmony.Patch(method, prefix: new HarmonyMethod(gateMethod) { priority = Priority.First });
                         // The mask is recorded only on success, so the list matches
                         // _gatedHookCount.
                         _installedHookMasks.Add(spec.RequiredMask);
@@ -452,7 +452,7 @@ namespace MeldaDex
             if (pf == null) return;
             // Priority 0 runs this after other postfixes on the same method, so the refresh reads
             // state they have already updated.
-            try { harmony.Patch(target, prefix: null, postfix: new HarmonyMethod(pf) { priority = 0 }); }
+            try { harmony.Patch(target, prefix: null, postfix: new HarmonyMethod(pf) { priority = Priority.Last }); }
             catch { }
         }
         /// <summary>
@@ -800,8 +800,8 @@ namespace MeldaDex
                 if (statSet == null) { FailOpen(); return; }
 
                 // Equipped gear folded into fresh absolute bits.
-                ulong equipBits = 0UL;
-                EvaluateEquippedGear(player, ref equipBits);
+                ulong evidenceBits = 0UL;
+                EvaluateEquippedGear(player, ref evidenceBits);
 
                 // Active class and stat membership.
                 string chosen = null;
@@ -829,18 +829,18 @@ namespace MeldaDex
                             if ((bool)_mStatSetMentions.Invoke(statSet, mentionsArgs)) { present = true; break; }
                         }
                     }
-                    if (present) equipBits |= (ulong)group.Bit;
+                    if (present) evidenceBits |= (ulong)group.Bit;
                 }
 
                 // Energy shield hooks also run for characters that currently own a shield pool.
-                if ((equipBits & 4294967296UL) == 0UL && HasActiveEnergyShieldPool())
-                    equipBits |= 4294967296UL;
+                if ((evidenceBits & (ulong)BuildCapability.HasEnergyShield) == 0UL && HasActiveEnergyShieldPool())
+                    evidenceBits |= (ulong)BuildCapability.HasEnergyShield;
                 // gem board: only runs when the board has nodes.
                 _gemBoardDirty = false;
                 // This returns true when the board cannot be read, so the gem-board hook fails
                 // open.
                 if (HasActiveGemBoardNodes())
-                    equipBits |= 18014398509481984UL;
+                    evidenceBits |= (ulong)BuildCapability.HasGemBoardNodes;
 
                 float now = Time.unscaledTime;
                 // Per-bit un-gate grace windows: bits lost on a latching refresh stay approved
@@ -850,7 +850,7 @@ namespace MeldaDex
                     // These are bits present at the last refresh and absent now. Example: raw 8|64
                     // with the shield removed gives lost 8, and bit 3 gets a window ending 10
                     // seconds from now.
-                    ulong lost = _rawCapabilities & ~equipBits;
+                    ulong lost = _rawCapabilities & ~evidenceBits;
                     if (lost != 0UL)
                     {
                         float graceEnds = now + GraceLatchSeconds;
@@ -864,31 +864,31 @@ namespace MeldaDex
                     Array.Clear(_bitGraceUntil, 0, _bitGraceUntil.Length);
                 }
 
-                ulong effective = 0UL;
+                ulong graceBits = 0UL;
                 int graceCount = 0;
-                float coveredEarliest = float.MaxValue;
+                float earliest = float.MaxValue;
                 // This walks every window. A bit confirmed by fresh evidence or past its deadline
                 // is closed; the rest stay in the active mask and set the earliest expiry.
                 for (int bit = 0; bit < 64; bit++)
                 {
                     float until = _bitGraceUntil[bit];
                     if (until <= 0f) continue;
-                    if ((equipBits & (1UL << bit)) != 0UL || now >= until)
+                    if ((evidenceBits & (1UL << bit)) != 0UL || now >= until)
                     {
                         _bitGraceUntil[bit] = 0f;
                         continue;
                     }
-                    effective |= (1UL << bit);
+                    graceBits |= (1UL << bit);
                     graceCount++;
-                    if (until < coveredEarliest) coveredEarliest = until;
+                    if (until < earliest) earliest = until;
                 }
 
-                _rawCapabilities = equipBits;
+                _rawCapabilities = evidenceBits;
                 _activeGraceCount = graceCount;
-                _earliestGraceExpiry = coveredEarliest;
+                _earliestGraceExpiry = earliest;
                 // The active mask is evidence plus bits still in grace. Example: evidence 64 with
                 // bit 3 latched gives 72.
-                _activeCapabilities = equipBits | effective;
+                _activeCapabilities = evidenceBits | graceBits;
                 _hasValidBaseline = true;
                 _sessionHadActivity = true;
                 // The count is 0 when no getter exists; the poll is off in that case anyway.
@@ -909,7 +909,7 @@ namespace MeldaDex
         {
             // Without a baseline the mask is already all ones and no windows are open.
             if (!_hasValidBaseline) return;
-            ulong effective = 0UL;
+            ulong graceBits = 0UL;
             int graceCount = 0;
             float earliest = float.MaxValue;
             for (int bit = 0; bit < 64; bit++)
@@ -922,14 +922,14 @@ namespace MeldaDex
                     _bitGraceUntil[bit] = 0f;
                     continue;
                 }
-                effective |= (1UL << bit);
+                graceBits |= (1UL << bit);
                 graceCount++;
                 if (until < earliest) earliest = until;
             }
             _activeGraceCount = graceCount;
             _earliestGraceExpiry = earliest;
             // Only grace bits change here; raw evidence stays as it is until the next refresh.
-            _activeCapabilities = _rawCapabilities | effective;
+            _activeCapabilities = _rawCapabilities | graceBits;
             // When no getter exists, the last recorded count is kept for logging.
             int rcNow = _getRecomputeCount != null ? _getRecomputeCount() : _lastRecomputeCount;
             EmitMaskUpdateIfChanged(rcNow, graceCount > 0);
@@ -955,7 +955,7 @@ namespace MeldaDex
         private static void EvaluateEquippedGear(Player player, ref ulong bits)
         {
             // Set when a right-hand slot holds an item. If neither does, bit 512 is added below.
-            bool anyHand = false;
+            bool rightHandHeld = false;
             if (_fHumanoidEquipSlots != null)
             {
                 for (int s = 0; s < _fHumanoidEquipSlots.Length; s++)
@@ -964,7 +964,7 @@ namespace MeldaDex
                     try { item = _fHumanoidEquipSlots[s].GetValue(player) as ItemDrop.ItemData; } catch { item = null; }
                     if (item == null || item.m_shared == null) continue;
                     // Indices 0 and 2 are m_rightItem and m_hiddenRightItem in slotNames order.
-                    if (s == 0 || s == 2) anyHand = true;
+                    if (s == 0 || s == 2) rightHandHeld = true;
                     // An item may be classified twice, here and from the equipped list. OR-ing the
                     // marks makes the repeat add nothing.
                     ClassifyItem(player, item, ref bits);
@@ -973,7 +973,7 @@ namespace MeldaDex
             // All equipped inventory entries.
             try
             {
-                var inv = ((Humanoid)player).GetInventory();
+                var inv = player.GetInventory();
                 if (inv != null)
                 {
                     var equipped = inv.GetEquippedItems();
@@ -988,7 +988,7 @@ namespace MeldaDex
             }
             catch { }
             // Bit 512 is also set by unarmed-skill items and by some resolver kinds below.
-            if (!anyHand) bits |= 512UL; // empty right hand counts as unarmed
+            if (!rightHandHeld) bits |= (ulong)BuildCapability.Unarmed; // empty right hand counts as unarmed
         }
 
         private static void ClassifyItem(Player player, ItemDrop.ItemData item, ref ulong bits)
@@ -1006,8 +1006,8 @@ namespace MeldaDex
             bool twoHanded = false;
 
             // item types
-            if (shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) { marks |= 8UL; recognized = true; }
-            else if (shared.m_itemType == ItemDrop.ItemData.ItemType.Bow) { marks |= 1UL; recognized = true; }
+            if (shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) { marks |= (ulong)BuildCapability.Shield; recognized = true; }
+            else if (shared.m_itemType == ItemDrop.ItemData.ItemType.Bow) { marks |= (ulong)BuildCapability.Bow; recognized = true; }
             else if (shared.m_itemType == ItemDrop.ItemData.ItemType.Torch || shared.m_itemType == ItemDrop.ItemData.ItemType.Tool) recognized = true;
             else if (shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon) oneHanded = true;
             else if (shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon || shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft) twoHanded = true;
@@ -1015,15 +1015,15 @@ namespace MeldaDex
             // skill types
             switch (shared.m_skillType)
             {
-                case Skills.SkillType.Bows: marks |= 1UL; recognized = true; break;
-                case Skills.SkillType.Crossbows: marks |= 2UL; recognized = true; break;
+                case Skills.SkillType.Bows: marks |= (ulong)BuildCapability.Bow; recognized = true; break;
+                case Skills.SkillType.Crossbows: marks |= (ulong)BuildCapability.Crossbow; recognized = true; break;
                 case Skills.SkillType.ElementalMagic:
-                case Skills.SkillType.BloodMagic: marks |= 4UL; recognized = true; break;
+                case Skills.SkillType.BloodMagic: marks |= (ulong)BuildCapability.Staff; recognized = true; break;
                 // Spear and unarmed skills add their bit without setting recognized, so a
                 // two-handed spear still also gets the 128 mark.
-                case Skills.SkillType.Spears: marks |= 16UL; break;
-                case Skills.SkillType.Unarmed: marks |= 512UL; break;
-                case Skills.SkillType.Pickaxes: marks |= 16384UL; recognized = true; break;
+                case Skills.SkillType.Spears: marks |= (ulong)BuildCapability.ThrownOrSpear; break;
+                case Skills.SkillType.Unarmed: marks |= (ulong)BuildCapability.Unarmed; break;
+                case Skills.SkillType.Pickaxes: marks |= (ulong)BuildCapability.Pickaxe; recognized = true; break;
             }
 
             // staff prefab fallback + fishing rod + pickaxe
@@ -1034,12 +1034,12 @@ namespace MeldaDex
                 if (prefab.StartsWith("PT_Staff", StringComparison.OrdinalIgnoreCase) ||
                     prefab.StartsWith("Staff", StringComparison.OrdinalIgnoreCase) ||
                     prefab.StartsWith("calvato_staff", StringComparison.OrdinalIgnoreCase))
-                { marks |= 4UL; recognized = true; }
+                { marks |= (ulong)BuildCapability.Staff; recognized = true; }
                 // Substring match anywhere in the prefab name, ignoring case.
                 if (prefab.IndexOf("FishingRod", StringComparison.OrdinalIgnoreCase) >= 0)
-                { marks |= 1024UL; recognized = true; }
+                { marks |= (ulong)BuildCapability.FishingRod; recognized = true; }
                 if (prefab.IndexOf("Pickaxe", StringComparison.OrdinalIgnoreCase) >= 0)
-                { marks |= 16384UL; recognized = true; }
+                { marks |= (ulong)BuildCapability.Pickaxe; recognized = true; }
             }
 
             // CalvaTo weapon-affix resolver: weapon kind and group flags.
@@ -1056,49 +1056,49 @@ namespace MeldaDex
                         int groups = Convert.ToInt32(_fWeaponProfileGroups.GetValue(profile));
                         // Kind codes not listed add no mark. Codes 16 and 17 only block the melee
                         // marks.
-                        if (kind == 5) marks |= 16UL;
-                        else if (kind == 7 || kind == 13) marks |= 512UL;
-                        else if (kind == 8) { marks |= 1UL; recognized = true; }
-                        else if (kind == 9) { marks |= 2UL; recognized = true; }
-                        else if (kind == 10 || kind == 11) { marks |= 4UL; recognized = true; }
-                        else if (kind == 12) { marks |= 16384UL; recognized = true; }
-                        else if (kind == 14) { marks |= 32UL; recognized = true; }
-                        else if (kind == 15) { marks |= 256UL; }
+                        if (kind == 5) marks |= (ulong)BuildCapability.ThrownOrSpear;
+                        else if (kind == 7 || kind == 13) marks |= (ulong)BuildCapability.Unarmed;
+                        else if (kind == 8) { marks |= (ulong)BuildCapability.Bow; recognized = true; }
+                        else if (kind == 9) { marks |= (ulong)BuildCapability.Crossbow; recognized = true; }
+                        else if (kind == 10 || kind == 11) { marks |= (ulong)BuildCapability.Staff; recognized = true; }
+                        else if (kind == 12) { marks |= (ulong)BuildCapability.Pickaxe; recognized = true; }
+                        else if (kind == 14) { marks |= (ulong)BuildCapability.Bomb; recognized = true; }
+                        else if (kind == 15) { marks |= (ulong)BuildCapability.Sceptre; }
                         else if (kind == 16 || kind == 17) { recognized = true; }
                         // Groups is a flag set: 1 and 2 feed the melee marks, 8 only blocks them,
                         // 16 adds the staff bit and 32 adds the thrown bit.
                         if ((groups & 1) != 0) oneHanded = true;
                         if ((groups & 2) != 0) twoHanded = true;
                         if ((groups & 8) != 0) recognized = true;
-                        if ((groups & 16) != 0) { marks |= 4UL; recognized = true; }
-                        if ((groups & 32) != 0) marks |= 16UL;
+                        if ((groups & 16) != 0) { marks |= (ulong)BuildCapability.Staff; recognized = true; }
+                        if ((groups & 32) != 0) marks |= (ulong)BuildCapability.ThrownOrSpear;
                     }
                 }
                 catch { }
             }
             // Each resolver below is skipped once its bit is already known in this refresh, which
             // saves a reflection call per item.
-            if (_mThrownWeaponsThrows != null && ((bits | marks) & 16UL) == 0UL)
+            if (_mThrownWeaponsThrows != null && ((bits | marks) & (ulong)BuildCapability.ThrownOrSpear) == 0UL)
             {
-                try { if ((bool)_mThrownWeaponsThrows.Invoke(null, new object[] { item })) marks |= 16UL; } catch { }
+                try { if ((bool)_mThrownWeaponsThrows.Invoke(null, new object[] { item })) marks |= (ulong)BuildCapability.ThrownOrSpear; } catch { }
             }
-            if (_mSceptresIs != null && ((bits | marks) & 256UL) == 0UL)
+            if (_mSceptresIs != null && ((bits | marks) & (ulong)BuildCapability.Sceptre) == 0UL)
             {
-                try { if ((bool)_mSceptresIs.Invoke(null, new object[] { item })) marks |= 256UL; } catch { }
+                try { if ((bool)_mSceptresIs.Invoke(null, new object[] { item })) marks |= (ulong)BuildCapability.Sceptre; } catch { }
             }
             // This checks marks only, so the link-staff resolver runs for every item. 4100 = 4096
             // (link staff) + 4 (staff).
-            if (_mLinkStavesIs != null && (marks & 4096UL) == 0UL)
+            if (_mLinkStavesIs != null && (marks & (ulong)BuildCapability.LinkStaff) == 0UL)
             {
                 try { if ((bool)_mLinkStavesIs.Invoke(null, new object[] { item })) { marks |= 4100UL; recognized = true; } } catch { }
             }
-            if (_mBellsMine != null && ((bits | marks) & 2048UL) == 0UL)
+            if (_mBellsMine != null && ((bits | marks) & (ulong)BuildCapability.Bell) == 0UL)
             {
-                try { if ((bool)_mBellsMine.Invoke(null, new object[] { player, item })) marks |= 2048UL; } catch { }
+                try { if ((bool)_mBellsMine.Invoke(null, new object[] { player, item })) marks |= (ulong)BuildCapability.Bell; } catch { }
             }
-            if (_mCompanionsIsWhistle != null && ((bits | marks) & 8192UL) == 0UL)
+            if (_mCompanionsIsWhistle != null && ((bits | marks) & (ulong)BuildCapability.CompanionHorn) == 0UL)
             {
-                try { if ((bool)_mCompanionsIsWhistle.Invoke(null, new object[] { item })) marks |= 8192UL; } catch { }
+                try { if ((bool)_mCompanionsIsWhistle.Invoke(null, new object[] { item })) marks |= (ulong)BuildCapability.CompanionHorn; } catch { }
             }
 
             // Melee marks go only to weapons no other rule claimed. Example: a one-handed sword
@@ -1106,8 +1106,8 @@ namespace MeldaDex
             if (!recognized)
             {
                 // plain melee weapons feed the one-/two-handed melee marks
-                if (oneHanded) marks |= 64UL;
-                if (twoHanded) marks |= 128UL;
+                if (oneHanded) marks |= (ulong)BuildCapability.MeleeOneHand;
+                if (twoHanded) marks |= (ulong)BuildCapability.MeleeTwoHand;
             }
             bits |= marks;
         }
@@ -1170,7 +1170,7 @@ namespace MeldaDex
         {
             // On the skip path a 0 is pushed, so the matching postfix is skipped even if the mask
             // gains the bit before the postfix runs.
-            if ((_activeCapabilities & 1048576UL) == 0UL) { _pairRan_MarksmanSetup <<= 1; _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Marksman) == 0UL) { _pairRan_MarksmanSetup <<= 1; _skippedCalls++; return false; }
             _pairRan_MarksmanSetup = (_pairRan_MarksmanSetup << 1) | 1u;
             return true;
         }
@@ -1184,7 +1184,7 @@ namespace MeldaDex
         }
         private static bool GatePairPreVoid_MarksmanRelease()
         {
-            if ((_activeCapabilities & 1048576UL) == 0UL) { _pairRan_MarksmanRelease <<= 1; _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Marksman) == 0UL) { _pairRan_MarksmanRelease <<= 1; _skippedCalls++; return false; }
             _pairRan_MarksmanRelease = (_pairRan_MarksmanRelease << 1) | 1u;
             return true;
         }
@@ -1196,7 +1196,7 @@ namespace MeldaDex
         }
         private static bool GatePairPreVoid_StormLordWardProbe()
         {
-            if ((_activeCapabilities & 4194304UL) == 0UL) { _pairRan_StormLordWardProbe <<= 1; _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.StormLord) == 0UL) { _pairRan_StormLordWardProbe <<= 1; _skippedCalls++; return false; }
             _pairRan_StormLordWardProbe = (_pairRan_StormLordWardProbe << 1) | 1u;
             return true;
         }
@@ -1208,7 +1208,7 @@ namespace MeldaDex
         }
         private static bool GatePairPreVoid_StarterStavesInput()
         {
-            if ((_activeCapabilities & 4UL) == 0UL) { _pairRan_StarterStavesInput <<= 1; _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Staff) == 0UL) { _pairRan_StarterStavesInput <<= 1; _skippedCalls++; return false; }
             _pairRan_StarterStavesInput = (_pairRan_StarterStavesInput << 1) | 1u;
             return true;
         }
@@ -1220,7 +1220,7 @@ namespace MeldaDex
         }
         private static bool GatePairPreVoid_ShieldOpsAnchor()
         {
-            if ((_activeCapabilities & 8UL) == 0UL) { _pairRan_ShieldOpsAnchor <<= 1; _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Shield) == 0UL) { _pairRan_ShieldOpsAnchor <<= 1; _skippedCalls++; return false; }
             _pairRan_ShieldOpsAnchor = (_pairRan_ShieldOpsAnchor << 1) | 1u;
             return true;
         }
@@ -1236,7 +1236,7 @@ namespace MeldaDex
         /// </summary>
         private static bool GatePairPreBool_CrossbowGate(ref bool __result)
         {
-            if ((_activeCapabilities & 2UL) == 0UL)
+            if ((_activeCapabilities & (ulong)BuildCapability.Crossbow) == 0UL)
             {
                 _pairRan_CrossbowGate <<= 1; _skippedCalls++; __result = true; return false;
             }
@@ -1251,7 +1251,7 @@ namespace MeldaDex
         }
         private static bool GatePairPreVoid_BehindTheGuardStart()
         {
-            if ((_activeCapabilities & 17592186044416UL) == 0UL) { _pairRan_BehindTheGuardStart <<= 1; _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasBehindTheGuard) == 0UL) { _pairRan_BehindTheGuardStart <<= 1; _skippedCalls++; return false; }
             _pairRan_BehindTheGuardStart = (_pairRan_BehindTheGuardStart << 1) | 1u;
             return true;
         }
@@ -1278,7 +1278,7 @@ namespace MeldaDex
         }
         private static bool GatePairPreVoid_LightningChainHit()
         {
-            if ((_activeCapabilities & 8589934592UL) == 0UL) { _pairRan_LightningChainHit <<= 1; _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasChainLightning) == 0UL) { _pairRan_LightningChainHit <<= 1; _skippedCalls++; return false; }
             _pairRan_LightningChainHit = (_pairRan_LightningChainHit << 1) | 1u;
             return true;
         }
@@ -1290,7 +1290,7 @@ namespace MeldaDex
         }
         private static bool GatePairPreVoid_SporesSwing()
         {
-            if ((_activeCapabilities & 1099511627776UL) == 0UL) { _pairRan_SporesSwing <<= 1; _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasSpores) == 0UL) { _pairRan_SporesSwing <<= 1; _skippedCalls++; return false; }
             _pairRan_SporesSwing = (_pairRan_SporesSwing << 1) | 1u;
             return true;
         }
@@ -1314,7 +1314,7 @@ namespace MeldaDex
         }
         private static bool GatePairPreVoid_UniqueOpsTaken()
         {
-            if ((_activeCapabilities & 281474976710656UL) == 0UL) { _pairRan_UniqueOpsTaken <<= 1; _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasRecoupOrConversion) == 0UL) { _pairRan_UniqueOpsTaken <<= 1; _skippedCalls++; return false; }
             _pairRan_UniqueOpsTaken = (_pairRan_UniqueOpsTaken << 1) | 1u;
             return true;
         }
@@ -1329,7 +1329,7 @@ namespace MeldaDex
         {
             // A zero AND means the bit is absent from the active mask, grace bits included. While
             // failed open the mask is all ones, so no gate skips.
-            if ((_activeCapabilities & 65536UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.JotunHeir) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_JotunOrTwoHand()
@@ -1340,37 +1340,37 @@ namespace MeldaDex
         }
         private static bool GateVoid_Marksman()
         {
-            if ((_activeCapabilities & 1048576UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Marksman) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_Elementalist()
         {
-            if ((_activeCapabilities & 8388608UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Elementalist) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_ForgeMaster()
         {
-            if ((_activeCapabilities & 524288UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.ForgeMaster) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_BallistaMaster()
         {
-            if ((_activeCapabilities & 67108864UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.BallistaMaster) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_VenomKeeper()
         {
-            if ((_activeCapabilities & 2097152UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.VenomKeeper) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_StormLord()
         {
-            if ((_activeCapabilities & 4194304UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.StormLord) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_MeadReaver()
         {
-            if ((_activeCapabilities & 262144UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.MeadReaver) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         /// <summary>
@@ -1379,64 +1379,64 @@ namespace MeldaDex
         /// </summary>
         private static bool GateBool_MeadReaver(ref bool __result)
         {
-            if ((_activeCapabilities & 262144UL) == 0UL) { _skippedCalls++; __result = true; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.MeadReaver) == 0UL) { _skippedCalls++; __result = true; return false; }
             return true;
         }
         private static bool GateVoid_Gladiator()
         {
-            if ((_activeCapabilities & 16777216UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Gladiator) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_Berserker()
         {
-            if ((_activeCapabilities & 131072UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Berserker) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_Phantom()
         {
-            if ((_activeCapabilities & 33554432UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Phantom) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_LinkWarden()
         {
-            if ((_activeCapabilities & 134217728UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.LinkWarden) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_ThrownOrSpear()
         {
-            if ((_activeCapabilities & 16UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.ThrownOrSpear) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_Staff()
         {
-            if ((_activeCapabilities & 4UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Staff) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateBool_Staff(ref bool __result)
         {
-            if ((_activeCapabilities & 4UL) == 0UL) { _skippedCalls++; __result = true; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Staff) == 0UL) { _skippedCalls++; __result = true; return false; }
             return true;
         }
         private static bool GateBool_LinkStaff(ref bool __result)
         {
             // Tests only the link-staff bit 4096. An equipped link staff also sets the staff bit
             // 4, so the general staff gates pass as well.
-            if ((_activeCapabilities & 4096UL) == 0UL) { _skippedCalls++; __result = true; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.LinkStaff) == 0UL) { _skippedCalls++; __result = true; return false; }
             return true;
         }
         private static bool GateVoid_Shield()
         {
-            if ((_activeCapabilities & 8UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Shield) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateBool_Shield(ref bool __result)
         {
-            if ((_activeCapabilities & 8UL) == 0UL) { _skippedCalls++; __result = true; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Shield) == 0UL) { _skippedCalls++; __result = true; return false; }
             return true;
         }
         private static bool GateVoid_Crossbow()
         {
-            if ((_activeCapabilities & 2UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Crossbow) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_BowOrCrossbow()
@@ -1451,17 +1451,17 @@ namespace MeldaDex
         }
         private static bool GateVoid_Sceptre()
         {
-            if ((_activeCapabilities & 256UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Sceptre) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_Bell()
         {
-            if ((_activeCapabilities & 2048UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Bell) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateBool_Bell(ref bool __result)
         {
-            if ((_activeCapabilities & 2048UL) == 0UL) { _skippedCalls++; __result = true; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Bell) == 0UL) { _skippedCalls++; __result = true; return false; }
             return true;
         }
         private static bool GateVoid_Melee()
@@ -1471,124 +1471,124 @@ namespace MeldaDex
         }
         private static bool GateVoid_CompanionHorn()
         {
-            if ((_activeCapabilities & 8192UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.CompanionHorn) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
 
         // ---- high-bit family gates ----
         private static bool GateVoid_HasShieldThrow()
         {
-            if ((_activeCapabilities & 8796093022208UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasShieldThrow) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateBool_HasShieldThrow(ref bool __result)
         {
-            if ((_activeCapabilities & 8796093022208UL) == 0UL) { _skippedCalls++; __result = true; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasShieldThrow) == 0UL) { _skippedCalls++; __result = true; return false; }
             return true;
         }
         private static bool GateVoid_HasReturningBombs()
         {
-            if ((_activeCapabilities & 35184372088832UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasReturningBombs) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_HasFistDash()
         {
-            if ((_activeCapabilities & 137438953472UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasFistDash) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_FishingRod()
         {
-            if ((_activeCapabilities & 1024UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.FishingRod) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_Pickaxe()
         {
-            if ((_activeCapabilities & 16384UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.Pickaxe) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_HasEnergyShield()
         {
-            if ((_activeCapabilities & 4294967296UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasEnergyShield) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_HasChainLightning()
         {
-            if ((_activeCapabilities & 8589934592UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasChainLightning) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_HasImmobilize()
         {
-            if ((_activeCapabilities & 17179869184UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasImmobilize) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_HasProvoke()
         {
-            if ((_activeCapabilities & 34359738368UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasProvoke) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateBool_HasWaterMelee(ref bool __result)
         {
-            if ((_activeCapabilities & 68719476736UL) == 0UL) { _skippedCalls++; __result = true; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasWaterMelee) == 0UL) { _skippedCalls++; __result = true; return false; }
             return true;
         }
         private static bool GateVoid_HasSoulVessel()
         {
-            if ((_activeCapabilities & 274877906944UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasSoulVessel) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_HasSpores()
         {
-            if ((_activeCapabilities & 1099511627776UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasSpores) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_HasGroundEffects()
         {
-            if ((_activeCapabilities & 2199023255552UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasGroundEffects) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_HasInfusion()
         {
-            if ((_activeCapabilities & 4398046511104UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasInfusion) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_HasMovementAttackOps()
         {
-            if ((_activeCapabilities & 1125899906842624UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasMovementAttackOps) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_HasMedicOrCompanions()
         {
-            if ((_activeCapabilities & 2251799813685248UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasMedicOrCompanions) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateBool_HasMedicOrCompanions(ref bool __result)
         {
-            if ((_activeCapabilities & 2251799813685248UL) == 0UL) { _skippedCalls++; __result = true; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasMedicOrCompanions) == 0UL) { _skippedCalls++; __result = true; return false; }
             return true;
         }
         private static bool GateVoid_HasRecoupOrConversion()
         {
-            if ((_activeCapabilities & 281474976710656UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasRecoupOrConversion) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_HasBossSigilHit()
         {
-            if ((_activeCapabilities & 9007199254740992UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasBossSigilHit) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateBool_HasStaffCurse(ref bool __result)
         {
-            if ((_activeCapabilities & 562949953421312UL) == 0UL) { _skippedCalls++; __result = true; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasStaffCurse) == 0UL) { _skippedCalls++; __result = true; return false; }
             return true;
         }
         private static bool GateVoid_HasGemBoardNodes()
         {
-            if ((_activeCapabilities & 18014398509481984UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasGemBoardNodes) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
         private static bool GateVoid_HasArrowRange()
         {
-            if ((_activeCapabilities & 4503599627370496UL) == 0UL) { _skippedCalls++; return false; }
+            if ((_activeCapabilities & (ulong)BuildCapability.HasArrowRange) == 0UL) { _skippedCalls++; return false; }
             return true;
         }
     }
