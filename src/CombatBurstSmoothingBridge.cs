@@ -180,8 +180,8 @@ namespace MeldaDex
                 // The finalizer restores disabled entries even if Create throws, so suppression
                 // never leaves an EffectList permanently altered.
                 harmony.Patch(createMethod,
-                    prefix: new HarmonyMethod(typeof(CombatBurstSmoothingBridge), nameof(EffectListCreatePrefix)) { priority = 500 },
-                    finalizer: new HarmonyMethod(typeof(CombatBurstSmoothingBridge), nameof(EffectListCreateFinalizer)) { priority = 500 });
+                    prefix: new HarmonyMethod(typeof(CombatBurstSmoothingBridge), nameof(EffectListCreatePrefix)) { priority = Priority.HigherThanNormal },
+                    finalizer: new HarmonyMethod(typeof(CombatBurstSmoothingBridge), nameof(EffectListCreateFinalizer)) { priority = Priority.HigherThanNormal });
 
                 if (Plugin.Log != null)
                 {
@@ -276,7 +276,7 @@ namespace MeldaDex
                 return ClassRejected;
             }
 
-            bool hasZSyncTransform = false;
+            bool hasTransientNetComponent = false;
             for (int i = 0; i < components.Length; i++)
             {
                 Component c = components[i];
@@ -302,12 +302,12 @@ namespace MeldaDex
                         blockingTypeName = "ZNetView(persistent)";
                         return ClassRejected;
                     }
-                    hasZSyncTransform = true;
+                    hasTransientNetComponent = true;
                     continue;
                 }
                 if (t == typeof(ZSyncTransform))
                 {
-                    hasZSyncTransform = true;
+                    hasTransientNetComponent = true;
                     continue;
                 }
                 if (IsPassiveWiresAcousticsFilter(t))
@@ -320,7 +320,7 @@ namespace MeldaDex
 
             // Any networked part limits eligibility to solo sessions. A prefab with none is
             // eligible everywhere.
-            return hasZSyncTransform ? ClassSoloTransientNetView : ClassPureNoNetView;
+            return hasTransientNetComponent ? ClassSoloTransientNetView : ClassPureNoNetView;
         }
 
         private static bool IsClassEligibleNow(byte cls, bool allowSoloTransient)

@@ -84,16 +84,16 @@ namespace MeldaDex
                 // no entry outlives the burst.
                 harmony.Patch(burstInfo,
                     prefix: new HarmonyMethod(typeof(CombatHotPathOptimizationBridge), nameof(FireBurstPrefix)) { priority = 850 },
-                    finalizer: new HarmonyMethod(typeof(CombatHotPathOptimizationBridge), nameof(FireBurstFinalizer)) { priority = 0 });
+                    finalizer: new HarmonyMethod(typeof(CombatHotPathOptimizationBridge), nameof(FireBurstFinalizer)) { priority = Priority.Last });
 
                 harmony.Patch(forInfo,
                     prefix: new HarmonyMethod(typeof(CombatHotPathOptimizationBridge), nameof(WeaponAffixesForPrefix)) { priority = 850 },
-                    postfix: new HarmonyMethod(typeof(CombatHotPathOptimizationBridge), nameof(WeaponAffixesForPostfix)) { priority = 0 });
+                    postfix: new HarmonyMethod(typeof(CombatHotPathOptimizationBridge), nameof(WeaponAffixesForPostfix)) { priority = Priority.Last });
 
                 if (Plugin.Log != null)
                 {
                     bool enabled = Plugin.ConfigEnableMultiShotBurstCache == null || Plugin.ConfigEnableMultiShotBurstCache.Value;
-                    Plugin.Log.LogInfo($"[CombatBurstCache] Single-burst scoped WeaponAffixes.For cache initialized (enabled={enabled}, slots={CacheCapacity}, hitTagKeyed={!(_getHitContextTag == null)}).");
+                    Plugin.Log.LogInfo($"[CombatBurstCache] Single-burst scoped WeaponAffixes.For cache initialized (enabled={enabled}, slots={CacheCapacity}, hitTagKeyed={_getHitContextTag != null}).");
                 }
             }
             catch (Exception ex)

@@ -387,9 +387,9 @@ namespace MeldaDex
                     }
 
                     var getPatcher = patchManagerType.GetMethod("GetMethodPatcher", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-                    var iLHookExtType = harmonyAsm.GetType("HarmonyLib.Internal.Util.ILHookExtensions", false);
-                    var getCurrentTarget = iLHookExtType != null
-                        ? iLHookExtType.GetMethod("GetCurrentTarget", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+                    var ilHookExtType = harmonyAsm.GetType("HarmonyLib.Internal.Util.ILHookExtensions", false);
+                    var getCurrentTarget = ilHookExtType != null
+                        ? ilHookExtType.GetMethod("GetCurrentTarget", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                         : null;
                     if (getPatcher != null && getCurrentTarget != null)
                     {
@@ -619,7 +619,7 @@ namespace MeldaDex
                     return;
                 }
 
-                module = ((MemberInfo)method).Module;
+                module = method.Module;
                 if (module == null)
                 {
                     return;
