@@ -75,7 +75,7 @@ namespace MeldaDex
         /// no refresh and never treats PlaceRoom as eligible.
         /// </summary>
         private static bool _dungeonIlVerified = false;
-        private static bool _gpuGrassPaintCaseAVerified = false;
+        private static bool _gpuGrassForgetSyncVerified = false;
         /// <summary>
         /// True when GpuGrass has no build prefix or its prefix returns void; grass-ground
         /// cooperation is hooked only in that case or when GpuGrass is absent.
@@ -237,7 +237,7 @@ namespace MeldaDex
                         // The log suffix says whether the Forget-only check passed or
                         // TerrainModifierBatch was left out; it is empty when GpuGrass was not
                         // found.
-                        string gpuNote = _gpuGrassFound ? (_gpuGrassPaintCaseAVerified ? " (GpuGrass Forget sync verified)" : " (TerrainModifierBatch conservative)") : "";
+                        string gpuNote = _gpuGrassFound ? (_gpuGrassForgetSyncVerified ? " (GpuGrass Forget sync verified)" : " (TerrainModifierBatch conservative)") : "";
                         Plugin.Log.LogInfo("[AvxCooperation] Enabled terrain cooperation (" + string.Join(", ", terrainRefreshed.ToArray()) + ") via " + entryMode + gpuNote + ".");
                     }
                 }
@@ -445,7 +445,7 @@ namespace MeldaDex
         /// </summary>
         private static void VerifyGpuGrassPaintMaskSync()
         {
-            _gpuGrassPaintCaseAVerified = false;
+            _gpuGrassForgetSyncVerified = false;
             _terrainModifierBatchAllowed = true;
 
             Type gpuType = FindTypeInLoadedAssemblies(OwnerGpuGrass);
@@ -465,12 +465,12 @@ namespace MeldaDex
             // _terrainModifierBatchAllowed.
             if (CallsOnlyTargetMethod(postPaint, forgetMethod) && CallsOnlyTargetMethod(postRegen, forgetMethod))
             {
-                _gpuGrassPaintCaseAVerified = true;
+                _gpuGrassForgetSyncVerified = true;
                 _terrainModifierBatchAllowed = true;
             }
             else
             {
-                _gpuGrassPaintCaseAVerified = false;
+                _gpuGrassForgetSyncVerified = false;
                 _terrainModifierBatchAllowed = false;
             }
         }
@@ -542,7 +542,7 @@ namespace MeldaDex
                 if (baseline == null || baseline.Count < 10) return false;
 
                 int mainBodyStart = -1;
-                int initLocals = 0;
+                int initRunCount = 0;
                 // The bound keeps i + 4 inside the list, and mainBodyStart records the index of
                 // the stloc.0; with the run at indices 3 to 7 it becomes 7, and every component
                 // call must then sit at index 8 or later.
@@ -550,11 +550,11 @@ namespace MeldaDex
                 {
                     if (baseline[i].opcode == OpCodes.Ldarg_1 && baseline[i + 1].opcode == OpCodes.Ldflda && baseline[i + 2].opcode == OpCodes.Call && baseline[i + 3].opcode == OpCodes.Callvirt && baseline[i + 4].opcode == OpCodes.Stloc_0)
                     {
-                        initLocals++;
+                        initRunCount++;
                         mainBodyStart = i + 4;
                     }
                 }
-                if (initLocals != 1) return false;
+                if (initRunCount != 1) return false;
 
                 int compCount = 0;
                 for (int i = 0; i < baseline.Count; i++)
@@ -640,10 +640,10 @@ namespace MeldaDex
             MethodInfo finalizer = typeof(AvxScopedCooperationBridge).GetMethod(finalizerName, BindingFlags.Static | BindingFlags.NonPublic);
             if (prefix == null || finalizer == null) return false;
 
-            // The prefix runs at priority 800, ahead of default-priority prefixes, and the
+            // The prefix runs at Priority.First, ahead of default-priority prefixes, and the
             // finalizer runs last. This sets the scope before other callbacks see the call and
             // restores it after them, even when the refresh throws.
-            harmony.Patch(refreshMethod, prefix: new HarmonyMethod(prefix) { priority = 800 }, finalizer: new HarmonyMethod(finalizer) { priority = HarmonyLib.Priority.Last });
+            harmony.Patch(refreshMethod, prefix: new HarmonyMethod(prefix) { priority = HarmonyLib.Priority.First }, finalizer: new HarmonyMethod(finalizer) { priority = HarmonyLib.Priority.Last });
             return true;
         }
 

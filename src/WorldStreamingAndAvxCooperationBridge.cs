@@ -14,7 +14,7 @@ namespace MeldaDex
     /// </summary>
     public static class WorldStreamingBudget
     {
-        private static readonly System.Reflection.FieldInfo _tempCurrentObjects2Field =
+        private static readonly FieldInfo _tempCurrentObjects2Field =
             AccessTools.Field(typeof(ZNetScene), "m_tempCurrentObjects2");
         /// <summary>
         /// The compiled getter may be null; the reflection field below is the fallback.
@@ -223,15 +223,15 @@ namespace MeldaDex
             else if (pressureMs <= tightMs)
             {
                 // The floor on the band width only guards against dividing by zero.
-                float ratio = Mathf.Max(0.01f, tightMs - comfyMs);
-                float blend = (tightMs - pressureMs) / ratio;
+                float bandWidth = Mathf.Max(0.01f, tightMs - comfyMs);
+                float blend = (tightMs - pressureMs) / bandWidth;
                 calculatedBudget = Mathf.RoundToInt(Mathf.Lerp(normalCap, highHeadroomCap, blend));
                 scalingMultiplier = Mathf.Lerp(1.8f, 3.5f, blend);
             }
             else if (pressureMs <= heavyMs)
             {
-                float ratio = Mathf.Max(0.01f, heavyMs - tightMs);
-                float blend = (heavyMs - pressureMs) / ratio;
+                float bandWidth = Mathf.Max(0.01f, heavyMs - tightMs);
+                float blend = (heavyMs - pressureMs) / bandWidth;
                 calculatedBudget = Mathf.RoundToInt(Mathf.Lerp(heavyLoadCap, normalCap, blend));
                 scalingMultiplier = Mathf.Lerp(1.0f, 1.8f, blend);
             }
@@ -374,8 +374,7 @@ namespace MeldaDex
             }
 
             // Never more than the queue holds and never below 1, even for an empty queue.
-            int safeBudget = Mathf.Max(1, Mathf.Min(queueCount, calculatedBudget));
-            return safeBudget;
+            return Mathf.Max(1, Mathf.Min(queueCount, calculatedBudget));
         }
     }
 
