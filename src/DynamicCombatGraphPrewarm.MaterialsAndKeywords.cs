@@ -392,8 +392,8 @@ namespace MeldaDex
       }
       try
       {
-        LocalKeyword desc = space.FindKeyword(kw);
-        if (desc.isValid && !desc.isDynamic)
+        LocalKeyword localKeyword = space.FindKeyword(kw);
+        if (localKeyword.isValid && !localKeyword.isDynamic)
         {
           targetList.Add(kw);
           return true;

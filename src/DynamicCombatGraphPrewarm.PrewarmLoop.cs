@@ -48,7 +48,7 @@ namespace MeldaDex
                         // not count as a work unit.
                         bool playerFxWalked = !pass.WalkPlayerCombatEffects;
 
-                        // Phase A — player combat effects, equipped items and prefab roots
+                        // Player combat effects, equipped items and prefab roots
                         while (!playerFxWalked || itemIdx < itemCount || prefabIdx < prefabCount)
                         {
                             // Each exit destroys the pass's temp materials and clears scratch
@@ -252,7 +252,7 @@ namespace MeldaDex
                                             }
 
                                             long glyphStart = Stopwatch.GetTimestamp();
-                                            bool bigSliceAdded = false;
+                                            bool budgetHit = false;
 
                                             // Step 1: Primary font's fallbackFontAssetTable
                                             if (!primaryTableDone)
@@ -260,20 +260,20 @@ namespace MeldaDex
                                                 List<TMP_FontAsset> table = null;
                                                 try { table = primaryFont.fallbackFontAssetTable; }
                                                 catch { }
-                                                // When TryAddFallbackList reports bigSliceAdded,
+                                                // When TryAddFallbackList reports budgetHit,
                                                 // this step stays pending and runs again next frame
                                                 // with the characters still missing. Step 2 is
                                                 // skipped for the rest of this frame.
                                                 missingChars = TryAddFallbackList(table, missingChars, triedFallbackIds, pass,
-                                                    glyphStart, out bigSliceAdded);
-                                                // Marked done only when no large slice was added,
+                                                    glyphStart, out budgetHit);
+                                                // Marked done only when the budget was not hit,
                                                 // meaning the whole table was tried.
-                                                if (!bigSliceAdded)
+                                                if (!budgetHit)
                                                     primaryTableDone = true;
                                             }
 
                                             // Step 2: TMP_Settings.fallbackFontAssets
-                                            if (!bigSliceAdded && !tmpGlobalDone && !string.IsNullOrEmpty(missingChars))
+                                            if (!budgetHit && !tmpGlobalDone && !string.IsNullOrEmpty(missingChars))
                                             {
                                                 List<TMP_FontAsset> tmpGlobal = null;
                                                 try
@@ -286,8 +286,8 @@ namespace MeldaDex
                                                 }
                                                 catch { }
                                                 missingChars = TryAddFallbackList(tmpGlobal, missingChars, triedFallbackIds, pass,
-                                                    glyphStart, out bigSliceAdded);
-                                                if (!bigSliceAdded)
+                                                    glyphStart, out budgetHit);
+                                                if (!budgetHit)
                                                     tmpGlobalDone = true;
                                             }
 
@@ -335,7 +335,7 @@ namespace MeldaDex
                             }
                         }
 
-                        // Phase A2 — extra quiet-frame audio after the graph walk is done.
+                        // Extra quiet-frame audio after the graph walk is done.
                         if (pass.Kind == PassKind.DynamicCombatGraph)
                         {
                             if (ExtraQuietAudioStep != null)
@@ -373,7 +373,7 @@ namespace MeldaDex
                                 }
                             }
 
-                            // Phase A3 — loot table material prewarm through the optional callback.
+                            // Loot table material prewarm through the optional callback.
                             if (ExtraLootTablePrewarm != null)
                             {
                                 while (true)
@@ -411,7 +411,7 @@ namespace MeldaDex
                                 }
                             }
 
-                            // Phase A4 — altar SoftReference material prewarm.
+                            // Altar SoftReference material prewarm.
                             // Bounded: at most eight refs, each IsValid+LoadAsync once.
                             if (IsAltarSoftRefPrewarmActive() && AltarSoftRefProvider != null)
                             {
@@ -544,7 +544,7 @@ namespace MeldaDex
                                 }
                             }
 
-                            // Phase A5 — bounded small AudioClip.LoadAudioData() sweep.
+                            // Bounded small AudioClip.LoadAudioData() sweep.
                             // Count cap, per-clip size/length caps and an estimated session RAM gate.
                             int smallAudioMax = GetClampedMaxSmallAudioClips();
                             // The sweep is skipped when the clamped count is zero or the session
@@ -636,8 +636,8 @@ namespace MeldaDex
                                     break; // one collection pass only
                                 }
 
-                                int sil = 0;
-                                while (sil < smallClips.Count)
+                                int smallClipIdx = 0;
+                                while (smallClipIdx < smallClips.Count)
                                 {
                                     if (_sessionGeneration != myGen || ZNetScene.instance == null)
                                     {
@@ -655,13 +655,13 @@ namespace MeldaDex
                                     int loadedHere = 0;
                                     // At most four clips per slice. Failed or throwing loads still
                                     // count toward the four, but null clips do not.
-                                    while (sil < smallClips.Count && loadedHere < 4)
+                                    while (smallClipIdx < smallClips.Count && loadedHere < 4)
                                     {
-                                        AudioClip clip = smallClips[sil];
-                                        long bytes = smallClipBytes[sil];
+                                        AudioClip clip = smallClips[smallClipIdx];
+                                        long bytes = smallClipBytes[smallClipIdx];
                                         // The index advances before the null check, so null
                                         // entries are consumed too.
-                                        sil++;
+                                        smallClipIdx++;
                                         if (clip == null) continue;
                                         try
                                         {
@@ -691,7 +691,7 @@ namespace MeldaDex
                             }
                         }
 
-                        // Phase B — temp variant material registration + progressive warm + cleanup.
+                        // Temp variant material registration + progressive warm + cleanup.
                         bool sceneVariantActive = IsSceneShaderVariantWarmupActive();
                         bool sceneGlobalKeywordsOk = false;
 
@@ -729,7 +729,7 @@ namespace MeldaDex
                         int pendingCount = pass.PendingMaterials != null ? pass.PendingMaterials.Count : 0;
                         int biomeCount = biomeSamples != null ? biomeSamples.Count : 0;
                         int maxVariantsShader = GetClampedMaxSessionShaderVariants();
-                        if ((sceneVariantActive && (pendingCount > 0 || biomeCount > 0)))
+                        if (sceneVariantActive && (pendingCount > 0 || biomeCount > 0))
                         {
                             // Only one collection is held in _activeVariantCollection, so any
                             // earlier one is released before a new one is made.
@@ -744,11 +744,11 @@ namespace MeldaDex
 
                             if (svc != null)
                             {
-                                int walkIdx = 0;
+                                int pendingIdx = 0;
                                 int biomeIdx = 0;
                                 // Pending materials are registered before biome samples, and both
                                 // share one per-slice cap.
-                                while (walkIdx < pendingCount || biomeIdx < biomeCount)
+                                while (pendingIdx < pendingCount || biomeIdx < biomeCount)
                                 {
                                     if (_sessionGeneration != myGen || ZNetScene.instance == null)
                                     {
@@ -768,22 +768,22 @@ namespace MeldaDex
                                     int regCount = 0;
                                     // The budget is checked after each material, so at least one
                                     // pending material is registered per slice.
-                                    while (walkIdx < pendingCount)
+                                    while (pendingIdx < pendingCount)
                                     {
                                         RegisterMaterialVariants(
-                                            pass.PendingMaterials[walkIdx++],
+                                            pass.PendingMaterials[pendingIdx++],
                                             svc, maxVariantsShader, pass, true);
                                         regCount++;
-                                        double rEl = (Stopwatch.GetTimestamp() - regStart) * 1000.0 / Stopwatch.Frequency;
-                                        if (rEl >= MaxWalkSliceMs) break;
+                                        double regElapsed = (Stopwatch.GetTimestamp() - regStart) * 1000.0 / Stopwatch.Frequency;
+                                        if (regElapsed >= MaxWalkSliceMs) break;
                                         if (regCount >= VariantMaterialsPerRegSlice) break;
                                     }
                                     // Biome samples fill only the room left under
                                     // VariantMaterialsPerRegSlice.
                                     while (biomeIdx < biomeCount && regCount < VariantMaterialsPerRegSlice)
                                     {
-                                        double rEl = (Stopwatch.GetTimestamp() - regStart) * 1000.0 / Stopwatch.Frequency;
-                                        if (regCount > 0 && rEl >= MaxWalkSliceMs) break;
+                                        double regElapsed = (Stopwatch.GetTimestamp() - regStart) * 1000.0 / Stopwatch.Frequency;
+                                        if (regCount > 0 && regElapsed >= MaxWalkSliceMs) break;
                                         RegisterMaterialVariants(
                                             biomeSamples[biomeIdx++],
                                             svc, maxVariantsShader, pass, false);
@@ -799,12 +799,12 @@ namespace MeldaDex
 
                                 if (svc.variantCount > 0)
                                 {
-                                    int progLoadPb = GetClampedLiveMaterialsPerFrame();
+                                    int liveMaterialsPerFrame = GetClampedLiveMaterialsPerFrame();
                                     // The graph pass always starts at three variants per slice.
                                     // Other passes use the live-materials setting clamped to 2..4,
                                     // so a setting of 6 gives 4 and a setting of 1 gives 2.
                                     int warmPerSlice = pass.Kind == PassKind.DynamicCombatGraph
-                                        ? 3 : Mathf.Clamp(progLoadPb, 2, 4);
+                                        ? 3 : Mathf.Clamp(liveMaterialsPerFrame, 2, 4);
                                     int stallSlices = 0;
                                     // Warmup stops as soon as _activeVariantCollection no longer
                                     // refers to this collection.
@@ -1023,27 +1023,27 @@ namespace MeldaDex
 
                                     long regStart = Stopwatch.GetTimestamp();
                                     int regCount = 0;
-                                    int newVariantsUsed = 0;
+                                    int findLookupsUsed = 0;
                                     while (qIdx < _manifestReplayQueue.Count && !capHit)
                                     {
                                         ManifestEntry entry = _manifestReplayQueue[qIdx];
-                                        // Once newVariantsUsed reaches four in this slice, an
+                                        // Once findLookupsUsed reaches four in this slice, an
                                         // entry whose shader is not yet in _shaderFindCache is
                                         // left at qIdx and retried on the next slice. Cached
                                         // shaders still go through.
                                         if (entry != null && !string.IsNullOrEmpty(entry.ShaderName)
                                             && !_shaderFindCache.ContainsKey(entry.ShaderName)
-                                            && newVariantsUsed >= 4)
+                                            && findLookupsUsed >= 4)
                                             break;
                                         qIdx++;
                                         regCount++;
                                         // A cap hit ends both loops. Remaining queue entries are
                                         // not replayed in this pass.
                                         TryRegisterManifestEntry(entry, mSvc, maxVariantsShader, pass,
-                                            ref newVariantsUsed, out capHit);
-                                        double rEl = (Stopwatch.GetTimestamp() - regStart) * 1000.0 / Stopwatch.Frequency;
+                                            ref findLookupsUsed, out capHit);
+                                        double regElapsed = (Stopwatch.GetTimestamp() - regStart) * 1000.0 / Stopwatch.Frequency;
                                         if (regCount >= VariantMaterialsPerRegSlice) break;
-                                        if (rEl >= MaxWalkSliceMs) break;
+                                        if (regElapsed >= MaxWalkSliceMs) break;
                                     }
                                     double regTotal = (Stopwatch.GetTimestamp() - regStart) * 1000.0 / Stopwatch.Frequency;
                                     pass.ShaderMs += regTotal;

@@ -7,7 +7,6 @@ using System.Text;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using MeldaDex;
 using SoftReferenceableAssets;
 using TMPro;
 using UnityEngine;
@@ -109,7 +108,7 @@ namespace MeldaDex
         /// One cached instance is reused for every idle wait, so waiting does not allocate each
         /// time.
         /// </summary>
-        private static readonly WaitForSeconds _idleWait = new WaitForSeconds(0.25f);
+        private static readonly WaitForSeconds _idleWait = new WaitForSeconds(IdlePollSeconds);
 
         private static void EmitPassSummary(WorkPass pass)
         {

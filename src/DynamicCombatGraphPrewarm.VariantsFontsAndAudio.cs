@@ -105,14 +105,14 @@ namespace MeldaDex
 
                     // These defaults apply if QualitySettings cannot be read: shadows are assumed
                     // on and SHADOWS_SHADOWMASK is not added.
-                    bool arePerVertexShadowsEnabled = true;
-                    bool isMixedLightingModeSubtractive = false;
+                    bool areShadowsEnabled = true;
+                    bool isShadowmaskMode = false;
                     try
                     {
-                        arePerVertexShadowsEnabled = QualitySettings.shadows != ShadowQuality.Disable;
+                        areShadowsEnabled = QualitySettings.shadows != ShadowQuality.Disable;
                         // This is true only when shadowmaskMode is Shadowmask, and it decides
                         // whether SHADOWS_SHADOWMASK joins the candidate sets.
-                        isMixedLightingModeSubtractive = QualitySettings.shadowmaskMode == ShadowmaskMode.Shadowmask;
+                        isShadowmaskMode = QualitySettings.shadowmaskMode == ShadowmaskMode.Shadowmask;
                     }
                     catch
                     {
@@ -135,9 +135,9 @@ namespace MeldaDex
                     _scratchBirpNoFogKeywords.Clear();
                     for (int i = 0; i < _scratchBirpDirOnlyKeywords.Count; i++)
                         _scratchBirpNoFogKeywords.Add(_scratchBirpDirOnlyKeywords[i]);
-                    if (arePerVertexShadowsEnabled)
+                    if (areShadowsEnabled)
                         TryAddBuiltInKeyword(space, "SHADOWS_SCREEN", _scratchBirpNoFogKeywords);
-                    if (isMixedLightingModeSubtractive)
+                    if (isShadowmaskMode)
                         TryAddBuiltInKeyword(space, "SHADOWS_SHADOWMASK", _scratchBirpNoFogKeywords);
                     if (_scratchBirpNoFogKeywords.Count > 1)
                         _scratchBirpNoFogKeywords.Sort(StringComparer.Ordinal);
@@ -282,18 +282,18 @@ namespace MeldaDex
                     // The pass first tries mat keywords plus overridable globals. It then tries
                     // mat keywords alone, only if globals were actually added. Last comes the
                     // empty set, only if the material had keywords.
-                    bool defRegistered = TryRegisterVariant(svc, sh,
+                    bool normalRegistered = TryRegisterVariant(svc, sh,
                         PassType.Normal, combinedSortedArr, variantCap, pass, out hitCap);
-                    if (!defRegistered && !hitCap)
+                    if (!normalRegistered && !hitCap)
                     {
                         if (hasExtraGlobals)
-                            defRegistered = TryRegisterVariant(svc, sh,
+                            normalRegistered = TryRegisterVariant(svc, sh,
                                 PassType.Normal, matSortedArr, variantCap, pass, out hitCap);
                     }
-                    if (!defRegistered && !hitCap && matSortedArr.Length > 0)
-                        defRegistered = TryRegisterVariant(svc, sh,
+                    if (!normalRegistered && !hitCap && matSortedArr.Length > 0)
+                        normalRegistered = TryRegisterVariant(svc, sh,
                             PassType.Normal, EmptyKeywords, variantCap, pass, out hitCap);
-                    if (defRegistered) passRegistered = true;
+                    if (normalRegistered) passRegistered = true;
                 }
 
                 // --- Forward Add (PassType.ForwardAdd) — independent of passRegistered ---
@@ -309,16 +309,16 @@ namespace MeldaDex
                             _scratchPassKeywords.Add(_scratchMatKeywords[i]);
                         if (!ListContainsOrdinal(_scratchPassKeywords, "POINT"))
                             _scratchPassKeywords.Add("POINT");
-                        bool fpRegistered = TryRegisterVariant(svc, sh,
+                        bool forwardAddRegistered = TryRegisterVariant(svc, sh,
                             PassType.ForwardAdd,
                             ToSortedKeywordArray(_scratchPassKeywords),
                             variantCap, pass, out hitCap);
                         // The bare keyword is retried only when the material had keywords;
                         // otherwise the first attempt was already just POINT.
-                        if (!fpRegistered && !hitCap && _scratchMatKeywords.Count > 0)
-                            fpRegistered = TryRegisterVariant(svc, sh,
+                        if (!forwardAddRegistered && !hitCap && _scratchMatKeywords.Count > 0)
+                            forwardAddRegistered = TryRegisterVariant(svc, sh,
                                 PassType.ForwardAdd, new[] { "POINT" }, variantCap, pass, out hitCap);
-                        if (fpRegistered) passRegistered = true;
+                        if (forwardAddRegistered) passRegistered = true;
                     }
 
                     LocalKeyword dirKw = space.FindKeyword("DIRECTIONAL");
@@ -329,14 +329,14 @@ namespace MeldaDex
                             _scratchPassKeywords.Add(_scratchMatKeywords[i]);
                         if (!ListContainsOrdinal(_scratchPassKeywords, "DIRECTIONAL"))
                             _scratchPassKeywords.Add("DIRECTIONAL");
-                        bool fpRegistered = TryRegisterVariant(svc, sh,
+                        bool forwardAddRegistered = TryRegisterVariant(svc, sh,
                             PassType.ForwardAdd,
                             ToSortedKeywordArray(_scratchPassKeywords),
                             variantCap, pass, out hitCap);
-                        if (!fpRegistered && !hitCap && _scratchMatKeywords.Count > 0)
-                            fpRegistered = TryRegisterVariant(svc, sh,
+                        if (!forwardAddRegistered && !hitCap && _scratchMatKeywords.Count > 0)
+                            forwardAddRegistered = TryRegisterVariant(svc, sh,
                                 PassType.ForwardAdd, new[] { "DIRECTIONAL" }, variantCap, pass, out hitCap);
-                        if (fpRegistered) passRegistered = true;
+                        if (forwardAddRegistered) passRegistered = true;
                     }
                 }
 

@@ -110,7 +110,7 @@ namespace MeldaDex
                 // write never leaves a half-written manifest at the real path.
                 string tmpPath = path + ".tmp";
                 // UTF-8 without a BOM, so the header is the exact first bytes of the file.
-                File.WriteAllText(tmpPath, sb.ToString(), new System.Text.UTF8Encoding(false));
+                File.WriteAllText(tmpPath, sb.ToString(), new UTF8Encoding(false));
                 if (File.Exists(path))
                 {
                     try
@@ -243,9 +243,9 @@ namespace MeldaDex
             // they stay unmarked for CollectPlayerLoadoutRoots to pick up.
             if (!_walkedItemKeys.Add(key)) { return; }
 
-            DynamicCombatGraphPrewarm.WorkPass pass = new DynamicCombatGraphPrewarm.WorkPass
+            WorkPass pass = new WorkPass
             {
-                Kind = DynamicCombatGraphPrewarm.PassKind.Equip,
+                Kind = PassKind.Equip,
                 Label = key,
                 LoadoutCount = 1,
                 ItemRoots = new List<ItemDrop.ItemData>(1) { item },
@@ -688,7 +688,7 @@ namespace MeldaDex
             }
             catch { }
 
-            long ns0 = Stopwatch.GetTimestamp();
+            long audioStartTicks = Stopwatch.GetTimestamp();
             try
             {
                 _scratchZsfx.Clear();
@@ -718,7 +718,7 @@ namespace MeldaDex
             }
             catch { }
             // Audio time is added even when the audio block threw part way through.
-            pass.AudioMs += (Stopwatch.GetTimestamp() - ns0) * 1000.0 / Stopwatch.Frequency;
+            pass.AudioMs += (Stopwatch.GetTimestamp() - audioStartTicks) * 1000.0 / Stopwatch.Frequency;
 
             // At the cap only renderers and audio are gathered; no component is followed.
             if (depth >= 4) { return; }
@@ -740,11 +740,11 @@ namespace MeldaDex
 
                 for (int i = 0; i < idropsAtDepth.Count; i++)
                 {
-                    ItemDrop id = idropsAtDepth[i];
-                    if (id == null || id.m_itemData == null) { continue; }
+                    ItemDrop itemDrop = idropsAtDepth[i];
+                    if (itemDrop == null || itemDrop.m_itemData == null) { continue; }
                     // Item data is walked at the prefab's own depth; WalkItemData adds the hop
                     // itself for attacks and effects.
-                    WalkItemData(id.m_itemData, depth, pass);
+                    WalkItemData(itemDrop.m_itemData, depth, pass);
                 }
 
                 idropsAtDepth.Clear();
@@ -1018,7 +1018,7 @@ namespace MeldaDex
 
         // MATERIAL QUEUEING WITH SESSION-WIDE DEDUP
 
-        private static void EnqueueMaterial(UnityEngine.Material mat, WorkPass pass)
+        private static void EnqueueMaterial(Material mat, WorkPass pass)
         {
             if (mat == null) { return; }
 
@@ -1030,8 +1030,8 @@ namespace MeldaDex
 
             // The cap is session-wide. Once the warmed set holds this many ids, no pass enqueues
             // any further material.
-            int sliceCap = GetClampedMaxSessionMaterials();
-            if (_warmedMaterialIds.Count >= sliceCap) { return; }
+            int sessionCap = GetClampedMaxSessionMaterials();
+            if (_warmedMaterialIds.Count >= sessionCap) { return; }
 
             int matIid = mat.GetInstanceID();
             // Each material is enqueued at most once per session, into whichever pass reaches it
@@ -1042,7 +1042,7 @@ namespace MeldaDex
                 // Materials listed as temporary for this pass are warmed but not kept in
                 // _sessionKnownMaterials, which is bounded by the same cap.
                 bool tempSrc = (pass.TempMaterialIds != null) && pass.TempMaterialIds.Contains(matIid);
-                if (!tempSrc && _sessionKnownMaterials.Count < sliceCap)
+                if (!tempSrc && _sessionKnownMaterials.Count < sessionCap)
                 {
                     _sessionKnownMaterials.Add(mat);
                 }
