@@ -173,7 +173,7 @@ namespace MeldaDex
                                 "Show", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                             if (showMethod != null)
                             {
-                                harmony.Patch(showMethod, postfix: new HarmonyMethod(uiPostfix) { priority = 0 });
+                                harmony.Patch(showMethod, postfix: new HarmonyMethod(uiPostfix) { priority = Priority.Last });
                                 _uiPatchedCount++;
                             }
                         }
@@ -186,7 +186,7 @@ namespace MeldaDex
                                 "OpenNow", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
                             if (openNowMethod != null)
                             {
-                                harmony.Patch(openNowMethod, postfix: new HarmonyMethod(uiPostfix) { priority = 0 });
+                                harmony.Patch(openNowMethod, postfix: new HarmonyMethod(uiPostfix) { priority = Priority.Last });
                                 _uiPatchedCount++;
                             }
                         }
@@ -339,8 +339,8 @@ namespace MeldaDex
             // ended. unscaledDeltaTime measures that same frame, which is why the log prints
             // _accumFrame rather than the current frame count.
             if (_hasPrevFrame &&
-                (UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null &&
-                (UnityEngine.Object)Player.m_localPlayer != (UnityEngine.Object)null)
+                ZNetScene.instance != null &&
+                Player.m_localPlayer != null)
             {
                 float frameDeltaMs = Time.unscaledDeltaTime * 1000f;
                 float threshold = GetThresholdMs();
@@ -407,12 +407,12 @@ namespace MeldaDex
                         else
                         {
                             _lastHitchLogUnscaledTime = now;
-                            // The value is in milliseconds despite its name. It is -1 when no
-                            // event has been recorded since the last reset.
-                            long sinceLastEventTicks = _lastEventTicks > 0
+                            // The value is in milliseconds. It is -1 when no event has been
+                            // recorded since the last reset.
+                            long sinceLastEventMs = _lastEventTicks > 0
                                 ? (Stopwatch.GetTimestamp() - _lastEventTicks) * 1000L / Stopwatch.Frequency
                                 : -1L;
-                            if (sinceLastEventTicks < 0 && _lastEventTicks > 0) sinceLastEventTicks = 0;
+                            if (sinceLastEventMs < 0 && _lastEventTicks > 0) sinceLastEventMs = 0;
 
                             Heightmap.Biome biome = Heightmap.Biome.None;
                             try { biome = Player.m_localPlayer.GetCurrentBiome(); } catch { }
@@ -425,7 +425,7 @@ namespace MeldaDex
                                     $"focused={(isFocusedNow ? "true" : "false")} " +
                                     $"focusReturn={(focusReturnGraceActive ? "true" : "false")} " +
                                     $"biome={biome} | " +
-                                    $"lastEvent={_lastEventTag}@{sinceLastEventTicks}ms | " +
+                                    $"lastEvent={_lastEventTag}@{sinceLastEventMs}ms | " +
                                     $"combatCSharp={trackedMs:F1}ms " +
                                     $"nativeOrOther={nativeMs:F1}ms");
                             }
@@ -513,8 +513,8 @@ namespace MeldaDex
             __state = EnterBucket(BucketAttackStart);
             if (__state)
             {
-                Player lp = Player.m_localPlayer;
-                if (lp != null && object.ReferenceEquals(__0, lp))
+                Player localPlayer = Player.m_localPlayer;
+                if (localPlayer != null && object.ReferenceEquals(__0, localPlayer))
                 {
                     _lastWeapon = ExtractWeaponName(__5);
                     MarkCombatActivity();

@@ -74,7 +74,7 @@ namespace MeldaDex
         public static ConfigEntry<bool> ConfigAllowUntestedVersions;
         public static ConfigEntry<int> ConfigSchemaVersion;
 
-        // G1: Post-Spawn Cache Prewarm
+        // Post-Spawn Cache Prewarm
         public static ConfigEntry<bool> ConfigEnableBackgroundCodeWarmup;
         public static ConfigEntry<bool> ConfigEnableCoreCalvatoPrewarm;
         public static ConfigEntry<bool> ConfigEnableDynamicCombatPrewarm;
@@ -85,7 +85,7 @@ namespace MeldaDex
         public static ConfigEntry<int> ConfigMaxCachedShaderVariants;
         public static ConfigEntry<bool> ConfigEnableWeatherLightingResync;
 
-        // G2: Feature Hotspots
+        // Feature Hotspots
         public static ConfigEntry<bool> ConfigEnableMonolithDomePrewarm;
         public static ConfigEntry<bool> ConfigEnableAltarAssetPreload;
         public static ConfigEntry<bool> ConfigEnableCalvatoAudioAndLootTables;
@@ -96,7 +96,7 @@ namespace MeldaDex
         public static ConfigEntry<int> ConfigLivePrewarmMaterialsPerFrame;
         public static ConfigEntry<int> ConfigMaxSessionPrewarmMaterials;
 
-        // G3: Remaining Combat & Prewarm Optimizations
+        // Remaining Combat & Prewarm Optimizations
         public static ConfigEntry<bool> ConfigEnableBuildAwareHookGating;
         public static ConfigEntry<bool> ConfigEnableMultiShotBurstCache;
         public static ConfigEntry<bool> ConfigEnableHitEffectLimiter;
@@ -104,18 +104,18 @@ namespace MeldaDex
         public static ConfigEntry<int> ConfigMaxIdenticalEffectsPerFrame;
         public static ConfigEntry<float> ConfigEffectLimitRadiusMeters;
 
-        // G4: UI & Solo Pacing Optimizations
+        // UI & Solo Pacing Optimizations
         public static ConfigEntry<bool> ConfigEnableFastTreeToggling;
         public static ConfigEntry<bool> ConfigEnableMinimapSpikeGuard;
 
-        // G5: Adaptive Pacing & Solo Split Optimizations
+        // Adaptive Pacing & Solo Split Optimizations
         public static ConfigEntry<bool> ConfigEnableAdaptiveWorldStreaming;
         public static ConfigEntry<float> ConfigNearFieldPriorityDistance;
         public static ConfigEntry<int> ConfigMaxObjectsPerFrameHighHeadroom;
         public static ConfigEntry<int> ConfigMaxObjectsPerFrameHeavyLoad;
         public static ConfigEntry<bool> ConfigEnableSoloCreateRemoveSplit;
 
-        // G6: Camera Depth Pacing & Passive Save Optimizations
+        // Camera Depth Pacing & Passive Save Optimizations
         public static ConfigEntry<bool> ConfigEnableSmartDepthRefresh;
         public static ConfigEntry<float> ConfigDepthRefreshMoveDistance;
         public static ConfigEntry<float> ConfigDepthRefreshIdleInterval;
@@ -125,7 +125,7 @@ namespace MeldaDex
         public static ConfigEntry<bool> ConfigEnableSoloNetworkStanddown;
         public static ConfigEntry<bool> ConfigEnableStartupBuildToolPrewarm;
 
-        // G7: AVX Cooperation Bridge (Smart Precedence)
+        // AVX Cooperation Bridge (Smart Precedence)
         public static ConfigEntry<bool> ConfigEnableAvxSceneCreationCoop;
         public static ConfigEntry<bool> ConfigEnableAvxSceneRemovalCoop;
         public static ConfigEntry<bool> ConfigEnableAvxTerrainCoop;
@@ -136,7 +136,7 @@ namespace MeldaDex
         public static ConfigEntry<bool> ConfigEnableAvxGrassGroundCoop;
         public static ConfigEntry<bool> ConfigEnableAvxProfilerCrashShield;
 
-        // G8: Diagnostics & Spike Loggers
+        // Diagnostics & Spike Loggers
         public static ConfigEntry<bool> ConfigEnableCombatSpikeLogger;
         public static ConfigEntry<bool> ConfigEnableGeneralHitchLogger;
         public static ConfigEntry<float> ConfigSpikeLogThresholdMs;
@@ -679,15 +679,13 @@ namespace MeldaDex
 
             int fromVersion = ConfigSchemaVersion.Value;
 
-            if (fromVersion < 1)
+            if (fromVersion < CurrentConfigSchemaVersion)
             {
-                // This literal must equal CurrentConfigSchemaVersion, which is the number the log
-                // line reports.
-                ConfigSchemaVersion.Value = 1;
+                ConfigSchemaVersion.Value = CurrentConfigSchemaVersion;
                 if (Log != null)
                     Log.LogInfo($"[Config] Upgraded settings schema from v{fromVersion} to v{CurrentConfigSchemaVersion}.");
             }
-            else if (fromVersion > 1)
+            else if (fromVersion > CurrentConfigSchemaVersion)
             {
                 if (Log != null)
                     Log.LogDebug($"[Config] Detected newer settings schema v{fromVersion} (runtime v{CurrentConfigSchemaVersion}).");

@@ -16,16 +16,16 @@ using TMPro;
 
 namespace MeldaDex;
 
-[HarmonyPatch(typeof(MonoBehaviour), nameof(MonoBehaviour.InvokeRepeating), new Type[] { typeof(String), typeof(Single), typeof(Single) })]
+[HarmonyPatch(typeof(MonoBehaviour), nameof(MonoBehaviour.InvokeRepeating), new Type[] { typeof(string), typeof(float), typeof(float) })]
 public static class InvokeRepeatingJitterBridge
 {
-    private static Int32 _counter;
+    private static int _counter;
 
     // Priority 600 runs ahead of default-priority prefixes, so later prefixes see the jittered
     // delay.
-    [HarmonyPriority(600)]
+    [HarmonyPriority(Priority.High)]
     [HarmonyPrefix]
-    public static void Prefix(String methodName, ref Single time, Single repeatRate)
+    public static void Prefix(string methodName, ref float time, float repeatRate)
     {
         // A missing master switch counts as enabled, while a missing timer-spread switch below
         // counts as disabled.
@@ -42,23 +42,23 @@ public static class InvokeRepeatingJitterBridge
         // Start RenderDepth at a fixed offset past the next whole second
         if (methodName == "RenderDepth" && (Plugin.ConfigEnableMinimapSpikeGuard == null || Plugin.ConfigEnableMinimapSpikeGuard.Value))
         {
-            Single currentTime = Time.time;
+            float currentTime = Time.time;
             // The call lands 0.531 s past the next whole second. At Time.time 12.8 the target is
             // 13.531, so the delay is 0.731 s.
-            Single nextIntegerTime = Mathf.Floor(currentTime) + 1.531f;
-            time = Mathf.Max(0.1f, nextIntegerTime - currentTime);
+            float targetTime = Mathf.Floor(currentTime) + 1.531f;
+            time = Mathf.Max(0.1f, targetTime - currentTime);
             return;
         }
 
         // Timers repeating faster than every 0.2 s keep their requested start delay.
         if (repeatRate >= 0.2f)
         {
-            Single range = repeatRate * 0.90f;
+            float range = repeatRate * 0.90f;
             _counter++;
             // Golden-ratio step spreads successive timers evenly across the range. With repeatRate
             // 1.0 (range 0.9), call 1 adds 0.618 × 0.9 = 0.556 s and call 2 adds 0.236 × 0.9 =
             // 0.212 s. Only the first delay moves, and the repeat rate is untouched.
-            Single jitter = (_counter * 0.618034f % 1.0f) * range;
+            float jitter = (_counter * 0.618034f % 1.0f) * range;
             // The 0.01 floor keeps the start delay positive even if the counter wraps negative and
             // the modulo turns negative.
             time = Mathf.Max(0.01f, time + jitter);
@@ -66,14 +66,14 @@ public static class InvokeRepeatingJitterBridge
     }
 }
 
-[HarmonyPatch(typeof(MonoBehaviour), nameof(MonoBehaviour.Invoke), new Type[] { typeof(String), typeof(Single) })]
+[HarmonyPatch(typeof(MonoBehaviour), nameof(MonoBehaviour.Invoke), new Type[] { typeof(string), typeof(float) })]
 public static class InvokeSingleShotJitterBridge
 {
-    private static Int32 _singleCounter;
+    private static int _singleCounter;
 
     [HarmonyPrefix]
-    [HarmonyPriority(600)]
-    public static void Prefix(String methodName, ref Single time)
+    [HarmonyPriority(Priority.High)]
+    public static void Prefix(string methodName, ref float time)
     {
         if (Plugin.ConfigEnabled != null && !Plugin.ConfigEnabled.Value)
         {
@@ -98,9 +98,9 @@ public static class InvokeSingleShotJitterBridge
         }
 
         // Jitter single-shot delayed calls by up to 25% (with a 120ms cap) to spread Awake/init/UI bursts
-        Single maxJitter = Mathf.Min(time * 0.25f, 0.12f);
+        float maxJitter = Mathf.Min(time * 0.25f, 0.12f);
         _singleCounter++;
-        Single jitter = (_singleCounter * 0.618034f % 1.0f) * maxJitter;
+        float jitter = (_singleCounter * 0.618034f % 1.0f) * maxJitter;
         time += jitter;
     }
 }
@@ -110,7 +110,7 @@ public static class SoloMultiplayerStanddownPatch
     private sealed class EmptyEnumerator : IEnumerator
     {
         public object? Current => null;
-        public Boolean MoveNext() => false;
+        public bool MoveNext() => false;
         public void Reset() { }
     }
 
@@ -118,14 +118,14 @@ public static class SoloMultiplayerStanddownPatch
 
     // True while running a local solo session.
     private static bool _isSoloLocalSession = true;
-    private static Boolean _pendingMultiplayerStart;
-    private static Boolean _playFabTokenCoroutineSuppressed;
+    private static bool _pendingMultiplayerStart;
+    private static bool _playFabTokenCoroutineSuppressed;
 
     private static FieldInfo? _znetOpenServerField;
     private static FieldInfo? _znetPublicServerField;
     private static FieldInfo? _znetPeersField;
-    private static Func<Boolean>? _getZnetOpenServer;
-    private static Func<Boolean>? _getZnetPublicServer;
+    private static Func<bool>? _getZnetOpenServer;
+    private static Func<bool>? _getZnetPublicServer;
     private static Func<ZNet, IList?>? _getZnetPeers;
     private static Type? _playFabManagerType;
     private static PropertyInfo? _playFabInstanceProp;
@@ -133,9 +133,9 @@ public static class SoloMultiplayerStanddownPatch
     private static FieldInfo? _playFabTokenCoroutineField;
     private static MethodInfo? _playFabUpdateTokenMethod;
 
-    internal static Boolean IsSoloLocalSession() => _isSoloLocalSession;
+    internal static bool IsSoloLocalSession() => _isSoloLocalSession;
 
-    private static Boolean IsNetworkStanddownActive()
+    private static bool IsNetworkStanddownActive()
     {
         if (Plugin.ConfigEnabled != null && !Plugin.ConfigEnabled.Value)
         {
@@ -150,7 +150,7 @@ public static class SoloMultiplayerStanddownPatch
         return _isSoloLocalSession;
     }
 
-    private static Type? FindTypeInLoadedAssemblies(String fullTypeName)
+    private static Type? FindTypeInLoadedAssemblies(string fullTypeName)
     {
         foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
         {
@@ -172,13 +172,13 @@ public static class SoloMultiplayerStanddownPatch
 
         try
         {
-            const BindingFlags bf = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
+            const BindingFlags bfStatic = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
             const BindingFlags bfInstance = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
 
-            Type znet = typeof(ZNet);
-            _znetOpenServerField = znet.GetField("m_openServer", bf);
-            _znetPublicServerField = znet.GetField("m_publicServer", bf);
-            _znetPeersField = znet.GetField("m_peers", bfInstance);
+            Type znetType = typeof(ZNet);
+            _znetOpenServerField = znetType.GetField("m_openServer", bfStatic);
+            _znetPublicServerField = znetType.GetField("m_publicServer", bfStatic);
+            _znetPeersField = znetType.GetField("m_peers", bfInstance);
 
             // Without all three fields solo cannot be detected, so the session is treated as
             // multiplayer and nothing is suppressed.
@@ -189,35 +189,35 @@ public static class SoloMultiplayerStanddownPatch
                 return;
             }
 
-            _getZnetOpenServer = FastFieldAccess.CreateStaticGetter<Boolean>(_znetOpenServerField);
-            _getZnetPublicServer = FastFieldAccess.CreateStaticGetter<Boolean>(_znetPublicServerField);
+            _getZnetOpenServer = FastFieldAccess.CreateStaticGetter<bool>(_znetOpenServerField);
+            _getZnetPublicServer = FastFieldAccess.CreateStaticGetter<bool>(_znetPublicServerField);
             _getZnetPeers = FastFieldAccess.CreateGetter<ZNet, IList>(_znetPeersField);
 
-            MethodInfo? setServer = znet.GetMethod("SetServer", bf);
+            MethodInfo? setServer = znetType.GetMethod("SetServer", bfStatic);
             if (setServer != null)
             {
-                MethodInfo postfix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(ZNetSetServerPostfix), bf | BindingFlags.DeclaredOnly)!;
+                MethodInfo postfix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(ZNetSetServerPostfix), bfStatic | BindingFlags.DeclaredOnly)!;
                 harmony.Patch(setServer, postfix: new HarmonyMethod(postfix) { priority = 850 });
             }
 
-            MethodInfo? awake = znet.GetMethod("Awake", bfInstance);
+            MethodInfo? awake = znetType.GetMethod("Awake", bfInstance);
             if (awake != null)
             {
-                MethodInfo postfix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(ZNetAwakePostfix), bf | BindingFlags.DeclaredOnly)!;
+                MethodInfo postfix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(ZNetAwakePostfix), bfStatic | BindingFlags.DeclaredOnly)!;
                 harmony.Patch(awake, postfix: new HarmonyMethod(postfix) { priority = 850 });
             }
 
-            MethodInfo? onNewConnection = znet.GetMethod("OnNewConnection", bfInstance);
+            MethodInfo? onNewConnection = znetType.GetMethod("OnNewConnection", bfInstance);
             if (onNewConnection != null)
             {
-                MethodInfo prefix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(ZNetOnNewConnectionPrefix), bf | BindingFlags.DeclaredOnly)!;
+                MethodInfo prefix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(ZNetOnNewConnectionPrefix), bfStatic | BindingFlags.DeclaredOnly)!;
                 harmony.Patch(onNewConnection, prefix: new HarmonyMethod(prefix) { priority = 850 });
             }
 
-            MethodInfo? onDestroy = znet.GetMethod("OnDestroy", bfInstance);
+            MethodInfo? onDestroy = znetType.GetMethod("OnDestroy", bfInstance);
             if (onDestroy != null)
             {
-                MethodInfo postfix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(ZNetOnDestroyPostfix), bf | BindingFlags.DeclaredOnly)!;
+                MethodInfo postfix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(ZNetOnDestroyPostfix), bfStatic | BindingFlags.DeclaredOnly)!;
                 harmony.Patch(onDestroy, postfix: new HarmonyMethod(postfix) { priority = 850 });
             }
 
@@ -229,23 +229,23 @@ public static class SoloMultiplayerStanddownPatch
                 return;
             }
 
-            List<String> guardedSystems = new List<String>(3);
+            List<string> guardedSystems = new List<string>(3);
 
             Type? playFabType = typeof(ZNet).Assembly.GetType("PlayFabManager", throwOnError: false);
             _playFabManagerType = playFabType;
             if (playFabType != null)
             {
-                _playFabInstanceProp = playFabType.GetProperty("instance", bf);
-                _playFabIsLoggedInProp = playFabType.GetProperty("IsLoggedIn", bf);
+                _playFabInstanceProp = playFabType.GetProperty("instance", bfStatic);
+                _playFabIsLoggedInProp = playFabType.GetProperty("IsLoggedIn", bfStatic);
                 _playFabTokenCoroutineField = playFabType.GetField("m_updateEntityTokenCoroutine", bfInstance);
                 _playFabUpdateTokenMethod = playFabType.GetMethod("UpdateEntityTokenCoroutine", bfInstance);
 
-                Boolean playFabGuarded = false;
+                bool playFabGuarded = false;
 
                 MethodInfo? updateToken = _playFabUpdateTokenMethod;
                 if (updateToken != null)
                 {
-                    MethodInfo prefix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(PlayFabUpdateEntityTokenPrefix), bf | BindingFlags.DeclaredOnly)!;
+                    MethodInfo prefix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(PlayFabUpdateEntityTokenPrefix), bfStatic | BindingFlags.DeclaredOnly)!;
                     harmony.Patch(updateToken, prefix: new HarmonyMethod(prefix) { priority = 850 });
                     playFabGuarded = true;
                 }
@@ -253,7 +253,7 @@ public static class SoloMultiplayerStanddownPatch
                 MethodInfo? retryLogin = playFabType.GetMethod("RetryLoginAfterDelay", bfInstance);
                 if (retryLogin != null)
                 {
-                    MethodInfo prefix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(PlayFabRetryLoginPrefix), bf | BindingFlags.DeclaredOnly)!;
+                    MethodInfo prefix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(PlayFabRetryLoginPrefix), bfStatic | BindingFlags.DeclaredOnly)!;
                     harmony.Patch(retryLogin, prefix: new HarmonyMethod(prefix) { priority = 850 });
                     playFabGuarded = true;
                 }
@@ -261,7 +261,7 @@ public static class SoloMultiplayerStanddownPatch
                 MethodInfo? playFabUpdate = playFabType.GetMethod("Update", bfInstance);
                 if (playFabUpdate != null)
                 {
-                    MethodInfo prefix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(SoloSkipVoidPrefix), bf | BindingFlags.DeclaredOnly)!;
+                    MethodInfo prefix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(SoloSkipVoidPrefix), bfStatic | BindingFlags.DeclaredOnly)!;
                     harmony.Patch(playFabUpdate, prefix: new HarmonyMethod(prefix) { priority = 850 });
                     playFabGuarded = true;
                 }
@@ -278,7 +278,7 @@ public static class SoloMultiplayerStanddownPatch
                 MethodInfo? joinCodeUpdate = joinCodeType.GetMethod("Update", bfInstance);
                 if (joinCodeUpdate != null)
                 {
-                    MethodInfo prefix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(SoloSkipVoidPrefix), bf | BindingFlags.DeclaredOnly)!;
+                    MethodInfo prefix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(SoloSkipVoidPrefix), bfStatic | BindingFlags.DeclaredOnly)!;
                     harmony.Patch(joinCodeUpdate, prefix: new HarmonyMethod(prefix) { priority = 850 });
                     guardedSystems.Add("JoinCode");
                 }
@@ -292,7 +292,7 @@ public static class SoloMultiplayerStanddownPatch
                 // __result.
                 if (adminWatchdog != null && adminWatchdog.ReturnType == typeof(IEnumerator))
                 {
-                    MethodInfo prefix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(SoloEmptyCoroutinePrefix), bf | BindingFlags.DeclaredOnly)!;
+                    MethodInfo prefix = typeof(SoloMultiplayerStanddownPatch).GetMethod(nameof(SoloEmptyCoroutinePrefix), bfStatic | BindingFlags.DeclaredOnly)!;
                     harmony.Patch(adminWatchdog, prefix: new HarmonyMethod(prefix) { priority = 850 });
                     guardedSystems.Add("Jotunn AdminListWatchdog");
                 }
@@ -302,7 +302,7 @@ public static class SoloMultiplayerStanddownPatch
 
             if (guardedSystems.Count > 0)
             {
-                Plugin.Log?.LogInfo($"[SoloNetworkStanddown] Active for local solo sessions ({String.Join(", ", guardedSystems.ToArray())} guarded; auto-resumes in multiplayer).");
+                Plugin.Log?.LogInfo($"[SoloNetworkStanddown] Active for local solo sessions ({string.Join(", ", guardedSystems.ToArray())} guarded; auto-resumes in multiplayer).");
             }
         }
         catch (Exception ex)
@@ -314,9 +314,9 @@ public static class SoloMultiplayerStanddownPatch
 
     private static void RefreshSoloSessionState()
     {
-        Boolean wasSolo = _isSoloLocalSession;
+        bool wasSolo = _isSoloLocalSession;
 
-        Boolean isSolo;
+        bool isSolo;
         ZNet? znet = ZNet.instance;
         if (znet == null)
         {
@@ -326,14 +326,14 @@ public static class SoloMultiplayerStanddownPatch
         }
         else
         {
-            Boolean isServer = znet.IsServer();
+            bool isServer = znet.IsServer();
             // The reflection fallback is reachable only after the three fields were resolved
             // above, so the null-forgiving reads hold.
-            Boolean openServer = _getZnetOpenServer is not null ? _getZnetOpenServer() : (Boolean)_znetOpenServerField!.GetValue(null)!;
-            Boolean publicServer = _getZnetPublicServer is not null ? _getZnetPublicServer() : (Boolean)_znetPublicServerField!.GetValue(null)!;
+            bool openServer = _getZnetOpenServer is not null ? _getZnetOpenServer() : (bool)_znetOpenServerField!.GetValue(null)!;
+            bool publicServer = _getZnetPublicServer is not null ? _getZnetPublicServer() : (bool)_znetPublicServerField!.GetValue(null)!;
 
             IList? peers = _getZnetPeers is not null ? _getZnetPeers(znet) : (_znetPeersField!.GetValue(znet) as IList);
-            Int32 peerCount = peers?.Count ?? 0;
+            int peerCount = peers?.Count ?? 0;
 
             // Solo means hosting locally with the server neither open nor public and no peers
             // connected. Anything else counts as multiplayer.
@@ -383,7 +383,7 @@ public static class SoloMultiplayerStanddownPatch
             }
 
             // A token refresh is started only for a logged-in session.
-            if (!(Boolean)_playFabIsLoggedInProp.GetValue(null, null)!)
+            if (!(bool)_playFabIsLoggedInProp.GetValue(null, null)!)
             {
                 return;
             }
@@ -430,7 +430,7 @@ public static class SoloMultiplayerStanddownPatch
         }
     }
 
-    private static void ZNetSetServerPostfix(Boolean __0, Boolean __1, Boolean __2)
+    private static void ZNetSetServerPostfix(bool __0, bool __1, bool __2)
     {
         // Any SetServer call other than (true, false, false) marks a multiplayer start, matching
         // the solo test used once ZNet exists.
@@ -465,7 +465,7 @@ public static class SoloMultiplayerStanddownPatch
         RefreshSoloSessionState();
     }
 
-    private static Boolean PlayFabUpdateEntityTokenPrefix(ref IEnumerator __result)
+    private static bool PlayFabUpdateEntityTokenPrefix(ref IEnumerator __result)
     {
         if (!IsNetworkStanddownActive())
         {
@@ -480,7 +480,7 @@ public static class SoloMultiplayerStanddownPatch
         return false;
     }
 
-    private static Boolean PlayFabRetryLoginPrefix()
+    private static bool PlayFabRetryLoginPrefix()
     {
         if (!IsNetworkStanddownActive())
         {
@@ -490,7 +490,7 @@ public static class SoloMultiplayerStanddownPatch
         return false;
     }
 
-    private static Boolean SoloSkipVoidPrefix()
+    private static bool SoloSkipVoidPrefix()
     {
         if (!IsNetworkStanddownActive())
         {
@@ -500,7 +500,7 @@ public static class SoloMultiplayerStanddownPatch
         return false;
     }
 
-    private static Boolean SoloEmptyCoroutinePrefix(ref IEnumerator __result)
+    private static bool SoloEmptyCoroutinePrefix(ref IEnumerator __result)
     {
         if (!IsNetworkStanddownActive())
         {
@@ -606,7 +606,7 @@ internal static class CalvatoPlayerUpdatePacingBridge
         _resolved = true;
 
         int specCount = TimerSpecs.GetLength(0);
-        var list = new System.Collections.Generic.List<TimerFieldTarget>(specCount);
+        var list = new List<TimerFieldTarget>(specCount);
 
         for (int i = 0; i < specCount; i++)
         {
