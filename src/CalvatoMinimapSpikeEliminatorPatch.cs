@@ -98,7 +98,7 @@ namespace MeldaDex
                             // The getter delegate has no instance argument, so binding only
                             // succeeds for a static property. On failure the delegate stays null
                             // and ComputePinSnapshot falls back to PropertyInfo.GetValue(null).
-                            System.Reflection.MethodInfo m = _radiusProp.GetGetMethod(true);
+                            MethodInfo m = _radiusProp.GetGetMethod(true);
                             if (m != null)
                                 _getRadius = (Func<float>)Delegate.CreateDelegate(typeof(Func<float>), m);
                         }
@@ -108,7 +108,7 @@ namespace MeldaDex
                     {
                         try
                         {
-                            System.Reflection.MethodInfo m = _namesProp.GetGetMethod(true);
+                            MethodInfo m = _namesProp.GetGetMethod(true);
                             if (m != null)
                                 _getNames = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>), m);
                         }
@@ -132,17 +132,17 @@ namespace MeldaDex
                 }
 
                 // --- Patch 2: MapSight.Minimap_Update_Sight with time-sliced scanner ---
-                Type mapSightType = asm.GetType("PassiveTree.Registry");
-                if (mapSightType != null)
+                Type registryType = asm.GetType("PassiveTree.Registry");
+                if (registryType != null)
                 {
-                    FieldInfo oreField = AccessTools.Field(mapSightType, "OreDeposits");
+                    FieldInfo oreField = AccessTools.Field(registryType, "OreDeposits");
                     if (oreField != null)
                     {
                         // When the mod has its own OreDeposits field, the list swap and the
                         // time-sliced scanner are both disabled.
                         _nativeOreDepositsPresent = true;
                     }
-                    _calvatoRegistryDestructiblesField = AccessTools.Field(mapSightType, "Destructibles");
+                    _calvatoRegistryDestructiblesField = AccessTools.Field(registryType, "Destructibles");
                 }
 
                 Type weakSpotsType = asm.GetType("PassiveTree.WeakSpots");
@@ -248,7 +248,7 @@ namespace MeldaDex
         /// swapped-in list is never half-built. Example: 1,200 entries run as batches 0–499,
         /// 500–999 and 1000–1199 over three frames, then wait 0.5 s.
         /// </summary>
-        private static System.Collections.IEnumerator TimeSlicedDestructibleScanner()
+        private static IEnumerator TimeSlicedDestructibleScanner()
         {
             // The wait object is created once and reused by every loop pass.
             WaitForSeconds wait = new WaitForSeconds(0.5f);
@@ -275,7 +275,7 @@ namespace MeldaDex
                             // re-read each batch. If the list shrinks below i, the sweep ends with
                             // what it has.
                             count = masterList.Count;
-                            int batchEnd = System.Math.Min(i + 500, count);
+                            int batchEnd = Math.Min(i + 500, count);
                             for (int j = i; j < batchEnd; j++)
                             {
                                 Destructible d = masterList[j];
@@ -326,7 +326,7 @@ namespace MeldaDex
             {
                 // Reads a static collection. A null field, a non-collection value or any exception
                 // counts as zero.
-                System.Collections.ICollection coll = collectionField.GetValue(null) as System.Collections.ICollection;
+                ICollection coll = collectionField.GetValue(null) as ICollection;
                 if (coll != null) return coll.Count;
             }
             catch { }

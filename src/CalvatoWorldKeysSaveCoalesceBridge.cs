@@ -66,15 +66,15 @@ namespace MeldaDex
 
                 // First priority so that deferral is decided before any other prefix on SaveIfDue
                 // runs.
-                harmony.Patch(saveIfDue, prefix: new HarmonyMethod(typeof(CalvatoWorldKeysSaveCoalesceBridge), nameof(SaveIfDuePrefix)) { priority = HarmonyLib.Priority.First });
+                harmony.Patch(saveIfDue, prefix: new HarmonyMethod(typeof(CalvatoWorldKeysSaveCoalesceBridge), nameof(SaveIfDuePrefix)) { priority = Priority.First });
 
                 MethodInfo playerOnDeath = AccessTools.Method(typeof(Player), "OnDeath", Type.EmptyTypes);
                 if (playerOnDeath != null)
-                    harmony.Patch(playerOnDeath, prefix: new HarmonyMethod(typeof(CalvatoWorldKeysSaveCoalesceBridge), nameof(PlayerOnDeathPrefix)) { priority = HarmonyLib.Priority.First });
+                    harmony.Patch(playerOnDeath, prefix: new HarmonyMethod(typeof(CalvatoWorldKeysSaveCoalesceBridge), nameof(PlayerOnDeathPrefix)) { priority = Priority.First });
 
                 MethodInfo gameShutdown = AccessTools.Method(typeof(Game), "Shutdown", new[] { typeof(bool) }, null);
                 if (gameShutdown != null)
-                    harmony.Patch(gameShutdown, prefix: new HarmonyMethod(typeof(CalvatoWorldKeysSaveCoalesceBridge), nameof(GameShutdownPrefix)) { priority = HarmonyLib.Priority.First });
+                    harmony.Patch(gameShutdown, prefix: new HarmonyMethod(typeof(CalvatoWorldKeysSaveCoalesceBridge), nameof(GameShutdownPrefix)) { priority = Priority.First });
 
                 // Set only after every patch is placed; any earlier return leaves the bridge
                 // inactive and the prefix inert.

@@ -372,8 +372,7 @@ namespace MeldaDex
             {
                 return true;
             }
-            double elapsed = Plugin.GetElapsedFrameMainThreadMs();
-            return elapsed >= BusyFrameThresholdMs;
+            return Plugin.GetElapsedFrameMainThreadMs() >= BusyFrameThresholdMs;
         }
 
         private static bool TryGetDepthTargetPosition(out Vector3 pos)

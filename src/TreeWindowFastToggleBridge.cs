@@ -159,9 +159,9 @@ namespace MeldaDex
                     _mOrderedClear = ons.GetMethod("Clear", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
                 }
 
-                var nt = trType.GetNestedType("Tile", BindingFlags.NonPublic | BindingFlags.Public);
-                if (nt != null)
-                    _fTileDirty = nt.GetField("Dirty", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                var tileType = trType.GetNestedType("Tile", BindingFlags.NonPublic | BindingFlags.Public);
+                if (tileType != null)
+                    _fTileDirty = tileType.GetField("Dirty", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
                 if (pgType != null)
                 {
@@ -192,7 +192,7 @@ namespace MeldaDex
                 var mRefresh = trType.GetMethod("Refresh", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
                 var mShow = trType.GetMethod("Show", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(bool) }, null);
                 var mMarkTilesDirty = trType.GetMethod("MarkTilesDirty", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                var mPaintTile = nt != null ? trType.GetMethod("PaintTile", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { nt }, null) : null;
+                var mPaintTile = tileType != null ? trType.GetMethod("PaintTile", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { tileType }, null) : null;
 
                 if (mClose == null || mOpenNow == null || _mSetCraftMode == null || mRefresh == null || mShow == null || _mPauseInside == null)
                 {
@@ -782,8 +782,8 @@ namespace MeldaDex
                             var t = mb.GetType();
                             if (t.Assembly != _calvatoAsm)
                                 continue;
-                            var call = _mTicks.Invoke(null, new object[] { t });
-                            if (call is bool && (bool)call)
+                            var ticks = _mTicks.Invoke(null, new object[] { t });
+                            if (ticks is bool && (bool)ticks)
                                 list.Add(mb);
                         }
                     }

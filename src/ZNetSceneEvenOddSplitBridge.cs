@@ -79,14 +79,14 @@ namespace MeldaDex
 
             try
             {
-                Type scene = typeof(ZNetScene);
-                MethodInfo update = AccessTools.Method(scene, "Update");
+                Type sceneType = typeof(ZNetScene);
+                MethodInfo update = AccessTools.Method(sceneType, "Update");
                 MethodInfo addInstance = AccessTools.Method(
-                    scene,
+                    sceneType,
                     "AddInstance",
                     new Type[] { typeof(ZDO), typeof(ZNetView) });
                 MethodInfo removeObjects = AccessTools.Method(
-                    scene,
+                    sceneType,
                     "RemoveObjects",
                     new Type[] { typeof(List<ZDO>), typeof(List<ZDO>) });
 
@@ -101,9 +101,9 @@ namespace MeldaDex
 
                 _removeObjectsMethod = removeObjects;
                 _getCreateDestroyTimer = FastFieldAccess.CreateGetter<ZNetScene, float>(
-                    AccessTools.Field(scene, "m_createDestroyTimer"));
+                    AccessTools.Field(sceneType, "m_createDestroyTimer"));
                 _getTempCurrentObjects2 = FastFieldAccess.CreateGetter<ZNetScene, List<ZDO>>(
-                    AccessTools.Field(scene, "m_tempCurrentObjects2"));
+                    AccessTools.Field(sceneType, "m_tempCurrentObjects2"));
                 _getPlayerIsLoading = FastFieldAccess.CreateGetter<Player, bool>(
                     AccessTools.Field(typeof(Player), "m_isLoading"));
                 _getHudLoadingScreen = FastFieldAccess.CreateGetter<Hud, Component>(
@@ -113,7 +113,7 @@ namespace MeldaDex
                 // default-priority prefixes on Update.
                 harmony.Patch(
                     update,
-                    prefix: new HarmonyMethod(typeof(ZNetSceneEvenOddSplitBridge), nameof(ZNetSceneUpdatePrefix)) { priority = 800 },
+                    prefix: new HarmonyMethod(typeof(ZNetSceneEvenOddSplitBridge), nameof(ZNetSceneUpdatePrefix)) { priority = Priority.First },
                     finalizer: new HarmonyMethod(typeof(ZNetSceneEvenOddSplitBridge), nameof(ZNetSceneUpdateFinalizer)));
 
                 harmony.Patch(
@@ -122,7 +122,7 @@ namespace MeldaDex
 
                 harmony.Patch(
                     removeObjects,
-                    prefix: new HarmonyMethod(typeof(ZNetSceneEvenOddSplitBridge), nameof(ZNetSceneRemoveObjectsPrefix)) { priority = 600 });
+                    prefix: new HarmonyMethod(typeof(ZNetSceneEvenOddSplitBridge), nameof(ZNetSceneRemoveObjectsPrefix)) { priority = Priority.High });
 
                 // Refresh AVX cooperation after local patches register.
                 if (AvxCooperationManager.IsSceneRemovalCoopEnabled)
