@@ -10,7 +10,7 @@ namespace MeldaDex
     {
         None = 0,
 
-        // Ranged/weapons
+        // Gear
         Bow = 1UL << 0,
         Crossbow = 1UL << 1,
         Staff = 1UL << 2,
@@ -27,7 +27,7 @@ namespace MeldaDex
         CompanionHorn = 1UL << 13,
         Pickaxe = 1UL << 14,
 
-        // Weapon categories
+        // Ascendancies
         JotunHeir = 1UL << 16,
         Berserker = 1UL << 17,
         MeadReaver = 1UL << 18,
